@@ -1,0 +1,4 @@
+using Xunit;
+
+// The tests share one registry, one notification centre and the library's static state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
