@@ -49,9 +49,9 @@ namespace IXVEVO.Notifications.Library
         public static uint Run(string args)
         {
 
-            string assemblyFolderPath = Assembly.GetExecutingAssembly().Location;
+            string assemblyFolderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location)!;
             // The icon is expected in Resources\Images beside the assembly.
-            string iconFilePath = Path.Combine(assemblyFolderPath.Substring(0, assemblyFolderPath.LastIndexOf('\\')), @"Resources\Images\favicon.ico");
+            string iconFilePath = Path.Combine(assemblyFolderPath, @"Resources\Images\favicon.ico");
             
             uint dwCreationFlags = (uint)
                (CreateProcessFlags.CREATE_NO_WINDOW

@@ -123,13 +123,30 @@ namespace IXVEVO.Notifications.Library
         internal string GetSid()
         {
             IntPtr hToken = IntPtr.Zero;
+
+            bool bResult = WTSQueryUserToken(GetActiveSessionId(), out hToken);
+            if (bResult)
+            {
+                return GetSid(hToken);
+            }
+            else
+            {
+                LOG.Warn($"GetSid() bRET = {bResult}");
+            }
+
+            return string.Empty;
+        }
+
+        /// <summary>
+        /// Returns the string SID of the token's user, or an empty string when it cannot be read.
+        /// </summary>
+        internal string GetSid(IntPtr hToken)
+        {
             IntPtr pOTU = IntPtr.Zero;
             int iRetLength = 0;
             bool bRet = false;
             string sSid = "";
 
-            bool bResult = WTSQueryUserToken(GetActiveSessionId(), out hToken);
-            if (bResult)
             {
                 // The first call passes no buffer and is expected to fail; it only reports in
                 // iRetLength the size the TOKEN_USER data needs.
@@ -171,10 +188,6 @@ namespace IXVEVO.Notifications.Library
                         return string.Empty;
                     }
                 }
-            }
-            else
-            {
-                LOG.Warn($"GetSid() bRET = {bResult}");
             }
 
             return string.Empty;
