@@ -6,7 +6,7 @@ using System.Linq;
 using System.Reflection;
 using Toolkit = Microsoft.Toolkit.Uwp.Notifications;
 using IXVEVO.Notifications.Library;
-using IXVEVO.Notifications.Library.Constants;
+using static IXVEVO.Notifications.Library.Constants;
 using IXVEVO.Notifications.Library.Pinvoke;
 using Microsoft.Win32;
 using IXVEVO.Notifications.Resources;

@@ -1,5 +1,5 @@
 using CommandLine;
-using IXVEVO.Notifications.Library.Constants;
+using static IXVEVO.Notifications.Library.Constants;
 
 namespace IXVEVO.Notifications
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using CommandLine;
-using IXVEVO.Notifications.Library.Constants;
+using static IXVEVO.Notifications.Library.Constants;
 using IXVEVO.Notifications.Library.Pinvoke;
 using Microsoft.Toolkit.Uwp.Notifications;
 
@@ -19,14 +19,14 @@ namespace IXVEVO.Notifications
         private static readonly Dictionary<Service, Action<ToastNotificationActivatedEventArgsCompat>> notifActivatorRouter = new Dictionary<Service, Action<ToastNotificationActivatedEventArgsCompat>>()
         {
             { Service.ActiveCare, ActiveCareConsentToast.OnActivated },
-            { Service.Troubleshooter, TroubleshooterPopupToast.OnActivated }
+            { Service.TroubleshooterPopup, TroubleshooterPopupToast.OnActivated }
         };
 
         // Service names of each notification to build proper notif
         private static readonly Dictionary<Service, Action> notifRouter = new Dictionary<Service, Action>()
         {
             { Service.ActiveCare, ActiveCareConsentToast.Run},
-            { Service.Troubleshooter, TroubleshooterPopupToast.Run},
+            { Service.TroubleshooterPopup, TroubleshooterPopupToast.Run},
         };
 
         /// <summary>
@@ -41,9 +41,7 @@ namespace IXVEVO.Notifications
             }
             catch (Exception ex)
             {
-                // This indexes args[1], which throws IndexOutOfRangeException when fewer than two
-                // arguments are passed.
-                EventLog.WriteEntry("Application", $"IXVEVO Services Scan Notifications failed initalization for {args[1]}). Message:\n{ex.Message}\n{ex.InnerException}\n{ex.Source}", EventLogEntryType.Error);
+                EventLog.WriteEntry("Application", $"IXVEVO Services Scan Notifications failed initalization for {string.Join(" ", args)}). Message:\n{ex.Message}\n{ex.InnerException}\n{ex.Source}", EventLogEntryType.Error);
             }
 
             // Subscribe OnActivated events to OnToastActivatedCallback function
@@ -90,7 +88,7 @@ namespace IXVEVO.Notifications
             }
             catch (Exception ex)
             {
-                EventLog.WriteEntry("Application", $"IXVEVO Services Scan Notifications failed to show popup for ({args[1]}). Message:\n{ex.Message}\n{ex.InnerException}\n{ex.Source}", EventLogEntryType.Error);
+                EventLog.WriteEntry("Application", $"IXVEVO Services Scan Notifications failed to show popup for ({string.Join(" ", args)}). Message:\n{ex.Message}\n{ex.InnerException}\n{ex.Source}", EventLogEntryType.Error);
             }
         }
 

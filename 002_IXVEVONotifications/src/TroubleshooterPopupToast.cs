@@ -10,6 +10,7 @@ using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32;
 using IXVEVO.Notifications.Library;
 using Windows.UI.Notifications;
+using ToastNotification = Windows.UI.Notifications.ToastNotification;
 using log4net;
 using Pinvoke = IXVEVO.Notifications.Library.Pinvoke.Notifications;
 using System.Reflection;
@@ -100,7 +101,7 @@ public static class TroubleshooterPopupToast
 			.AddText(Strings.troubleshooter_base_body)
 			.AddAttributionText(Strings.troubleshooter_base_learn)
 			.SetToastScenario(ToastScenario.Reminder)
-			.AddButton(new ToastButton(Strings.consent_action_download, $"Action=download; Notification={Library.Constants.Service.Troubleshooter}")
+			.AddButton(new ToastButton(Strings.consent_action_download, $"Action=download; Notification={Library.Constants.Service.TroubleshooterPopup}")
 			{
 				ImageUri = activateUri.ToString(),
 				ActivationType = ToastActivationType.Background,
@@ -109,7 +110,7 @@ public static class TroubleshooterPopupToast
 					AfterActivationBehavior = ToastAfterActivationBehavior.PendingUpdate
 				}
 			})
-			.AddButton(new ToastButton(Strings.consent_action_snooze, $"Action=snooze; Notification={Library.Constants.Service.Troubleshooter}")
+			.AddButton(new ToastButton(Strings.consent_action_snooze, $"Action=snooze; Notification={Library.Constants.Service.TroubleshooterPopup}")
 			{
 				ImageUri = snoozeUri.ToString(),
 				ActivationType = ToastActivationType.Background,
@@ -139,7 +140,7 @@ public static class TroubleshooterPopupToast
 		return content
 			.AddHeroImage(imageUri)
 			.AddText(Strings.consent_confirm_title)
-			.AddButton(Strings.consent_action_okay, ToastActivationType.Background, $"Action=exit; Notification={Library.Constants.Service.Troubleshooter}");
+			.AddButton(Strings.consent_action_okay, ToastActivationType.Background, $"Action=exit; Notification={Library.Constants.Service.TroubleshooterPopup}");
 	}
 
 	/// <summary>
@@ -165,8 +166,8 @@ public static class TroubleshooterPopupToast
 					new ToastSelectionBoxItem(id: "never", content: Strings.consent_reminder_never)
 				}
 			})
-			.AddButton(Strings.consent_action_okay, ToastActivationType.Background, $"Action=reschedule; Notification={Library.Constants.Service.Troubleshooter}")
-			.AddButton(new ToastButton(Strings.consent_action_back, $"Action=return; Notification={Library.Constants.Service.Troubleshooter}")
+			.AddButton(Strings.consent_action_okay, ToastActivationType.Background, $"Action=reschedule; Notification={Library.Constants.Service.TroubleshooterPopup}")
+			.AddButton(new ToastButton(Strings.consent_action_back, $"Action=return; Notification={Library.Constants.Service.TroubleshooterPopup}")
 			{
 				ActivationType = ToastActivationType.Background,
 				ActivationOptions = new()
