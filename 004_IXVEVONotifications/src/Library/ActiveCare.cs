@@ -111,17 +111,25 @@ namespace IXVEVO.Notifications.Library
         /// <returns></returns>
         public static int GetSnoozeCounterValue()
         {
+            return GetSnoozeCounterValue(Constants.R_SNOOZE_COUNTER);
+        }
+
+        /// <summary>
+        /// Reads the named snooze counter of the logged-on user.
+        /// </summary>
+        internal static int GetSnoozeCounterValue(string valueName)
+        {
             // Returns 0 on any failure. A missing or non-numeric value is rewritten as DWORD 0.
             try
             {
                 using Impersonator.Registry.ImpersonatedRegistryKey impersonatedHKCU = Impersonator.Registry.OpenCurrentUser(true);
                 using RegistryKey hkeyUser = impersonatedHKCU.RegistryKey.OpenSubKey(@"Software\IXVEVO\Notifications\ServicesScan", true)!;
-                object? snoozeCounterStringMaybe = hkeyUser.GetValue(Constants.R_SNOOZE_COUNTER);
+                object? snoozeCounterStringMaybe = hkeyUser.GetValue(valueName);
                 // Guard against uninitialized keys
                 if (snoozeCounterStringMaybe == null || !int.TryParse(snoozeCounterStringMaybe.ToString(), out int snoozeCount))
                 {
                     // Create the registry key
-                    hkeyUser.SetValue(Constants.R_SNOOZE_COUNTER, 0, RegistryValueKind.DWord);
+                    hkeyUser.SetValue(valueName, 0, RegistryValueKind.DWord);
                     return 0;
                 }
                 else
