@@ -10,4 +10,5 @@ export MONO_IOMAP=all
 export MONO_REGISTRY_PATH="$run/registry"
 export MONO_EVENTLOG_TYPE="local:$run/eventlog"
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-mono "$runner" bin/IXVEVO.Tests.dll -noappdomain -xml "$run/results.xml" "$@"
+# Mono keeps HKCU under $HOME/.mono/registry (MONO_REGISTRY_PATH moves only HKLM).
+HOME="$run/home" mono "$runner" bin/IXVEVO.Tests.dll -noappdomain -xml "$run/results.xml" "$@"
