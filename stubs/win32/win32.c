@@ -85,7 +85,7 @@ static int reap(handle_t *p, int wait)
 {
     while (!p->done) {
         pid_t r = waitpid(p->pid, &p->status, wait ? 0 : WNOHANG);
-        if (r == p->pid) p->done = 1;
+        if (r == p->pid || (r < 0 && errno == ECHILD)) p->done = 1; /* ECHILD: reaped elsewhere, exit code lost */
         else if (r == 0 || errno != EINTR) break;
     }
     return p->done;
@@ -348,6 +348,11 @@ BOOL CreateProcessAsUserW(HANDLE token, const WCHAR *application, const WCHAR *c
         execvpe(argv[0], argv, envp);
         _exit(127);
     }
+    if (envp != environ) {
+        for (char **e = envp; *e; e++) free(*e);
+        free(envp);
+    }
+    free(argv); free(args[0]); free(args); free(line); free(program); free(directory);
     info->hProcess = new_handle(H_PROCESS, getuid(), pid);
     info->hThread = new_handle(H_THREAD, getuid(), pid);
     info->dwProcessId = info->dwThreadId = pid;
