@@ -1,5 +1,5 @@
 /* Stand-in for the Windows DLLs that the code P/Invokes (kernel32, advapi32, wtsapi32, userenv,
- * wininet, netapi32, wintrust, shell32 and the vendor's RPC client library NativeRpcClient) when
+ * wininet, netapi32, wintrust, shell32, msi and the vendor's RPC client library NativeRpcClient) when
  * it runs under Mono off Windows. Mono reaches it through the dllmap lines in each assembly's
  * .config (stubs/win32/dllmap.config). It does what this host can: the console session is 1 and
  * its user is the user who runs this process; a process is really started (a .exe through mono),
@@ -209,19 +209,6 @@ BOOL ConvertSidToStringSid(const SID *sid, char **text)
 {
     if (!sid || sid->Revision != 1) return fail(ERROR_INVALID_PARAMETER);
     *text = sid_string(sid);
-    return ok();
-}
-
-BOOL ConvertSidToStringSidA(const SID *sid, char **text) { return ConvertSidToStringSid(sid, text); }
-
-BOOL ConvertSidToStringSidW(const SID *sid, WCHAR **text)
-{
-    char *narrow;
-    if (!ConvertSidToStringSid(sid, &narrow)) return 0;
-    size_t n = strlen(narrow);
-    *text = malloc((n + 1) * sizeof(WCHAR));
-    for (size_t i = 0; i <= n; i++) (*text)[i] = (unsigned char)narrow[i];
-    free(narrow);
     return ok();
 }
 
@@ -436,6 +423,9 @@ int32_t WinVerifyTrust(HANDLE hwnd, void *action, WINTRUST_DATA *data)
 void *WTHelperProvDataFromStateData(HANDLE state) { return NULL; }
 void *WTHelperGetProvSignerFromChain(void *provData, DWORD signer, BOOL counterSigner, DWORD counterSignerIndex) { return NULL; }
 void *WTHelperGetProvCertFromChain(void *signer, DWORD cert) { return NULL; }
+
+/* ---- msi: no Windows Installer product is registered on this host. ---- */
+DWORD MsiEnumRelatedProducts(const void *upgradeCode, DWORD reserved, DWORD index, void *productCode) { return 259; /* ERROR_NO_MORE_ITEMS */ }
 
 /* ---- shell32 ---- */
 static WCHAR *appUserModelId;
