@@ -10,7 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
+using System.Threading;
 using Microsoft.Toolkit.Uwp.Notifications;
 using Windows.Foundation.Collections;
 using Windows.UI.Notifications;
@@ -76,7 +76,9 @@ namespace Microsoft.Toolkit.Uwp.Notifications
                             e.UserInput[input.Substring(0, eq)] = input.Substring(eq + 1);
                         }
                     }
-                    Task.Run(() => _onActivated?.Invoke(e));
+                    // A thread of its own: an exception the handler lets out ends the process
+                    // instead of leaving it waiting for an exit that never comes.
+                    new Thread(() => _onActivated?.Invoke(e)).Start();
                 }
             }
             remove
