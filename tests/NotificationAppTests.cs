@@ -131,6 +131,9 @@ namespace IXVEVO.Tests
         [InlineData("TroubleshooterPopup", "learn", "Action=download; Notification=TroubleshooterPopup", null)]
         public void AClickShowsTheNextToastInPlaceOfTheLast(string notification, string action, string nextButton, string consent)
         {
+            Directory.CreateDirectory(Path.Combine(Toasts, "HPConsentNotification"));
+            File.WriteAllText(Path.Combine(Toasts, "HPConsentNotification", "hp-popup-base.xml"), "<toast />");
+
             Click(notification, action);
 
             Assert.Contains(nextButton, Assert.Single(ShownToasts()));
