@@ -14,10 +14,7 @@ namespace IXVEVO.Analytics.Consent
     [DataContract]
     internal class ConsentObject
     {
-        /// <summary>
-        /// "hh" is the 12-hour clock, so parsing this format cannot tell morning from afternoon.
-        /// </summary>
-        public static readonly string DateTimeFormatString = @"yyyyMMddThhmmssZ";
+        public static readonly string DateTimeFormatString = @"yyyyMMddTHHmmssZ";
         private static readonly log4net.ILog LOG = log4net.LogManager.GetLogger(typeof(ConsentObject));
 
         [DataMember(Name = "device_serial_number")]

@@ -278,7 +278,7 @@ namespace IXVEVO.Analytics.Emitters
 
         private AnalyticsResult SendEventMessage(List<BaseDataClass> dcEvents)
         {
-            IEnumerable<EventClass> eventList = _payLoadConversion.ConvertToPayload(dcEvents);
+            string eventList = _payLoadConversion.ConvertToPayload(dcEvents);
             var message = MessageFormatHelper.FormatSendEventsMessage(_appSession.AppName, eventList);
 
             LOG.Info(message);

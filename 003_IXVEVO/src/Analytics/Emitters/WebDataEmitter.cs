@@ -15,7 +15,6 @@ using IXVEVO.Analytics.DataClass;
 using IXVEVO.Analytics.Exceptions;
 using IXVEVO.Analytics.Helpers;
 using IXVEVO.Analytics.Helpers.WebEmitter;
-using IXVEVO.Analytics.Helpers.WebEmitter.Request;
 using IXVEVO.Analytics.Model;
 using IXVEVO.Analytics.Security.Cryptography;
 using IXVEVO.Analytics.Session;
@@ -214,8 +213,7 @@ namespace IXVEVO.Analytics.Emitters
         {
             JObject consentObject = new JObject();
             consentObject["device_serial_number"] = UnitHeader.GetSerialNumber(appName);
-            // The hour in this format is 12-hour ("hh"), and the local time is written even though
-            // the format ends in a literal Z.
+            // The local time is written even though the format ends in a literal Z.
             consentObject["timestamp"] = DateTime.Now.ToString(ConsentObject.DateTimeFormatString);
             consentObject["country_code"] = UnitHeader.GetCountryCode();
             consentObject["process_data"] = permissions.ProcessData();
@@ -351,13 +349,8 @@ namespace IXVEVO.Analytics.Emitters
                                                                         fileSplit.ElementAtOrDefault(0),
                                                                         ++count,
                                                                         failedFileSys.GetFileExtension());
+                                        // The renamed file stays until its count reaches the limit.
                                         failedFileSys.RenameFile(Path.Combine(failedFileSys.GetFileDirectory().FullName, fileName));
-                                        // This key is read after the rename, on the assumption
-                                        // that FileFullName now points to the new path. The file
-                                        // is queued for deletion because its events are being
-                                        // resent now, and a failed send writes them to a new
-                                        // failed file.
-                                        failedFileskeyValues[failedFileSys.FileFullName] = true;
                                     }
                                     else
                                     {

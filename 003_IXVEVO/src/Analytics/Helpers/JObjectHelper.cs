@@ -91,9 +91,8 @@ namespace IXVEVO.Analytics.Helpers
 
                     if (string.IsNullOrEmpty(itemStr) == false)
                     {
-                        // Removes all spaces, including those inside string values. For example,
-                        // "a b" becomes "ab".
-                        result.Add(itemStr.Replace("\r\n", string.Empty).Replace(" ", string.Empty));
+                        // Compact form: no indentation, spaces inside string values kept.
+                        result.Add(item.ToString(Newtonsoft.Json.Formatting.None));
                     }
                 }
 

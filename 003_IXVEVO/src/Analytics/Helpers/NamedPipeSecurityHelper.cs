@@ -33,7 +33,7 @@ namespace IXVEVO.Analytics.Helpers
                 }
                 string fullPath = SystemHelper.GetPathFromProcessId(processId);
                 LOG.Info("fullPath: " + fullPath);
-                bool isValidResult = HPSignFileCheck.HasValidSignature(fullPath);
+                bool isValidResult = ExeInternalSignatureCheck.HasValidSignature(fullPath);
                 bool result = DigitalSignatureVerification.Verify(fullPath);
                 LOG.Info(string.Format(".HPSign file check result: {0}", isValidResult));
                 LOG.Info(string.Format("winTrust check result: {0}", result));

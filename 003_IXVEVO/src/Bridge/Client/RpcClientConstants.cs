@@ -1,5 +1,3 @@
-using IXVEVO.Hsa.Helpers;
-
 namespace Ixvevo.Bridge.Client
 {
     /// <summary>

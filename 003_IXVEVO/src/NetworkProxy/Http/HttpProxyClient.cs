@@ -1,4 +1,3 @@
-using IXVEVO.ElasticDl.Helpers;
 using IXVEVO.NetworkProxy.Http.Headers;
 using IXVEVO.NetworkProxy.Http.Net;
 using log4net;

@@ -41,49 +41,49 @@ namespace IXVEVO.Analytics.Helpers.WebEmitter
         /// <summary>
         /// This is fixed at 1 and has no setter.
         /// </summary>
-        [DataClassFieldInfoAttribute("I")]
+        [DataClassFieldInfo("I")]
         public int Instance => 1;
 
-        [DataClassFieldInfoAttribute("1")]
+        [DataClassFieldInfo("1")]
         public string ConsentId { get; set; }
 
-        [DataClassFieldInfoAttribute("2")]
+        [DataClassFieldInfo("2")]
         public DateTime ConsentTimestamp { get; set; }
 
-        [DataClassFieldInfoAttribute("3")]
+        [DataClassFieldInfo("3")]
         public string CountryCode { get; set; }
 
-        [DataClassFieldInfoAttribute("4")]
+        [DataClassFieldInfo("4")]
         public bool Managed { get; set; }
 
-        [DataClassFieldInfoAttribute("5")]
+        [DataClassFieldInfo("5")]
         public string TenantId { get; set; }
 
-        [DataClassFieldInfoAttribute("6")]
+        [DataClassFieldInfo("6")]
         public string ConsentSource { get; set; }
 
-        [DataClassFieldInfoAttribute("7")]
+        [DataClassFieldInfo("7")]
         public string PrivacyUrl { get; set; }
 
-        [DataClassFieldInfoAttribute("8")]
+        [DataClassFieldInfo("8")]
         public string TelemetryUrl { get; set; }
 
-        [DataClassFieldInfoAttribute("9")]
+        [DataClassFieldInfo("9")]
         public string WarrantyUrl { get; set; }
 
-        [DataClassFieldInfoAttribute("10")]
+        [DataClassFieldInfo("10")]
         public string PrivacyVer { get; set; }
 
-        [DataClassFieldInfoAttribute("11")]
+        [DataClassFieldInfo("11")]
         public string TelemetryVer { get; set; }
 
-        [DataClassFieldInfoAttribute("12")]
+        [DataClassFieldInfo("12")]
         public string WarrantyVer { get; set; }
 
-        [DataClassFieldInfoAttribute("13")]
+        [DataClassFieldInfo("13")]
         public int UsagePermissions { get; set; }
 
-        [DataClassFieldInfoAttribute("14")]
+        [DataClassFieldInfo("14")]
         public string ConsentScope { get; set; }
     }
 }
