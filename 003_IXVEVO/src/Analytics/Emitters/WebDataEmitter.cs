@@ -44,6 +44,8 @@ namespace IXVEVO.Analytics.Emitters
         private readonly string _appDataDirName = string.Empty;
         private readonly string _serverUrl = string.Empty;
         private readonly int _maxFailedFileRetry;
+        // The highest try count among the failed files resent by the current send.
+        private int _failedRetryCount;
 
         /// <summary>
         /// Log
@@ -111,13 +113,13 @@ namespace IXVEVO.Analytics.Emitters
             }
             else
             {
-                // The trailing "1" is the retry count that GetFailedEvents reads back from the
-                // second underscore-separated part of the file name.
+                // The trailing count (1, or the try count of the failed files resent now) is what
+                // GetFailedEvents reads back from the second underscore-separated part of the file name.
                 file = new CryptographyDataProtection(_appSession.AppName,
                                Path.Combine(_appDataDirName,
                                             "telemetry",
                                             "failed",
-                                            ApplicationHelper.UniqueFileName("json", ApplicationHelper.UnixTimestampInUtc(), "1")));
+                                            ApplicationHelper.UniqueFileName("json", ApplicationHelper.UnixTimestampInUtc(), Math.Max(1, _failedRetryCount))));
                 result = AnalyticsResult.DataUploadError;
             }
 
@@ -307,6 +309,7 @@ namespace IXVEVO.Analytics.Emitters
         {
             IEnumerable<string> result = null;
             Dictionary<string, bool> failedFileskeyValues = null;
+            _failedRetryCount = 0;
             try
             {
                 failedFileskeyValues = new Dictionary<string, bool>();
@@ -349,8 +352,14 @@ namespace IXVEVO.Analytics.Emitters
                                                                         fileSplit.ElementAtOrDefault(0),
                                                                         ++count,
                                                                         failedFileSys.GetFileExtension());
-                                        // The renamed file stays until its count reaches the limit.
                                         failedFileSys.RenameFile(Path.Combine(failedFileSys.GetFileDirectory().FullName, fileName));
+                                        _failedRetryCount = Math.Max(_failedRetryCount, count);
+                                        // This key is read after the rename, on the assumption
+                                        // that FileFullName now points to the new path. The file
+                                        // is queued for deletion because its events are being
+                                        // resent now, and a failed send writes them to a new
+                                        // failed file, which carries this count.
+                                        failedFileskeyValues[failedFileSys.FileFullName] = true;
                                     }
                                     else
                                     {

@@ -1,0 +1,78 @@
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using IXVEVO.NetworkProxy;
+using IXVEVO.NetworkProxy.Helper;
+using IXVEVO.NetworkProxy.Http;
+using Microsoft.Win32;
+using Xunit;
+
+namespace IXVEVO.Tests
+{
+    public class NetworkProxyTests
+    {
+        // Waits on the Windows-API stand-in (stubs/win32: wininet InternetGetConnectedState, and
+        // wtsapi32 for the user's Internet settings source).
+        // Set to null once it lands.
+        internal const string WaitsOnWin32 = "waits on stubs/win32";
+
+        private const string GpoKey = @"SOFTWARE\Policies\Velvito-Calmelix\IXVEVO Touchpoint Manager\GPO\ProxyPath";
+        private const string AgentKey = @"SOFTWARE\MellaDor\IXVEVO Touchpoint Manager\Agent";
+
+        [Fact(Skip = WaitsOnWin32)]
+        public void GetAndPutReachLoopbackThroughProxyOrder()
+        {
+            using (var target = new LoopbackServer())
+            using (var proxy = new LoopbackServer())
+            {
+                SetStaticProxies(proxy.Url, "");
+                try
+                {
+                    var client = new HttpProxyClient { ProxiesOrder = new[] { ProxiesType.GPOEnabled, ProxiesType.DaasEnabled } };
+                    Assert.Equal(200, (int)client.GetAsync(target.Url).Result.StatusCode);
+                    Assert.Equal(200, (int)client.PutAsync(target.Url, new StringContent("hello", Encoding.UTF8)).Result.StatusCode);
+                    var received = proxy.Methods.Concat(target.Methods).ToList();
+                    Assert.Equal(new[] { "GET", "PUT" }, received);
+                    Assert.Equal("hello", proxy.Bodies.Concat(target.Bodies).Last());
+                }
+                finally
+                {
+                    SetStaticProxies(null, null);
+                }
+            }
+        }
+
+        [Fact(Skip = WaitsOnWin32)]
+        public void AllProxiesTakePolicyThenAgentAndDropBlanks()
+        {
+            SetStaticProxies("http://127.0.0.1:1", " ");
+            try
+            {
+                Assert.Equal(new[] { "http://127.0.0.1:1" }, new EnabledAllProxyHelper("http://127.0.0.1/").GetProxies());
+                SetStaticProxies("http://127.0.0.1:1", "127.0.0.1:2");
+                Assert.Equal(new[] { "http://127.0.0.1:1", "127.0.0.1:2" }, new EnabledAllProxyHelper("http://127.0.0.1/").GetProxies());
+            }
+            finally
+            {
+                SetStaticProxies(null, null);
+            }
+        }
+
+        // Group policy and device agent static proxies; null removes the key.
+        private static void SetStaticProxies(string policy, string agent)
+        {
+            foreach (var (key, value) in new[] { (GpoKey, policy), (AgentKey, agent) })
+            {
+                if (value == null)
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(key, false);
+                    continue;
+                }
+                using (var k = Registry.LocalMachine.CreateSubKey(key))
+                {
+                    k.SetValue("StaticProxy", value);
+                }
+            }
+        }
+    }
+}
