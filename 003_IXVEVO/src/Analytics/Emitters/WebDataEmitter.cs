@@ -15,7 +15,6 @@ using IXVEVO.Analytics.DataClass;
 using IXVEVO.Analytics.Exceptions;
 using IXVEVO.Analytics.Helpers;
 using IXVEVO.Analytics.Helpers.WebEmitter;
-using IXVEVO.Analytics.Helpers.WebEmitter.Request;
 using IXVEVO.Analytics.Model;
 using IXVEVO.Analytics.Security.Cryptography;
 using IXVEVO.Analytics.Session;
@@ -45,6 +44,8 @@ namespace IXVEVO.Analytics.Emitters
         private readonly string _appDataDirName = string.Empty;
         private readonly string _serverUrl = string.Empty;
         private readonly int _maxFailedFileRetry;
+        // The highest try count among the failed files resent by the current send.
+        private int _failedRetryCount;
 
         /// <summary>
         /// Log
@@ -112,13 +113,13 @@ namespace IXVEVO.Analytics.Emitters
             }
             else
             {
-                // The trailing "1" is the retry count that GetFailedEvents reads back from the
-                // second underscore-separated part of the file name.
+                // The trailing count (1, or the try count of the failed files resent now) is what
+                // GetFailedEvents reads back from the second underscore-separated part of the file name.
                 file = new CryptographyDataProtection(_appSession.AppName,
                                Path.Combine(_appDataDirName,
                                             "telemetry",
                                             "failed",
-                                            ApplicationHelper.UniqueFileName("json", ApplicationHelper.UnixTimestampInUtc(), "1")));
+                                            ApplicationHelper.UniqueFileName("json", ApplicationHelper.UnixTimestampInUtc(), Math.Max(1, _failedRetryCount))));
                 result = AnalyticsResult.DataUploadError;
             }
 
@@ -214,8 +215,7 @@ namespace IXVEVO.Analytics.Emitters
         {
             JObject consentObject = new JObject();
             consentObject["device_serial_number"] = UnitHeader.GetSerialNumber(appName);
-            // The hour in this format is 12-hour ("hh"), and the local time is written even though
-            // the format ends in a literal Z.
+            // The local time is written even though the format ends in a literal Z.
             consentObject["timestamp"] = DateTime.Now.ToString(ConsentObject.DateTimeFormatString);
             consentObject["country_code"] = UnitHeader.GetCountryCode();
             consentObject["process_data"] = permissions.ProcessData();
@@ -309,6 +309,7 @@ namespace IXVEVO.Analytics.Emitters
         {
             IEnumerable<string> result = null;
             Dictionary<string, bool> failedFileskeyValues = null;
+            _failedRetryCount = 0;
             try
             {
                 failedFileskeyValues = new Dictionary<string, bool>();
@@ -352,11 +353,12 @@ namespace IXVEVO.Analytics.Emitters
                                                                         ++count,
                                                                         failedFileSys.GetFileExtension());
                                         failedFileSys.RenameFile(Path.Combine(failedFileSys.GetFileDirectory().FullName, fileName));
+                                        _failedRetryCount = Math.Max(_failedRetryCount, count);
                                         // This key is read after the rename, on the assumption
                                         // that FileFullName now points to the new path. The file
                                         // is queued for deletion because its events are being
                                         // resent now, and a failed send writes them to a new
-                                        // failed file.
+                                        // failed file, which carries this count.
                                         failedFileskeyValues[failedFileSys.FileFullName] = true;
                                     }
                                     else
