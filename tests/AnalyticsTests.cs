@@ -33,9 +33,6 @@ namespace IXVEVO.Tests
 
     public class AnalyticsTests
     {
-        // Waits on the Windows-API stand-in (stubs/win32: NativeRpcClient, wininet) and, for the
-        // Web transport's device header, the WMI stand-in (stubs/wmi). Set to null once they land.
-        internal const string WaitsOnStandIns = "waits on stubs/win32 and stubs/wmi";
 
         private const string WebApp = "IXVEVO Web Test";
 
@@ -92,14 +89,14 @@ namespace IXVEVO.Tests
             Assert.Equal(AnalyticsResult.TAClientNotRunning, session.RegisterDataClass(typeof(TestEventDataClass)));
         }
 
-        [Fact(Skip = WaitsOnStandIns)]
+        [Fact]
         public void RpcTransportAnswersServerUnavailable()
         {
             var session = new AnalyticsSession("RpcApp", "1.0", DataEmitterType.RPC);
             Assert.Equal(AnalyticsResult.RPCServerUnavailable, session.RegisterDataClass(typeof(TestEventDataClass)));
         }
 
-        [Fact(Skip = WaitsOnStandIns)]
+        [Fact]
         public void WebTransportPutsEventsAndResendsFailedUpload()
         {
             var session = WebSession(DataEmitterType.Web);
@@ -124,7 +121,7 @@ namespace IXVEVO.Tests
             Assert.Contains("next", texts);
         }
 
-        [Fact(Skip = WaitsOnStandIns)]
+        [Fact]
         public void AutoTransportFallsBackToWeb()
         {
             var session = WebSession(DataEmitterType.Auto);

@@ -14,12 +14,11 @@ namespace IXVEVO.Tests
         // Waits on the Windows-API stand-in (stubs/win32: wininet InternetGetConnectedState, and
         // wtsapi32 for the user's Internet settings source).
         // Set to null once it lands.
-        internal const string WaitsOnWin32 = "waits on stubs/win32";
 
         private const string GpoKey = @"SOFTWARE\Policies\Velvito-Calmelix\IXVEVO Touchpoint Manager\GPO\ProxyPath";
         private const string AgentKey = @"SOFTWARE\MellaDor\IXVEVO Touchpoint Manager\Agent";
 
-        [Fact(Skip = WaitsOnWin32)]
+        [Fact]
         public void GetAndPutReachLoopbackThroughProxyOrder()
         {
             using (var target = new LoopbackServer())
@@ -42,7 +41,7 @@ namespace IXVEVO.Tests
             }
         }
 
-        [Fact(Skip = WaitsOnWin32)]
+        [Fact]
         public void AllProxiesTakePolicyThenAgentAndDropBlanks()
         {
             SetStaticProxies("http://127.0.0.1:1", " ");

@@ -7,9 +7,8 @@ namespace IXVEVO.Tests
     public class WmiUtilsTests
     {
         // Waits on the WMI stand-in (stubs/wmi) and its device file. Set to null once it lands.
-        internal const string WaitsOnWmi = "waits on stubs/wmi";
 
-        [Fact(Skip = WaitsOnWmi)]
+        [Fact]
         public void AnswersFromTheDeviceFile()
         {
             Assert.False(string.IsNullOrEmpty(WmiUtils.GetSingleWmiValue<string>("Win32_ComputerSystem", "Manufacturer")));
