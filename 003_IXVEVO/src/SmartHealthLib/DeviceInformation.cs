@@ -337,7 +337,7 @@ namespace IXVEVO.SmartHealthLib
             {
                 try
                 {
-                    var bios = new SMBios();
+                    var bios = new SMBios.SMBios();
                     return Helpers.ConvertSerialNumberToManufacturedDate(bios.System.SerialNumber);
                 }
                 catch
@@ -350,7 +350,7 @@ namespace IXVEVO.SmartHealthLib
             {
                 try
                 {
-                    var bios = new SMBios();
+                    var bios = new SMBios.SMBios();
                     return Helpers.GetHPSerialYearWeekDate(bios.System.SerialNumber);
                 }
                 catch
@@ -368,7 +368,7 @@ namespace IXVEVO.SmartHealthLib
             {
                 try
                 {
-                    var bios = new SMBios();
+                    var bios = new SMBios.SMBios();
                     return bios.System.SerialNumber;
                 }
                 catch
@@ -402,7 +402,7 @@ namespace IXVEVO.SmartHealthLib
                 LOG.Debug("Failed to get build id from WMI. Falling back to SMBIOS");
                 try
                 {
-                    SMBios smbios = new SMBios();
+                    SMBios.SMBios smbios = new SMBios.SMBios();
                     BuildId = smbios.OEMStrings.BuildId;
                 }
                 catch
@@ -475,7 +475,7 @@ namespace IXVEVO.SmartHealthLib
                 LOG.Debug("Failed to read WMI value Win32_BaseBoard:Product (product id). Falling back to SMBIOS");
                 try
                 {
-                    SMBios smbios = new SMBios();
+                    SMBios.SMBios smbios = new SMBios.SMBios();
                     productId = smbios.BaseBoard.Product;
                 }
                 catch
@@ -574,7 +574,7 @@ namespace IXVEVO.SmartHealthLib
         {
             try
             {
-                var smBios = new SMBios();
+                var smBios = new SMBios.SMBios();
                 var uuid = smBios.System.Uuid;
 
                 if (!String.IsNullOrWhiteSpace(uuid)) { return uuid; }

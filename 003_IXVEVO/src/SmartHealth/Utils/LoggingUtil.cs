@@ -24,7 +24,7 @@ namespace IXVEVO.SmartHealth.Utils
             using (var reader = new StreamReader(xmlString))
             {
                 string xmlText = reader.ReadToEnd();
-                xmlText = xmlText.Replace("{{application}}", HelperFunctionsLib.GetServiceScanServiceName());
+                xmlText = xmlText.Replace("{{application}}", hptpsmarthealth.Utils.HelperFunctions.GetServiceScanServiceName());
                 Stream stream = new MemoryStream(Encoding.UTF8.GetBytes(xmlText));
 
                 return stream;

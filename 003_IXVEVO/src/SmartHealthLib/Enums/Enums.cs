@@ -59,13 +59,12 @@ namespace IXVEVO.SmartHealthLib.Enums
     }
 
     /// <summary>
-    /// Where a proxy entry came from: group policy or the user's Internet settings.
+    /// How a proxy entry was found: a fixed address, or from an auto-config script.
     /// </summary>
     public enum PolicyEnum
     {
-        None,
-        GPO,
-        IE
+        Static,
+        Dynamic
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using IXVEVO.SmartHealthLib.Enums;
 using IXVEVO.SmartHealthLib.Http;
 using IXVEVO.SmartHealthLib.Utils;
+using IXVEVO.NetworkProxy.Utils;
 using System;
 using System.IO;
 using System.Net;
@@ -215,7 +216,7 @@ namespace IXVEVO.SmartHealthLib.Http
                                         SafeTokenHandle safeTokenHandle;
                                         uint sessionId = 0;
                                         // Attempting to Get the Access Token:
-                                        sessionId = InteractiveProcess.GetActiveSessionId();
+                                        sessionId = CurrentUserUtils.GetActiveSessionId();
                                         LOG.Debug($"GetSid() dwSessionId = {sessionId}");
                                         // Active Session User Token.
                                         bool returnValue = WTSQueryUserToken(sessionId, out safeTokenHandle);
@@ -576,7 +577,7 @@ namespace IXVEVO.SmartHealthLib.Http
                                                 uint sessionId = 0;
 
                                                 // Attempting to Get the Access Token:
-                                                sessionId = InteractiveProcess.GetActiveSessionId();
+                                                sessionId = CurrentUserUtils.GetActiveSessionId();
                                                 LogWrapper.WriteLog(string.Format("GetSid() dwSessionId = {0}", sessionId));
 
                                                 // Active Session User Token.

@@ -1,0 +1,48 @@
+using hptpsmarthealth.Utils;
+using IXVEVO.SmartHealthLib.Enums;
+using IXVEVO.SmartHealthSupportTelemetry;
+using System;
+using System.Collections.Generic;
+
+namespace IXVEVO.SmartHealthLib.Utils
+{
+    /// <summary>
+    /// Which build is running, the platform a hardware ID stands for, and support telemetry steps.
+    /// </summary>
+    internal static class HelperFunctionsLib
+    {
+        /// <summary>
+        /// Hardware IDs of the platform device (Win32_PNPEntity "IXVEVO Application Enabling
+        /// Services") and the platform each identifies.
+        /// </summary>
+        private static readonly Dictionary<string, SupportedPlatformTypes> PlatformHardwareIds = new Dictionary<string, SupportedPlatformTypes>(StringComparer.OrdinalIgnoreCase)
+        {
+            { @"ACPI\IXVC0003", SupportedPlatformTypes.Consumer },
+            { @"ACPI\IXVC0004", SupportedPlatformTypes.Commercial },
+            { @"ACPI\IXVC0005", SupportedPlatformTypes.Subscription }
+        };
+
+        /// <summary>
+        /// True when running as the services-scan build, i.e. under any name other than
+        /// hptpsmarthealth.exe (HelperFunctions names the service the same way).
+        /// </summary>
+        public static bool IsDriver()
+        {
+            return HelperFunctions.GetServiceScanServiceName() == HelperFunctions.SERVICE_NAME_SERVICES_SCAN;
+        }
+
+        public static SupportedPlatformTypes GetPlatformType(string hwid)
+        {
+            if (hwid != null && PlatformHardwareIds.TryGetValue(hwid.Trim(), out SupportedPlatformTypes platform))
+            {
+                return platform;
+            }
+            return SupportedPlatformTypes.Undefined;
+        }
+
+        public static void SetTelemetryStatus(string step, bool status)
+        {
+            SupportTelemetry.Instance.SetHPSSStepStatus(step, status);
+        }
+    }
+}
