@@ -31,6 +31,7 @@ using IXVEVO.SmartHealthLib.Utils;
 using static IXVEVO.SmartHealthLib.SetupState.WindowsSetupStateCheck;
 using static IXVEVO.SmartHealthLib.DeviceInformation;
 using static IXVEVO.SmartHealthLib.Utils.HelperFunctionsLib;
+using ServiceMapItem = IXVEVO.SmartHealth.DeviceULR.ServiceMapItem;
 
 namespace IXVEVO.SmartHealth
 {
@@ -65,7 +66,6 @@ namespace IXVEVO.SmartHealth
         private bool ReduceDriverCheckDelay = false;  // Only set if reg key in HPSH Policy Key is set
         private Task NotEnrollRetryTask;
         private Task DiscoveryFailRetryTask;
-        private static EventLogWatcher logWatcher;
 
 
         #region Active Care
@@ -207,7 +207,7 @@ namespace IXVEVO.SmartHealth
                     if (!IsMonitoringAnalyticsConsent)
                     {
                         // Driver - only telemetry required
-                        if (Constants.SmartHealthTargetPlatform == TargetPlatform.HPIT)
+                        if (Constants.SmartHealthTargetPlatform == IXVEVO.SmartHealthLib.Enums.SupportedPlatformTypes.Commercial)
                         {
                             ServicesScanDataClass.StartMonitoringAnalyticsConsent();
                             IsMonitoringAnalyticsConsent = true;
