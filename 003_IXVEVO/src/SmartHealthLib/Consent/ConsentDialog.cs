@@ -2,7 +2,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using daltador.Properties;
 
-namespace daltador
+namespace IXVEVO.SmartHealthLib.Consent
 {
     /// <summary>
     /// Asks the user, when the program is started interactively, for consent to install: Install
