@@ -1954,7 +1954,7 @@ namespace IXVEVO.SmartHealth
                             // The task wakes this service with the BeginMonitoringUpdates custom
                             // command through "sc control". It runs as SYSTEM, on battery, without
                             // a time limit, and catches up if a run was missed.
-                            taskdef.Actions.Add(new ExecAction("cmd.exe", "/C sc control " + HelperFunctionsLib.GetStandaloneServicesScanServiceName() + " " + (int)LifeCycleState.BeginMonitoringUpdates, null));
+                            taskdef.Actions.Add(new ExecAction("cmd.exe", "/C sc control " + hptpsmarthealth.Utils.HelperFunctions.GetStandaloneServicesScanName() + " " + (int)LifeCycleState.BeginMonitoringUpdates, null));
                             ts.RootFolder.RegisterTaskDefinition(TaskSchedulerName, taskdef, TaskCreation.CreateOrUpdate, "SYSTEM", null, TaskLogonType.ServiceAccount, null);
 
                             LogWrapper.WriteLog(" Create new task sucess");
