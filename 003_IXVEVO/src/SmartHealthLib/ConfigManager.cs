@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using ManifestFileItem = IXVEVO.SmartHealth.ConfigManifest.FileItem;
 
 namespace IXVEVO.SmartHealthLib
 {
@@ -117,10 +118,85 @@ namespace IXVEVO.SmartHealthLib
             ConfigManifest manifest = ConfigManifest.LoadConfigManifest(root);
             jsonObject = root.ContainsKey("Payload") ? (JObject)root["Payload"] : root;
             ManifestObject = manifest;
+            LoadApps(manifest);
             ConfigUpdateForConsentRulesProcessed = false;
             ConfigUpdateForNewGenDirectCheckProcessed = false;
             ConfigUpdateCheckTiming.SetUpdateRestrictionFlag(manifest.Configuration.FurtherRestrictConfigUpdateFrequency ? 1 : 0);
             ConfigUpdateCheckTiming.SetConfigUpdateCheckInterval(manifest.Configuration.ConfigUpdateFrequencyInterval);
+        }
+
+        /// <summary>
+        /// The manifest's one-shot apps, each with its installer.
+        /// </summary>
+        public static List<OneShotApp> OneShotApps = new List<OneShotApp>();
+
+        /// <summary>
+        /// Builds the manifest's watched apps (their files and installer) and one-shot apps.
+        /// </summary>
+        private static void LoadApps(ConfigManifest manifest)
+        {
+            List<AppInstallerItem> installers = manifest.Manifest?.AppInstallers ?? new List<AppInstallerItem>();
+            ConfigManifest.ManifestApps.Clear();
+            foreach (AppItem item in manifest.Manifest?.Apps ?? new List<AppItem>())
+            {
+                var app = new WatchedApp(item.Name) { Installer = ToInstaller(installers.FirstOrDefault(i => i.Name == item.AppInstaller)) };
+                foreach (ManifestFileItem file in (item.FileList ?? new List<ManifestFileItem>()).Concat(item.WinServices ?? new List<WinServiceItem>()))
+                {
+                    app.AddFile(file.Folder, file.FileName, file.Publisher);
+                }
+                ConfigManifest.ManifestApps.Add(app);
+            }
+            OneShotApps = (manifest.Manifest?.OneShotApps ?? new List<OneShotAppItem>()).Select(item => new OneShotApp(item.Name)
+            {
+                Installer = new Installer
+                {
+                    Name = item.Name,
+                    DownloadURL = item.DownloadURL,
+                    FileName = item.FileInfo?.FileName,
+                    Folder = item.FileInfo?.Folder,
+                    Publisher = item.FileInfo?.Publisher,
+                    CommandParams = item.CommandParams,
+                    AdditionalDownloads = item.AdditionalDownloads,
+                    AdditionalDownloadsV2 = item.AdditionalDownloadsV2.Select(ToInstaller).ToList(),
+                    TokenParam = item.TokenParam ?? "--jwebtoken",
+                    VersionHeaderSuffix = item.VersionHeaderSuffix,
+                    IsOneShot = true
+                }
+            }).ToList();
+        }
+
+        private static Installer ToInstaller(AppInstallerItem item)
+        {
+            return item == null ? null : new Installer
+            {
+                Name = item.Name,
+                DownloadURL = item.DownloadURL,
+                FileName = item.FileInfo?.FileName,
+                Folder = item.FileInfo?.Folder,
+                Publisher = item.FileInfo?.Publisher,
+                CommandParams = item.CommandParams,
+                AdditionalDownloads = item.AdditionalDownloads,
+                AdditionalDownloadsV2 = item.AdditionalDownloadsV2.Select(ToInstaller).ToList()
+            };
+        }
+
+        public static List<WatchedApp> GetClientAppsByNames(List<WatchedApp> apps, List<string> names)
+        {
+            return apps.Where(app => names.Contains(app.ClientAppName)).ToList();
+        }
+
+        public static WatchedApp GetWatchedAppByInstallerName(string installerName, List<WatchedApp> apps)
+        {
+            return apps.FirstOrDefault(app => app.Installer?.Name == installerName);
+        }
+
+        /// <summary>
+        /// Null when an app named is not in the manifest.
+        /// </summary>
+        public static List<OneShotApp> GetOneShotAppsByNames(List<OneShotApp> apps, List<string> names)
+        {
+            List<OneShotApp> found = apps.Where(app => names.Contains(app.ClientAppName)).ToList();
+            return found.Count == names.Distinct().Count() ? found : null;
         }
 
         private string GetSetting(string name)
