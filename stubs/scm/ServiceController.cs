@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Microsoft.Win32;
 
 namespace System.ServiceProcess
@@ -82,7 +83,30 @@ namespace System.ServiceProcess
             string monoPath = Environment.GetEnvironmentVariable("MONO_PATH");
             psi.EnvironmentVariables["MONO_PATH"] = string.IsNullOrEmpty(monoPath) ? dir : dir + ":" + monoPath;
             psi.EnvironmentVariables["PATH"] = dir + ":" + Environment.GetEnvironmentVariable("PATH");
+            psi.EnvironmentVariables["MONO_CONFIG"] = MonoConfig(Path.GetFileName(exe.Replace('\\', '/')), dir);
             Process.Start(psi).Dispose();
+        }
+
+        // The image is installed without the <exe>.config that sends its Windows DLL imports to the
+        // Windows-API stand-in: Mono's own configuration with the shipped config's dllmap lines
+        // added (targets in the shipped folder) stands in for DLLs Windows has system-wide.
+        string MonoConfig(string exeName, string dir)
+        {
+            var config = XDocument.Load(Environment.GetEnvironmentVariable("MONO_CONFIG") ?? "/etc/mono/config");
+            var shipped = Path.Combine(dir, exeName + ".config");
+            if (File.Exists(shipped))
+            {
+                foreach (var map in XDocument.Load(shipped).Root.Elements("dllmap"))
+                {
+                    var target = Path.Combine(dir, (string)map.Attribute("target"));
+                    if (File.Exists(target))
+                        map.SetAttributeValue("target", target);
+                    config.Root.Add(map);
+                }
+            }
+            var file = Path.Combine(Path.GetDirectoryName(ServiceState.OutputFile(ServiceName)), "mono.config");
+            config.Save(file);
+            return file;
         }
 
         public void Stop()
