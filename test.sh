@@ -11,4 +11,6 @@ export MONO_REGISTRY_PATH="$run/registry"
 export MONO_EVENTLOG_TYPE="local:$run/eventlog"
 runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 # Mono keeps HKCU under $HOME/.mono/registry (MONO_REGISTRY_PATH moves only HKLM).
-HOME="$run/home" mono "$runner" bin/IXVEVO.Tests.dll -noappdomain -xml "$run/results.xml" "$@"
+# WinForms windows need an X server: Xvfb unless there is a display.
+x=(); [ -n "${DISPLAY:-}" ] || x=(xvfb-run -a)
+HOME="$run/home" "${x[@]}" mono "$runner" bin/IXVEVO.Tests.dll -noappdomain -xml "$run/results.xml" "$@"

@@ -68,7 +68,6 @@ namespace System.ServiceProcess
             string exe = image.StartsWith("\"") ? image.Substring(1, image.IndexOf('"', 1) - 1) : image.Split(' ')[0];
             string args = image.Substring(Math.Min(image.Length, exe.Length + (image.StartsWith("\"") ? 2 : 0))).Trim();
             ServiceState.ClearRequests(ServiceName);
-            ServiceState.Set(ServiceName, ServiceControllerStatus.StartPending, false);
 
             // The service runs detached from the caller's console; its output goes to the service's
             // folder. Its libraries and cmd.exe are found in the folder this stand-in ships in.
@@ -84,7 +83,11 @@ namespace System.ServiceProcess
             psi.EnvironmentVariables["MONO_PATH"] = string.IsNullOrEmpty(monoPath) ? dir : dir + ":" + monoPath;
             psi.EnvironmentVariables["PATH"] = dir + ":" + Environment.GetEnvironmentVariable("PATH");
             psi.EnvironmentVariables["MONO_CONFIG"] = MonoConfig(Path.GetFileName(exe.Replace('\\', '/')), dir);
-            Process.Start(psi).Dispose();
+            using (var process = Process.Start(psi))
+            {
+                // sh execs mono: the same process hosts the service
+                ServiceState.Set(ServiceName, ServiceControllerStatus.StartPending, false, process.Id);
+            }
         }
 
         // The image is installed without the <exe>.config that sends its Windows DLL imports to the

@@ -27,10 +27,10 @@ namespace System.ServiceProcess
         internal static string OutputFile(string name) => Path.Combine(Folder(name), "output.log");
 
         // status file: "<status> <pid> <accepts stop 0|1>"
-        internal static void Set(string name, ServiceControllerStatus status, bool canStop)
+        internal static void Set(string name, ServiceControllerStatus status, bool canStop, int pid = 0)
         {
             var file = Path.Combine(Folder(name), "status");
-            File.WriteAllText(file + ".new", $"{status} {Process.GetCurrentProcess().Id} {(canStop ? 1 : 0)}");
+            File.WriteAllText(file + ".new", $"{status} {(pid != 0 ? pid : Process.GetCurrentProcess().Id)} {(canStop ? 1 : 0)}");
             File.Copy(file + ".new", file, true);
             File.Delete(file + ".new");
         }
