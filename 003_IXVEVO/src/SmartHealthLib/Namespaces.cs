@@ -9,3 +9,5 @@ namespace IXVEVO.SmartHealth.Config { }
 namespace IXVEVO.SmartHealth.Security.Secureboot { }
 namespace ActiveCareNotification { }
 namespace ConfigEventSchema { }
+namespace IXVEVO.Hsa.Helpers { }
+namespace IXVEVO.Hsa.Models { }

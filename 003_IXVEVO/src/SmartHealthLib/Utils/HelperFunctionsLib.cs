@@ -17,9 +17,9 @@ namespace IXVEVO.SmartHealthLib.Utils
         /// </summary>
         private static readonly Dictionary<string, SupportedPlatformTypes> PlatformHardwareIds = new Dictionary<string, SupportedPlatformTypes>(StringComparer.OrdinalIgnoreCase)
         {
-            { @"ACPI\IXVC0003", SupportedPlatformTypes.Consumer },
-            { @"ACPI\IXVC0004", SupportedPlatformTypes.Commercial },
-            { @"ACPI\IXVC0005", SupportedPlatformTypes.Subscription }
+            { @"ACPI\VEN_IXV&DEV_0001", SupportedPlatformTypes.Consumer },
+            { @"ACPI\VEN_IXV&DEV_0002", SupportedPlatformTypes.Subscription },
+            { @"ACPI\VEN_IXV&DEV_0003", SupportedPlatformTypes.Commercial }
         };
 
         /// <summary>
