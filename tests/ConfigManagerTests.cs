@@ -48,6 +48,7 @@ namespace IXVEVO.Tests
         [Fact]
         public void LocalFileIsLoadedWhenPresentElseTheDefault()
         {
+            File.Delete(ConfigManager.LocalConfigFilePath);
             manager.LoadLocalData();
             Assert.Equal("OldStyle", manager.ManifestObject.Configuration.DefaultConsentBehavior);
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using IXVEVO.SmartHealth.Consent;
 using IXVEVO.SmartHealth.CustomExceptions;
 using IXVEVO.SmartHealth.Enrollment;
@@ -23,7 +24,11 @@ namespace IXVEVO.Tests
         public ConsentTests()
         {
             TestDevice.Use();
+            File.Delete(ConfigManager.LocalConfigFilePath);
             ConfigManager.GetInstance().LoadLocalData();
+            // The model other tests' consent passes chose stays on the singleton: start from the old one.
+            typeof(ConsentManager).GetField("consentModelForDevice", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(ConsentManager.GetInstance(), ConsentModel.OldConsentModel);
         }
 
         public void Dispose()

@@ -73,6 +73,7 @@ namespace IXVEVO.Tests
         [Fact]
         public void TrayVisibilityControlIsAConfigurationSetting()
         {
+            File.Delete(ConfigManager.LocalConfigFilePath);
             ConfigManager.GetInstance().LoadLocalData();
             Assert.False(TrayVisibilityControl.IsTrayVisibilityControlEnabled());
 
