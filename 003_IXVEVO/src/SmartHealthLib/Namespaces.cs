@@ -1,10 +1,11 @@
-// Namespaces that files of this part import but that hold nothing these files use.
+// Namespaces that the project's files import but that hold nothing those files use.
 namespace IXVEVO.SmartHealthLib.AppLogger { }
 namespace IXVEVO.SmartHealthLib.AppServices { }
 namespace IXVEVO.SmartHealthLib.AppServices.Models { }
 namespace IXVEVO.SmartHealthLib.DataService { }
 namespace IXVEVO.SmartHealthLib.Readers { }
 namespace IXVEVO.SmartHealthLib.Updates { }
+namespace IXVEVO.SmartHealthLib.Consent { }
 namespace IXVEVO.SmartHealth.Config { }
 namespace IXVEVO.SmartHealth.Security.Secureboot { }
 namespace ActiveCareNotification { }
