@@ -226,5 +226,177 @@ namespace IXVEVO.Tests
             Assert.Equal(1d, Field(engine, "_currentRetry"));
             Assert.Equal(new double[] { 8, 16, 32, 1440, 1440 }, Enumerable.Range(0, 5).Select(_ => engine.GetExponentialDelayForCounter()));
         }
+
+        [Fact]
+        public void APayloadMapsToTheManifestAppsWhoseWatcherHasTheInstallerRepairABrokenApp()
+        {
+            LoadConfiguration();
+            cloud.Respond = ctx => Loopback.Send(ctx, "MZ unsigned installer");
+            string staged = Path.Combine(DataDir, "FileDownload", "tminstaller.exe");
+            string installed = Path.Combine(work, "installer", "tminstaller.exe");
+            File.Delete(staged);
+
+            List<WatchedApp> apps = SmartHealthEngine.MapDSPayloadToManifest(Payload("Techpulse", "Techpulse"), ConfigManager.GetInstance().ManifestObject, true);
+
+            Assert.Equal(new[] { "TechPulseClient" }, apps.Select(a => a.ClientAppName));
+            Assert.Equal("tminstaller", apps[0].Installer.Name);
+            Assert.Equal(2, apps[0].Installer.Token.Split('.').Length - 1);
+            // Persisting: the client's file is missing, so the installer is run to repair the app;
+            // it downloads from the cloud and the publisher check refuses the unsigned download.
+            WatcherEngine.PersistEntitledApps(CancellationToken.None);
+            Assert.True(cloud.WaitFor("/tminstaller.exe"));
+            for (int i = 0; i < 100 && (int)Field(apps[0], "repairing") == 1; i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(File.Exists(staged));
+            Assert.False(File.Exists(installed));
+
+            // A watched file that is deleted breaks the app: the installer is asked again. (No file
+            // is signed on this host, so the watch is started as StartMonitoring does for a
+            // compliant file.)
+            string client = Path.Combine(work, "client", "client.exe");
+            File.WriteAllText(client, "client");
+            var wrapper = new FileSystemWatcherWrapper(new FileSystemWatcher(Path.GetDirectoryName(client), "client.exe"));
+            var item = new FileItem(wrapper, "IXVEVO Inc.") { ClientApp = apps[0] };
+            wrapper.StartWatching();
+            File.Delete(client);
+            Assert.True(cloud.WaitFor("/tminstaller.exe", 2));
+            wrapper.StopWatching();
+        }
+
+        [Fact]
+        public void OneShotEntitlementsRunTheirInstallerWhoseUnsignedDownloadIsRefused()
+        {
+            LoadConfiguration();
+            cloud.Respond = ctx => Loopback.Send(ctx, "MZ unsigned one-shot", "2.0.0.0");
+            string staged = Path.Combine(DataDir, "FileDownload", "oneshot.exe");
+            File.Delete(staged);
+            DeviceULRResponsePayload payload = Payload("Techpulse", "Techpulse", "OneShotX");
+
+            SmartHealthEngine.ProcessOneShotEntitlements(payload);
+
+            OneShotApp app = ConfigManager.OneShotApps.Single();
+            Assert.Equal(payload.ServiceMapData[0].Jwt, app.Installer.Token);
+            Assert.True(app.Installer.AddToken);
+            Assert.Single(cloud.Requests, r => r.Item1 == "/oneshot.exe");
+            Assert.True(File.Exists(staged));
+            Assert.False(File.Exists(Path.Combine(work, "oneshot", "oneshot.exe")));
+            Assert.Equal(-1, app.Installer.LastRunExitCode);
+        }
+
+        [Theory]
+        [InlineData(null, true)]
+        [InlineData("DisabledByPolicy", false)]
+        [InlineData("ActiveCareEnrolled", false)]
+        [InlineData("PopupDisabledInConfig", false)]
+        [InlineData("NoSupportConsent", false)]
+        [InlineData("NoActiveCareEntitlement", false)]
+        [InlineData("OldConsentModel", false)]
+        [InlineData("NotLoggedOn", false)]
+        [InlineData("RejectedForever", false)]
+        public void TheTroubleshooterPopupIsLaunchedOnlyWhenEveryGateAllows(string closedGate, bool launched)
+        {
+            const string ServicesScanPolicy = @"SOFTWARE\Policies\IXVEVO\IXVEVO Services Scan";
+            const string TouchpointManager = @"SOFTWARE\Policies\MellaDor\IXVEVO Touchpoint Manager";
+            const string PopupConsent = @"SOFTWARE\Policies\IXVEVO\Notifications\ServicesScan\Consent";
+            void Set(string key, string name, string value)
+            {
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key)) { k.SetValue(name, value); }
+            }
+            LoadConfiguration(popupEnabled: closedGate != "PopupDisabledInConfig");
+            Set(PolicyConsent, "AllowSupport", closedGate == "NoSupportConsent" ? "Rejected" : "Accepted");
+            if (closedGate == "DisabledByPolicy") Set(ServicesScanPolicy, "DisableHealthCheckerPopup", "true");
+            if (closedGate == "ActiveCareEnrolled") Set(TouchpointManager, "DeviceEntitlement", "ActiveCare");
+            if (closedGate == "RejectedForever") Set(PopupConsent, "TroubleshooterPopupConsentState", "Rejected");
+            // What the last token and the consent rules left behind.
+            typeof(SmartHealthEngine).GetField("ServicePlans", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new List<string> { closedGate == "NoActiveCareEntitlement" ? "Techpulse" : "ActiveCare" });
+            typeof(ConsentManager).GetField("consentModelForDevice", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(ConsentManager.GetInstance(), closedGate == "OldConsentModel" ? ConsentModel.OldConsentModel : ConsentModel.NewConsentModel);
+            SmartHealthEngine.is_logged_on = closedGate != "NotLoggedOn";
+            SmartHealthEngine.RefirePopupOnLogon = false;
+            var steps = (System.Collections.Concurrent.ConcurrentDictionary<string, bool>)Field(IXVEVO.SmartHealthSupportTelemetry.SupportTelemetry.Instance, "stepStatuses");
+            steps.Clear();
+            try
+            {
+                try
+                {
+                    Call(new SmartHealthEngine(), "OnClientEnrollmentCheck", null, new OnEnrollmentCheckEventArgs("TechPulseClient"));
+                }
+                catch (TargetInvocationException e) when (e.InnerException is System.ComponentModel.Win32Exception
+                    && !File.Exists(Path.Combine(Path.GetDirectoryName(typeof(SmartHealthEngine).Assembly.Location), "hpnotifications.exe")))
+                {
+                    // Starting the notification app fails only where it is not built beside the service.
+                }
+
+                // The engine records the popup as displayed just before it starts the notification,
+                // whose first step is the machine-wide answer's key.
+                Assert.Equal(launched, steps.TryGetValue("IsHCPopupDisplayed", out bool shown) && shown);
+                Assert.Equal(launched || closedGate == "RejectedForever", Registry.LocalMachine.OpenSubKey(PopupConsent) != null);
+                Assert.Equal(closedGate == "NotLoggedOn", SmartHealthEngine.RefirePopupOnLogon);
+            }
+            finally
+            {
+                foreach (string key in new[] { ServicesScanPolicy, TouchpointManager, PopupConsent })
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(key, false);
+                }
+                typeof(SmartHealthEngine).GetField("IsTroubleshooterPopupEnabled", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+                SmartHealthEngine.RefirePopupOnLogon = false;
+            }
+        }
+
+        [Fact]
+        public void AConsentChangeStopsOperationsStartsTheDiscoveryLoopAndRecordsThePinType()
+        {
+            LoadConfiguration();
+            cloud.Respond = ctx => ctx.Response.StatusCode = 503;
+            var engine = new SmartHealthEngine();
+            string PinType()
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(PolicyConsent)) { return key?.GetValue("PinType") as string; }
+            }
+
+            Call(engine, "OnConsentChanged", null, new ConsentChangeEventArgs(new HashSet<ConsentStatus> { ConsentStatus.Support }));
+
+            Assert.True(cloud.WaitFor("/discovery"));
+            Assert.Equal("dpin", PinType());
+            Assert.True((bool)Field(engine, "_isEngineRunning"));
+            var loop = (CancellationTokenSource)Field(engine, "cancellationTokenSource");
+
+            // Consent withdrawn: the running loop is cancelled and none is started.
+            Call(engine, "OnConsentChanged", null, new ConsentChangeEventArgs(new HashSet<ConsentStatus>()));
+
+            Assert.True(loop.IsCancellationRequested);
+            Assert.False((bool)Field(engine, "_isEngineRunning"));
+            Assert.Equal("Rejected", PinType());
+            Thread.Sleep(500);
+            Assert.Single(cloud.Requests, r => r.Item1 == "/discovery");
+        }
+
+        [Theory]
+        [InlineData("99.0.0.0", 2)]
+        [InlineData("0.0.0.1", 1)]
+        public void TheUpdateCheckDownloadsANewerBinaryWhoseUnsignedFileIsNotPutInPlace(string offered, int requests)
+        {
+            LoadConfiguration();
+            cloud.Respond = ctx => Loopback.Send(ctx, "MZ unsigned update", offered);
+            string exe = typeof(SmartHealthEngine).Assembly.Location;
+            FieldInfo serviceName = typeof(hptpsmarthealth.Utils.HelperFunctions).GetField("_strServiceName", BindingFlags.NonPublic | BindingFlags.Static);
+            // Run as hptpsmarthealth.exe (the services-scan build does not update itself).
+            serviceName.SetValue(null, "daltador");
+            try
+            {
+                SmartHealthEngine.CheckForSHUpdate();
+            }
+            finally
+            {
+                serviceName.SetValue(null, string.Empty);
+            }
+
+            Assert.Equal(requests, cloud.Requests.Count(r => r.Item1 == "/update/hptpsmarthealth.exe"));
+            Assert.True(File.Exists(exe));
+            Assert.False(File.Exists(exe + ".old"));
+            Assert.False(File.Exists(Path.Combine(DataDir, Path.GetFileName(exe))));
+        }
     }
 }
