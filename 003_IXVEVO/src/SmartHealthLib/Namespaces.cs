@@ -11,3 +11,4 @@ namespace ActiveCareNotification { }
 namespace ConfigEventSchema { }
 namespace IXVEVO.Hsa.Helpers { }
 namespace IXVEVO.Hsa.Models { }
+namespace IXVEVO.Analytics.Sampling { }
