@@ -118,7 +118,7 @@ namespace IXVEVO.SmartHealthLib
                     // RequestAuthority is set before the request is sent. A caller can therefore
                     // tell which path was taken even if the call fails.
                     responseResult.RequestAuthority = IXVEVO.SmartHealth.DeviceULR.ULRRequestType.CPIN;
-                    HelperFunctionsLib.SetTelemetryStatus("DSWithCPIN}", true);
+                    HelperFunctionsLib.SetTelemetryStatus("DSWithCPIN", true);
                     response = await HttpProxy.PostRequest(
                         discoveryPath, DeviceULRRequest.CreateCPINRequest(strCpin, serialNum, strSNRIDs).ToJson());
                 }
