@@ -12,3 +12,4 @@ namespace ActiveCareNotification { }
 namespace ConfigEventSchema { }
 namespace IXVEVO.Hsa.Helpers { }
 namespace IXVEVO.Hsa.Models { }
+namespace IXVEVO.Analytics.Sampling { }
