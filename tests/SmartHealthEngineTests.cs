@@ -398,5 +398,43 @@ namespace IXVEVO.Tests
             Assert.False(File.Exists(exe + ".old"));
             Assert.False(File.Exists(Path.Combine(DataDir, Path.GetFileName(exe))));
         }
+
+        [Fact]
+        public void TheUpdateTaskSendsTheServiceItsUpdateCommandAndFollowsTheConfiguredInterval()
+        {
+            const string Name = "SmartHealthUpdateTaskTest";
+            FieldInfo serviceName = typeof(hptpsmarthealth.Utils.HelperFunctions).GetField("_strServiceName", BindingFlags.NonPublic | BindingFlags.Static);
+            serviceName.SetValue(null, "daltador");
+            try
+            {
+                SmartHealthEngine.RegisterUpdateTask(Name, 60);
+                SmartHealthEngine.RegisterUpdateTask(Name, 60);
+                using (var ts = new Microsoft.Win32.TaskScheduler.TaskService())
+                using (var task = ts.FindTask(Name))
+                {
+                    var action = (Microsoft.Win32.TaskScheduler.ExecAction)task.Definition.Actions.Single();
+                    Assert.Equal("cmd.exe", action.Path);
+                    Assert.Equal("/C sc control daltador " + (int)LifeCycleState.BeginMonitoringUpdates, action.Arguments);
+                    Assert.Equal(TimeSpan.FromMinutes(60), task.Definition.Triggers.Single().Repetition.Interval);
+                }
+
+                // A changed interval updates the task in place.
+                SmartHealthEngine.RegisterUpdateTask(Name, 240);
+                using (var ts = new Microsoft.Win32.TaskScheduler.TaskService())
+                using (var task = ts.FindTask(Name))
+                {
+                    Assert.Equal(TimeSpan.FromMinutes(240), task.Definition.Triggers.Single().Repetition.Interval);
+                    Assert.Single(task.Definition.Actions);
+                }
+            }
+            finally
+            {
+                serviceName.SetValue(null, string.Empty);
+                using (var ts = new Microsoft.Win32.TaskScheduler.TaskService())
+                {
+                    ts.RootFolder.DeleteTask(Name, false);
+                }
+            }
+        }
     }
 }
