@@ -12,8 +12,6 @@ namespace IXVEVO.Watcher
         event FileSystemEventHandler Changed;
         event RenamedEventHandler Renamed;
 
-        bool EnableRaisingEvents { get; set; }
-
         string DirectoryPath { get; }
 
         string FileName { get; }

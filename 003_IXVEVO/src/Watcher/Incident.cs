@@ -19,8 +19,6 @@ namespace IXVEVO.Watcher
 
         public string ItemName { get; }
 
-        public DateTime Time { get; } = DateTime.UtcNow;
-
         public Incident(INCIDENT_TYPE type, string itemName)
         {
             Type = type;

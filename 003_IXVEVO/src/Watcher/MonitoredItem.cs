@@ -6,8 +6,6 @@ namespace IXVEVO.Watcher
     /// </summary>
     interface MonitoredItem
     {
-        ITEM_TYPE GetItemType();
-
         bool IsItemCompliant();
 
         void StartMonitoring();
