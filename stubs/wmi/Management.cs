@@ -20,6 +20,8 @@ namespace System.Management
 
     public class ConnectionOptions { }
 
+    public class InvokeMethodOptions { }
+
     public class EventQuery
     {
         public EventQuery(string query) { QueryString = query; }
@@ -61,7 +63,11 @@ namespace System.Management
 
         public PropertyDataCollection Properties { get; } = new();
 
-        public object this[string propertyName] => Properties[propertyName].Value;
+        public object this[string propertyName]
+        {
+            get => Properties[propertyName].Value;
+            set => Properties.Add(new PropertyData(propertyName, value));
+        }
 
         public void Dispose() { }
     }
@@ -69,6 +75,12 @@ namespace System.Management
     public class ManagementObject : ManagementBaseObject
     {
         internal ManagementObject(JObject instance, ICollection<string> selected) : base(instance, selected) { }
+
+        /// <summary>The device file describes no methods: WMI's answer for a method that is not there.</summary>
+        public ManagementBaseObject GetMethodParameters(string methodName) => throw new ManagementException("Method not found ");
+
+        public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options) =>
+            throw new ManagementException("Method not found ");
     }
 
     public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDisposable
@@ -104,6 +116,13 @@ namespace System.Management
             int colon = path.LastIndexOf(':');
             nameSpace = Device.NamespaceOf(colon < 0 ? "" : path.Substring(0, colon));
             className = path.Substring(colon + 1);
+        }
+
+        /// <summary>A new, empty instance of a class the device file holds.</summary>
+        public ManagementObject CreateInstance()
+        {
+            Device.Instances(nameSpace, className);
+            return new ManagementObject(new JObject(), null);
         }
 
         public ManagementObjectCollection GetInstances() =>
