@@ -3,205 +3,46 @@ using System.Diagnostics.Tracing;
 
 namespace Ixvevo.Bridge.Logging
 {
-    // The event sources of the other RPC endpoints, written as ApplicationHelperEventSource.
-
-    [EventSource(Name = "Hp-Bridge-SystemInformation")]
-    internal sealed class SystemInformationEventSource : EventSource, IHsaEventSource
+    /// <summary>
+    /// The trace event source of an RPC endpoint that has no provider of its own, named for the
+    /// endpoint; it writes the same Info, Warn and Error events as ApplicationHelperEventSource.
+    /// </summary>
+    internal sealed class EndpointEventSource : EventSource, IHsaEventSource
     {
-        private SystemInformationEventSource()
+        internal EndpointEventSource(string name) : base(name)
         { }
-
-        private static Lazy<SystemInformationEventSource> log = new Lazy<SystemInformationEventSource>(() => new SystemInformationEventSource());
-
-        public static SystemInformationEventSource Log => log.Value;
 
         public String ClientId => "debug";
 
-        [NonEvent]
-        public void Info(string message) => this.Info(message, this.ClientId);
+        public void Info(string message) => Write("Info", new EventSourceOptions { Level = EventLevel.Informational }, new { message, clientId = ClientId });
 
-        [NonEvent]
-        public void Warn(string message) => this.Warn(message, this.ClientId);
+        public void Warn(string message) => Write("Warn", new EventSourceOptions { Level = EventLevel.Warning }, new { message, clientId = ClientId });
 
-        [NonEvent]
-        public void Error(string message) => this.Error(message, this.ClientId);
-
-        [Event(1, Level = EventLevel.Informational)]
-        private void Info(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(1, message, clientId);
-        }
-
-        [Event(2, Level = EventLevel.Warning)]
-        private void Warn(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(2, message, clientId);
-        }
-
-        [Event(3, Level = EventLevel.Error)]
-        private void Error(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(3, message, clientId);
-        }
+        public void Error(string message) => Write("Error", new EventSourceOptions { Level = EventLevel.Error }, new { message, clientId = ClientId });
     }
 
-    [EventSource(Name = "Hp-Bridge-Network")]
-    internal sealed class NetworkEventSource : EventSource, IHsaEventSource
+    internal static class SystemInformationEventSource
     {
-        private NetworkEventSource()
-        { }
-
-        private static Lazy<NetworkEventSource> log = new Lazy<NetworkEventSource>(() => new NetworkEventSource());
-
-        public static NetworkEventSource Log => log.Value;
-
-        public String ClientId => "debug";
-
-        [NonEvent]
-        public void Info(string message) => this.Info(message, this.ClientId);
-
-        [NonEvent]
-        public void Warn(string message) => this.Warn(message, this.ClientId);
-
-        [NonEvent]
-        public void Error(string message) => this.Error(message, this.ClientId);
-
-        [Event(1, Level = EventLevel.Informational)]
-        private void Info(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(1, message, clientId);
-        }
-
-        [Event(2, Level = EventLevel.Warning)]
-        private void Warn(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(2, message, clientId);
-        }
-
-        [Event(3, Level = EventLevel.Error)]
-        private void Error(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(3, message, clientId);
-        }
+        public static readonly IHsaEventSource Log = new EndpointEventSource("Hp-Bridge-SystemInformation");
     }
 
-    [EventSource(Name = "Hp-Bridge-Omen")]
-    internal sealed class OmenEventSource : EventSource, IHsaEventSource
+    internal static class NetworkEventSource
     {
-        private OmenEventSource()
-        { }
-
-        private static Lazy<OmenEventSource> log = new Lazy<OmenEventSource>(() => new OmenEventSource());
-
-        public static OmenEventSource Log => log.Value;
-
-        public String ClientId => "debug";
-
-        [NonEvent]
-        public void Info(string message) => this.Info(message, this.ClientId);
-
-        [NonEvent]
-        public void Warn(string message) => this.Warn(message, this.ClientId);
-
-        [NonEvent]
-        public void Error(string message) => this.Error(message, this.ClientId);
-
-        [Event(1, Level = EventLevel.Informational)]
-        private void Info(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(1, message, clientId);
-        }
-
-        [Event(2, Level = EventLevel.Warning)]
-        private void Warn(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(2, message, clientId);
-        }
-
-        [Event(3, Level = EventLevel.Error)]
-        private void Error(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(3, message, clientId);
-        }
+        public static readonly IHsaEventSource Log = new EndpointEventSource("Hp-Bridge-Network");
     }
 
-    [EventSource(Name = "Hp-Bridge-Diagnostics")]
-    internal sealed class DiagnosticsEventSource : EventSource, IHsaEventSource
+    internal static class OmenEventSource
     {
-        private DiagnosticsEventSource()
-        { }
-
-        private static Lazy<DiagnosticsEventSource> log = new Lazy<DiagnosticsEventSource>(() => new DiagnosticsEventSource());
-
-        public static DiagnosticsEventSource Log => log.Value;
-
-        public String ClientId => "debug";
-
-        [NonEvent]
-        public void Info(string message) => this.Info(message, this.ClientId);
-
-        [NonEvent]
-        public void Warn(string message) => this.Warn(message, this.ClientId);
-
-        [NonEvent]
-        public void Error(string message) => this.Error(message, this.ClientId);
-
-        [Event(1, Level = EventLevel.Informational)]
-        private void Info(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(1, message, clientId);
-        }
-
-        [Event(2, Level = EventLevel.Warning)]
-        private void Warn(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(2, message, clientId);
-        }
-
-        [Event(3, Level = EventLevel.Error)]
-        private void Error(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(3, message, clientId);
-        }
+        public static readonly IHsaEventSource Log = new EndpointEventSource("Hp-Bridge-Omen");
     }
 
-    [EventSource(Name = "Hp-Bridge-PerfAdvisor")]
-    internal sealed class PerfAdvisorEventSource : EventSource, IHsaEventSource
+    internal static class DiagnosticsEventSource
     {
-        private PerfAdvisorEventSource()
-        { }
+        public static readonly IHsaEventSource Log = new EndpointEventSource("Hp-Bridge-Diagnostics");
+    }
 
-        private static Lazy<PerfAdvisorEventSource> log = new Lazy<PerfAdvisorEventSource>(() => new PerfAdvisorEventSource());
-
-        public static PerfAdvisorEventSource Log => log.Value;
-
-        public String ClientId => "debug";
-
-        [NonEvent]
-        public void Info(string message) => this.Info(message, this.ClientId);
-
-        [NonEvent]
-        public void Warn(string message) => this.Warn(message, this.ClientId);
-
-        [NonEvent]
-        public void Error(string message) => this.Error(message, this.ClientId);
-
-        [Event(1, Level = EventLevel.Informational)]
-        private void Info(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(1, message, clientId);
-        }
-
-        [Event(2, Level = EventLevel.Warning)]
-        private void Warn(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(2, message, clientId);
-        }
-
-        [Event(3, Level = EventLevel.Error)]
-        private void Error(string message, string clientId)
-        {
-            if (IsEnabled()) WriteEvent(3, message, clientId);
-        }
+    internal static class PerfAdvisorEventSource
+    {
+        public static readonly IHsaEventSource Log = new EndpointEventSource("Hp-Bridge-PerfAdvisor");
     }
 }
