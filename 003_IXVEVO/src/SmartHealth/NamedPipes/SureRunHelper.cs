@@ -9,7 +9,7 @@ using hptpsmarthealth.Utils;
 namespace IXVEVO.SmartHealth.NamedPipes
 {
     /// <summary>
-    /// Talks to the vendor's companion security service (SureRun), which can keep this service
+    /// Talks to the vendor's companion security service, which can keep this service
     /// persistent. Its status comes from the service manager; requests go over its named pipe, one
     /// line each ("SuspendMonitoring", "ResumeMonitoring", "GetMonitoringStatus", followed by this
     /// service's name), one line back ("OK" for a signal that was carried out, or the status).
