@@ -68,6 +68,7 @@ namespace System.ServiceProcess
             string exe = image.StartsWith("\"") ? image.Substring(1, image.IndexOf('"', 1) - 1) : image.Split(' ')[0];
             string args = image.Substring(Math.Min(image.Length, exe.Length + (image.StartsWith("\"") ? 2 : 0))).Trim();
             ServiceState.ClearRequests(ServiceName);
+            FlushRegistry();
 
             // The service runs detached from the caller's console; its output goes to the service's
             // folder. Its libraries and cmd.exe are found in the folder this stand-in ships in.
@@ -88,6 +89,24 @@ namespace System.ServiceProcess
                 // sh execs mono: the same process hosts the service
                 ServiceState.Set(ServiceName, ServiceControllerStatus.StartPending, false, process.Id);
             }
+        }
+
+        // Mono writes a registry change to its files up to 3 s later (Windows has it at once), and the
+        // service reads the registry as it starts: what this process wrote (the installer's consent)
+        // is written out first.
+        static void FlushRegistry()
+        {
+            var handler = typeof(object).Assembly.GetType("Microsoft.Win32.KeyHandler");
+            var keys = handler?.GetField("dir_to_handler", Reflection.BindingFlags.NonPublic | Reflection.BindingFlags.Static)?.GetValue(null) as Collections.IDictionary;
+            if (keys == null)
+                return;
+            object[] open;
+            lock (handler)
+            {
+                open = keys.Values.Cast<object>().ToArray();
+            }
+            foreach (var key in open)
+                handler.GetMethod("Flush").Invoke(key, null);
         }
 
         // The image is installed without the <exe>.config that sends its Windows DLL imports to the
