@@ -56,7 +56,7 @@ namespace IXVEVO.Tests
             device["root\\cimv2"]["Win32_ComputerSystem"]["instances"][0]["Manufacturer"] = manufacturer;
             var strings = (JArray)device["root\\IXVEVO\\InstrumentedBIOS"]["HPBIOS_BIOSString"]["instances"];
             strings.Where(s => (string)s["Name"] == "Build ID").ToList().ForEach(s => s["Value"] = buildId);
-            strings.Add(new JObject { ["Name"] = "Feature Byte", ["Value"] = featureByte });
+            strings.Where(s => (string)s["Name"] == "Feature Byte").ToList().ForEach(s => s["Value"] = featureByte);
             File.WriteAllText(Path.Combine(root, "device.json"), device.ToString());
         }
 
