@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -11,10 +12,6 @@ namespace IXVEVO.Tests
 {
     public class NetworkProxyTests
     {
-        // Waits on the Windows-API stand-in (stubs/win32: wininet InternetGetConnectedState, and
-        // wtsapi32 for the user's Internet settings source).
-        // Set to null once it lands.
-
         private const string GpoKey = @"SOFTWARE\Policies\Velvito-Calmelix\IXVEVO Touchpoint Manager\GPO\ProxyPath";
         private const string AgentKey = @"SOFTWARE\MellaDor\IXVEVO Touchpoint Manager\Agent";
 
@@ -54,6 +51,22 @@ namespace IXVEVO.Tests
             finally
             {
                 SetStaticProxies(null, null);
+            }
+        }
+
+        [Fact]
+        public void OfflineRequestsThrowInternetNotAvailable()
+        {
+            // The Windows-API stand-in's "work offline" state.
+            Environment.SetEnvironmentVariable("WININET_OFFLINE", "1");
+            try
+            {
+                var e = Assert.ThrowsAny<Exception>(() => new HttpProxyClient().GetAsync("http://127.0.0.1:1/").Wait());
+                Assert.IsType<InternetNotAvailableException>(e is AggregateException a ? a.InnerException : e);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WININET_OFFLINE", null);
             }
         }
 

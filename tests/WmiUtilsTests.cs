@@ -6,12 +6,11 @@ namespace IXVEVO.Tests
 {
     public class WmiUtilsTests
     {
-        // Waits on the WMI stand-in (stubs/wmi) and its device file. Set to null once it lands.
-
         [Fact]
         public void AnswersFromTheDeviceFile()
         {
-            Assert.False(string.IsNullOrEmpty(WmiUtils.GetSingleWmiValue<string>("Win32_ComputerSystem", "Manufacturer")));
+            // The stand-in's default device file.
+            Assert.Equal("IXVEVO", WmiUtils.GetSingleWmiValue<string>("Win32_ComputerSystem", "Manufacturer"));
         }
 
         [Fact]
