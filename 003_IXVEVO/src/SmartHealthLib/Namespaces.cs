@@ -13,3 +13,6 @@ namespace ConfigEventSchema { }
 namespace IXVEVO.Hsa.Helpers { }
 namespace IXVEVO.Hsa.Models { }
 namespace IXVEVO.Analytics.Sampling { }
+namespace IXVEVO.Analytics.Properties { }
+namespace IXVEVO.Analytics.Helpers.WebEmitter.Request { }
+namespace IXVEVO.ElasticDl.Helpers { }

@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using Newtonsoft.Json;
 
 using Ixvevo.Bridge.Logging;
+using IXVEVO.Hsa.Models;
 using Ixvevo.Bridge.Client.Error;
 
 namespace Ixvevo.Bridge.Client

@@ -1,3 +1,5 @@
+using IXVEVO.Hsa.Helpers;
+
 namespace Ixvevo.Bridge.Client
 {
     /// <summary>

@@ -3,6 +3,8 @@ using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+using IXVEVO.Hsa.Helpers;
+
 namespace Ixvevo.Bridge.Client
 {
     /// <summary>

@@ -1,3 +1,4 @@
+using IXVEVO.ElasticDl.Helpers;
 using IXVEVO.NetworkProxy.Http.Headers;
 using IXVEVO.NetworkProxy.Http.Net;
 using log4net;

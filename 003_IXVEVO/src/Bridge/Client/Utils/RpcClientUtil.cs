@@ -3,6 +3,8 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Ixvevo.Bridge.Logging;
 using Ixvevo.Bridge.Client.Error;
+using IXVEVO.Hsa.Models;
+using IXVEVO.Hsa.Helpers;
 using Ixvevo.Bridge.Client.Exceptions;
 
 namespace Ixvevo.Bridge.Client.Utils
