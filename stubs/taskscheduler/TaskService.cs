@@ -177,20 +177,7 @@ namespace Microsoft.Win32.TaskScheduler
         public TimeSpan Interval { get; set; }
     }
 
-    public sealed class TriggerCollection : IEnumerable<Trigger>
-    {
-        readonly List<Trigger> triggers = new List<Trigger>();
-
-        public Trigger Add(Trigger trigger)
-        {
-            triggers.Add(trigger);
-            return trigger;
-        }
-
-        public IEnumerator<Trigger> GetEnumerator() => triggers.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public sealed class TriggerCollection : List<Trigger> { }
 
     public abstract class Action { }
 
@@ -210,20 +197,7 @@ namespace Microsoft.Win32.TaskScheduler
         public string WorkingDirectory { get; }
     }
 
-    public sealed class ActionCollection : IEnumerable<Action>
-    {
-        readonly List<Action> actions = new List<Action>();
-
-        public Action Add(Action action)
-        {
-            actions.Add(action);
-            return action;
-        }
-
-        public IEnumerator<Action> GetEnumerator() => actions.GetEnumerator();
-
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public sealed class ActionCollection : List<Action> { }
 
     public enum TaskCreation
     {
