@@ -111,6 +111,12 @@ namespace IXVEVO.Tests
             session.CollectEvent(new TestEventDataClass { Text = "again" });
             Assert.Equal(AnalyticsResult.DataUploadError, session.SendEvents());
             Assert.EndsWith("_2.json", Assert.Single(Directory.GetFiles(failed)));
+            // With the upload server unreachable (no response at all), the events are kept too.
+            WebServer.Stop();
+            session.CollectEvent(new TestEventDataClass { Text = "offline" });
+            Assert.Equal(AnalyticsResult.DataUploadError, session.SendEvents());
+            Assert.EndsWith("_3.json", Assert.Single(Directory.GetFiles(failed)));
+            WebServer.Start();
 
             WebServer.Status = 200;
             session.CollectEvent(new TestEventDataClass { Text = "next" });
@@ -118,6 +124,7 @@ namespace IXVEVO.Tests
             Assert.Equal("PUT", WebServer.Methods.Last());
             var texts = SentTexts(WebServer.Bodies.Last());
             Assert.Contains("lost one", texts);
+            Assert.Contains("offline", texts);
             Assert.Contains("next", texts);
         }
 
@@ -148,7 +155,7 @@ namespace IXVEVO.Tests
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);
                 var config = new JObject
                 {
-                    ["transfer"] = new JObject { ["kinesisOpenURL"] = WebServer.Url, ["maxFailedFileRetry"] = 3 },
+                    ["transfer"] = new JObject { ["kinesisOpenURL"] = WebServer.Url, ["maxFailedFileRetry"] = 4 },
                     ["providers"] = new JObject { ["HPApps"] = new JObject { ["configs"] = new JArray(WebApp + ",9.1,0") } }
                 };
                 new EncodedFileSystem(Path.Combine(folder, "telemetry", "config.json")).CreateOrUpdate(config.ToString());
@@ -169,14 +176,16 @@ namespace IXVEVO.Tests
     }
 
     /// <summary>
-    /// HttpListener on 127.0.0.1 with a free port; answers Status with an upload receipt and keeps
-    /// what it received.
+    /// HttpListener on a free port, addressed as 127.0.0.1 but taking any host (as a proxy does);
+    /// answers Status with an upload receipt and keeps what it received. Stop makes it unreachable
+    /// until Start.
     /// </summary>
     internal sealed class LoopbackServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
         public readonly List<string> Methods = new List<string>();
         public readonly List<string> Bodies = new List<string>();
+        public readonly List<string> Hosts = new List<string>();
         public int Status = 200;
         public string Url { get; }
 
@@ -187,10 +196,17 @@ namespace IXVEVO.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             Url = $"http://127.0.0.1:{port}/u/";
-            _listener.Prefixes.Add(Url);
+            _listener.Prefixes.Add($"http://*:{port}/u/");
+            Start();
+        }
+
+        public void Start()
+        {
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
         }
+
+        public void Stop() => _listener.Stop();
 
         private void Serve()
         {
@@ -201,7 +217,7 @@ namespace IXVEVO.Tests
                     var context = _listener.GetContext();
                     using (var reader = new StreamReader(context.Request.InputStream))
                     {
-                        lock (this) { Methods.Add(context.Request.HttpMethod); Bodies.Add(reader.ReadToEnd()); }
+                        lock (this) { Methods.Add(context.Request.HttpMethod); Bodies.Add(reader.ReadToEnd()); Hosts.Add(context.Request.Url.Host); }
                     }
                     context.Response.StatusCode = Status;
                     var reply = Encoding.UTF8.GetBytes("{\"SequenceNumber\":\"1\",\"ShardId\":\"shard-0\"}");

@@ -18,18 +18,19 @@ namespace IXVEVO.Tests
         [Fact]
         public void GetAndPutReachLoopbackThroughProxyOrder()
         {
-            using (var target = new LoopbackServer())
+            // A target that only the proxy can reach: its name does not resolve here.
+            const string Target = "http://ixvevo-target.invalid/u/";
             using (var proxy = new LoopbackServer())
             {
                 SetStaticProxies(proxy.Url, "");
                 try
                 {
                     var client = new HttpProxyClient { ProxiesOrder = new[] { ProxiesType.GPOEnabled, ProxiesType.DaasEnabled } };
-                    Assert.Equal(200, (int)client.GetAsync(target.Url).Result.StatusCode);
-                    Assert.Equal(200, (int)client.PutAsync(target.Url, new StringContent("hello", Encoding.UTF8)).Result.StatusCode);
-                    var received = proxy.Methods.Concat(target.Methods).ToList();
-                    Assert.Equal(new[] { "GET", "PUT" }, received);
-                    Assert.Equal("hello", proxy.Bodies.Concat(target.Bodies).Last());
+                    Assert.Equal(200, (int)client.GetAsync(Target).Result.StatusCode);
+                    Assert.Equal(200, (int)client.PutAsync(Target, new StringContent("hello", Encoding.UTF8)).Result.StatusCode);
+                    Assert.Equal(new[] { "GET", "PUT" }, proxy.Methods);
+                    Assert.Equal(new[] { "ixvevo-target.invalid", "ixvevo-target.invalid" }, proxy.Hosts);
+                    Assert.Equal("hello", proxy.Bodies.Last());
                 }
                 finally
                 {

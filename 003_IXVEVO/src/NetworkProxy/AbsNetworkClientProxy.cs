@@ -727,8 +727,8 @@ namespace IXVEVO.NetworkProxy
 
         /// <summary>
         /// useProxy = false turns proxy use off on the handler, which makes the send go direct.
-        /// With true, the default handler keeps its own proxy behaviour. A fresh HttpClient and
-        /// handler are made and disposed for every send. The blocking .Result rethrows failures
+        /// With true, the handler is given the proxy that WebProxyRequestHelper has just set. A
+        /// fresh HttpClient and handler are made and disposed for every send. The blocking .Result rethrows failures
         /// wrapped in AggregateException.
         /// </summary>
         private HttpResponseMessage ProcessHttpRequest(HttpRequestMessage requestMessage,
@@ -742,7 +742,7 @@ namespace IXVEVO.NetworkProxy
                 requestMessage.Content = CloneHttpContent(requestContent);
                 if (useProxy)
                 {
-                    using (var httpClient = new HttpClient(new HttpClientHandler(), true))
+                    using (var httpClient = new HttpClient(new HttpClientHandler() { Proxy = WebRequest.DefaultWebProxy }, true))
                     {
                         // endpoint is the proxy URL on proxy paths and the target URL on the
                         // direct path. new Uri throws for a value that is not absolute.
@@ -791,7 +791,7 @@ namespace IXVEVO.NetworkProxy
                 requestMessage.Content = CloneHttpContent(requestContent);
                 if (useProxy)
                 {
-                    using (var httpClient = new HttpClient(new HttpClientHandler(), true))
+                    using (var httpClient = new HttpClient(new HttpClientHandler() { Proxy = WebRequest.DefaultWebProxy }, true))
                     {
                         httpClient.BaseAddress = new Uri(endpoint);
                         httpClient.Timeout = Timeout;

@@ -453,16 +453,16 @@ namespace IXVEVO.Analytics.Emitters
             try
             {
                 // The body is read only on success; otherwise an empty string is returned.
-                string responseContent = response.IsSuccessStatusCode ? response.Content.ReadAsStringAsync().GetAwaiter().GetResult() : "";
+                string responseContent = response?.IsSuccessStatusCode == true ? response.Content.ReadAsStringAsync().GetAwaiter().GetResult() : "";
                 string requestId = string.Empty;
                 // The first request-id header value is returned for logging against the server
                 // side.
-                if (response.Headers.TryGetValues("x-amzn-RequestId", out var values))
+                if (response?.Headers.TryGetValues("x-amzn-RequestId", out var values) == true)
                 {
                     requestId = values.First();
                 }
 
-                return (requestId, response.StatusCode, responseContent);
+                return (requestId, response?.StatusCode ?? default, responseContent);
             }
             finally
             {
