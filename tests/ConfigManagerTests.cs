@@ -14,7 +14,7 @@ namespace IXVEVO.Tests
 {
     /// <summary>
     /// The configuration: the local file, else the embedded default, and updates downloaded when
-    /// the update timing allows.
+    /// the update timing allows, taken only with the vendor's signature.
     /// </summary>
     public class ConfigManagerTests : IDisposable
     {
@@ -61,7 +61,7 @@ namespace IXVEVO.Tests
         }
 
         [Fact]
-        public void UpdateIsDownloadedOnlyOnceTheNextAllowedTimeHasPassed()
+        public void UpdateIsRequestedOnceTheNextAllowedTimeHasPassedAndRefusedUnsigned()
         {
             var port = new TcpListener(IPAddress.Loopback, 0);
             port.Start();
@@ -91,12 +91,14 @@ namespace IXVEVO.Tests
                 Assert.Equal(0, requests);
                 Assert.Equal("OldStyle", manager.ManifestObject.Configuration.DefaultConsentBehavior);
 
+                // Requested once the time has passed; served without the vendor's signature, it is
+                // refused: not loaded, not saved, and the next time is not moved on.
                 Registry.SetValue(ConfigUpdateCheckTiming.SERVICES_SCAN_KEYPATH, ConfigUpdateCheckTiming.CONFIG_UPDATE_NEXTIME_VALUE, DateTime.UtcNow.AddMinutes(-1).ToString("O"));
                 manager.LoadDataWithUpdateIfAvailable();
                 Assert.Equal(1, requests);
-                Assert.Equal("NewStyle", manager.ManifestObject.Configuration.DefaultConsentBehavior);
-                Assert.Contains("NewStyle", File.ReadAllText(ConfigManager.LocalConfigFilePath));
-                Assert.True(ConfigUpdateCheckTiming.ReadNextTimeAllowed() > DateTime.UtcNow.AddHours(23));
+                Assert.Equal("OldStyle", manager.ManifestObject.Configuration.DefaultConsentBehavior);
+                Assert.Contains("OldStyle", File.ReadAllText(ConfigManager.LocalConfigFilePath));
+                Assert.True(ConfigUpdateCheckTiming.ReadNextTimeAllowed() < DateTime.UtcNow);
                 server.Stop();
             }
         }

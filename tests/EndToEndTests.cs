@@ -119,13 +119,14 @@ namespace IXVEVO.Tests
 
             Assert.Equal(0, Run("hptpsmarthealth.exe", "-a install -c AllowSupport"));
 
-            // start-up, consent, discovery: the request reaches the stand-in, the chain is refused, the loop backs off
+            // start-up, the unsigned configuration refused, consent, discovery: the request reaches the stand-in, the chain is refused, the loop backs off
             Assert.True(WaitFor(() => Log().Contains("Querying discovery service in 4 Minutes."), 30), Log());
             Assert.False(File.Exists(Toast));
             var started = Log();
             Assert.DoesNotContain("Imaging or OOBE still in progress", started);
             Assert.Contains("Skipping delayed start.", started);
             Assert.Contains("Monitoring consent record since IXVEVO Services Scan is not present on device", started);
+            Assert.Contains("Unable to update the configuration: refused, its signature does not verify", started);
             Assert.Contains("Consent Record updated from Undefined to Support.", started);
             Assert.Contains("Proceeding to query Discovery Service using DPIN", started);
             Assert.Contains("New Entitlement verification failed.", started);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -45,6 +46,27 @@ namespace IXVEVO.Tests
                 Registry.SetValue(@"HKEY_LOCAL_MACHINE\" + SetupKey, "ImageState", imageState);
             }
             Assert.Equal(expected, new RegApiSetupStateCheck().SetupState.ToString());
+        }
+
+        [Fact]
+        public void ARunningCheckSeesTheImageStateAnotherProcessWrites()
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SetupKey))
+            {
+                key.SetValue("ImageState", "IMAGE_STATE_UNDEPLOYABLE");
+            }
+            var check = new RegApiSetupStateCheck();
+            Assert.Equal(WindowsSetupStateCheck.WindowsSetupState.IMAGE_STATE_UNDEPLOYABLE, check.SetupState);
+
+            // The host preparation, a process of its own, writes IMAGE_STATE_COMPLETE.
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(ServiceStateTests).Assembly.Location), "cloudservers.exe");
+            using (Process p = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --setup") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+            }
+            check.UpdateCurrentWindowsSetupState();
+            Assert.Equal(WindowsSetupStateCheck.WindowsSetupState.CUSTOM_WINDOWS_OOBE_COMPLETE, check.SetupState);
         }
 
         [Fact]

@@ -239,6 +239,9 @@ namespace IXVEVO.Tests
             List<WatchedApp> apps = SmartHealthEngine.MapDSPayloadToManifest(Payload("Techpulse", "Techpulse"), ConfigManager.GetInstance().ManifestObject, true);
 
             Assert.Equal(new[] { "TechPulseClient" }, apps.Select(a => a.ClientAppName));
+            // The entitlement list of two items: every name and entitlement separate.
+            var two = DeviceULRResponsePayload.Deserialize(JsonConvert.SerializeObject(new { service_map_data = new[] { new { service_name = "Smart Support", service_jwt_token = Token("Smart Support") }, new { service_name = "Techpulse", service_jwt_token = Token("Techpulse", "ProtectTrace") } } }));
+            Assert.Equal("Smart Support;Techpulse;ProtectTrace;", Call(new SmartHealthEngine(), "ParseServiceEntitlements", two));
             Assert.Equal("tminstaller", apps[0].Installer.Name);
             Assert.Equal(2, apps[0].Installer.Token.Split('.').Length - 1);
             // Persisting: the client's file is missing, so the installer is run to repair the app;

@@ -1,5 +1,6 @@
 using IXVEVO.SmartHealth.ConfigManifest;
 using IXVEVO.SmartHealthLib.Http;
+using IXVEVO.SmartHealthLib.Utils;
 using IXVEVO.Watcher;
 using Newtonsoft.Json.Linq;
 using System;
@@ -79,8 +80,8 @@ namespace IXVEVO.SmartHealthLib
 
         /// <summary>
         /// Loads the local configuration if none is loaded, then, when the update timing allows,
-        /// downloads the latest one; a configuration that loads is saved as the local file and the
-        /// next allowed time is recorded.
+        /// downloads the latest one; a configuration whose signature verifies and that loads is
+        /// saved as the local file and the next allowed time is recorded.
         /// </summary>
         public void LoadDataWithUpdateIfAvailable()
         {
@@ -99,6 +100,10 @@ namespace IXVEVO.SmartHealthLib
                 using (StreamReader reader = new StreamReader(stream))
                 {
                     text = reader.ReadToEnd();
+                }
+                if (!new SignatureManager("", SignatureManager.TACLIENT_PUBLIC_KEY).VerifySignedJson(JObject.Parse(text)))
+                {
+                    throw new InvalidDataException("refused, its signature does not verify");
                 }
                 Load(text);
                 Directory.CreateDirectory(Constants.SmartHealthTempPath);

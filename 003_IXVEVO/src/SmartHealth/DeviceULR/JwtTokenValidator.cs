@@ -1,6 +1,7 @@
 using log4net;
 using Newtonsoft.Json;
 using System;
+using System.Linq;
 using System.Text;
 
 namespace IXVEVO.SmartHealth.DeviceULR
@@ -21,12 +22,12 @@ namespace IXVEVO.SmartHealth.DeviceULR
         }
 
         /// <summary>
-        /// The token's entitlements joined with ';', or an empty string when it cannot be read.
+        /// The token's entitlements, each followed by ';', or an empty string when it cannot be read.
         /// </summary>
         public string DecodeEntitlements()
         {
             JwtTokenPayload payload = Decode();
-            return payload?.ServiceName == null ? string.Empty : string.Join(";", payload.ServiceName);
+            return payload?.ServiceName == null ? string.Empty : string.Concat(payload.ServiceName.Select(e => e + ";"));
         }
 
         public bool ValidateToken(out JwtTokenPayload payload)

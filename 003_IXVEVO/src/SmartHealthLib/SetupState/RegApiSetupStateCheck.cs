@@ -29,7 +29,12 @@ namespace IXVEVO.SmartHealthLib.SetupState
             {
                 // A missing key makes OpenSubKey return null and throws here. An unknown value
                 // makes Enum.Parse throw. Both cases end as UNKNOWN.
-                var value = (string) Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SubKeyPath).GetValue(RegValueName);
+                string value;
+                // Closed after reading, so the next check reads what has been written since.
+                using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SubKeyPath))
+                {
+                    value = (string) key.GetValue(RegValueName);
+                }
                 regState = (WindowsSetupState) Enum.Parse(typeof (WindowsSetupState), value);
 
                 bool isOOBEComplete = false;

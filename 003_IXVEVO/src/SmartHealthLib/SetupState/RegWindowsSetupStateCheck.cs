@@ -24,7 +24,12 @@ namespace IXVEVO.SmartHealthLib.SetupState
             {
                 // A missing key or a value that is not a member name throws, and the state is set
                 // to UNKNOWN.
-                var value = (string) Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SubKeyPath).GetValue(RegValueName);
+                string value;
+                // Closed after reading, so the next check reads what has been written since.
+                using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SubKeyPath))
+                {
+                    value = (string) key.GetValue(RegValueName);
+                }
                 SetupState = (WindowsSetupState) Enum.Parse(typeof (WindowsSetupState), value);
 
             }
