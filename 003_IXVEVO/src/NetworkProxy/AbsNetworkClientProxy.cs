@@ -728,8 +728,8 @@ namespace IXVEVO.NetworkProxy
         /// <summary>
         /// useProxy = false turns proxy use off on the handler, which makes the send go direct.
         /// With true, the handler is given the proxy that WebProxyRequestHelper has just set. A
-        /// fresh HttpClient and handler are made and disposed for every send. The blocking .Result rethrows failures
-        /// wrapped in AggregateException.
+        /// fresh HttpClient and handler are made and disposed for every send. The blocking .Result
+        /// rethrows failures wrapped in AggregateException.
         /// </summary>
         private HttpResponseMessage ProcessHttpRequest(HttpRequestMessage requestMessage,
           HttpContent requestContent, string endpoint, bool useProxy)
