@@ -279,7 +279,6 @@ public static class TroubleshooterPopupToast
 				string url = $"https://www.vendor-service.example/software";
 				var proc = new Process { StartInfo = { FileName = url, UseShellExecute = true } };
 				proc.Start();
-				proc.WaitForExit();
 				using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
 				{
 					// The reappear timestamp is removed again when falling back to the browser, so
@@ -441,7 +440,6 @@ public static class TroubleshooterPopupToast
 			// Shell execution lets the URL open in the default browser.
 			var proc = new Process { StartInfo = { FileName = url, UseShellExecute = true } };
 			proc.Start();
-			proc.WaitForExit();
 		}
 		catch
 		{ }
@@ -577,7 +575,6 @@ public static class TroubleshooterPopupToast
 		{
 			var proc = new Process { StartInfo = { FileName = url, UseShellExecute = true } };
 			proc.Start();
-			proc.WaitForExit();
 		}
 		finally
 		{
