@@ -86,6 +86,9 @@ namespace IXVEVO.Notifications.Library
         [DllImport("kernel32.dll")]
         private static extern IntPtr LocalFree(IntPtr hMem);
 
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr hObject);
+
 
         internal string GetLoggedOnUser()
         {
@@ -101,13 +104,13 @@ namespace IXVEVO.Notifications.Library
             uint strLen;
             // strLen counts the terminating null, so a value of 1 or less means the name is empty.
             if (WTSQuerySessionInformation(WTS_CURRENT_SERVER_HANDLE, sessionId, WTS_INFO_CLASS.WTSUserName,
-                out buffer, out strLen) && strLen > 1)
+                out buffer, out strLen))
             {
                 string sessionUsername = Marshal.PtrToStringAnsi(buffer);
                 // The buffer belongs to WTS and must be freed with WTSFreeMemory once the string
                 // has been copied out.
                 WTSFreeMemory(buffer);
-                if (!string.IsNullOrEmpty(sessionUsername))
+                if (strLen > 1 && !string.IsNullOrEmpty(sessionUsername))
                 {
                     return sessionUsername;
                 }
@@ -127,7 +130,14 @@ namespace IXVEVO.Notifications.Library
             bool bResult = WTSQueryUserToken(GetActiveSessionId(), out hToken);
             if (bResult)
             {
-                return GetSid(hToken);
+                try
+                {
+                    return GetSid(hToken);
+                }
+                finally
+                {
+                    CloseHandle(hToken);
+                }
             }
             else
             {
