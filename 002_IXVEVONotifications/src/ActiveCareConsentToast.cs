@@ -294,7 +294,7 @@ namespace IXVEVO.Notifications
             using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
             {
                 regkey.SetValue("ActiveCareConsentState", ActiveCare.Constants.ConsentState.Accepted);
-                EventLog.WriteEntry("Application", "Wrote user accepted response successfuly.", EventLogEntryType.Error);
+                EventLog.WriteEntry("Application", "Wrote user accepted response successfuly.", EventLogEntryType.Information);
             }
             // The confirmation toast is shown under the same tag, so it replaces the consent
             // toast.
@@ -357,7 +357,7 @@ namespace IXVEVO.Notifications
                     using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
                     {
                         regkey.SetValue("ActiveCareConsentState", ActiveCare.Constants.ConsentState.Rejected);
-                        EventLog.WriteEntry("Application", "Wrote user rejected response successfuly.", EventLogEntryType.Error);
+                        EventLog.WriteEntry("Application", "Wrote user rejected response successfuly.", EventLogEntryType.Information);
                     }
                 }
                 else
@@ -373,7 +373,7 @@ namespace IXVEVO.Notifications
                         // SetValue stores them as their string forms.
                         regkey.SetValue("ActiveCareTimeSnoozed", DateTime.Now);
                         regkey.SetValue("ActiveCareSnoozeDuration", t);
-                        EventLog.WriteEntry("Application", "Wrote user snooze response successfuly.", EventLogEntryType.Error);
+                        EventLog.WriteEntry("Application", "Wrote user snooze response successfuly.", EventLogEntryType.Information);
                     }
                 } 
             } 

@@ -252,7 +252,7 @@ public static class TroubleshooterPopupToast
 		using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
 		{
 			userKey.SetValue("TroubleshooterPopupConsentState", Library.TroubleshooterPopup.Constants.ConsentState.Accepted);
-			EventLog.WriteEntry("Application", "Wrote user accepted response successfuly.", EventLogEntryType.Error);
+			EventLog.WriteEntry("Application", "Wrote user accepted response successfuly.", EventLogEntryType.Information);
 		}
 		ShowConfirmationNotif();
 
@@ -516,7 +516,7 @@ public static class TroubleshooterPopupToast
 				using (RegistryKey policyKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Policies\\IXVEVO\\Notifications\\ServicesScan\\Consent", true))
 				{
 					policyKey.SetValue("TroubleshooterPopupConsentState", Library.TroubleshooterPopup.Constants.ConsentState.Rejected);
-					EventLog.WriteEntry("Application", "Wrote user rejected response successfuly.", EventLogEntryType.Error);
+					EventLog.WriteEntry("Application", "Wrote user rejected response successfuly.", EventLogEntryType.Information);
 				}
 			}
 			else
