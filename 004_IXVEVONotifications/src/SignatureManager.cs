@@ -78,7 +78,8 @@ namespace IXVEVO.Notifications
             rsaCsp.ExportParameters(false);
             byte[] signatureBytes = Convert.FromBase64String(Signature);
             byte[] contentBytes = Encoding.Unicode.GetBytes(Content);
-            return (rsaCsp.VerifyData(contentBytes, new SHA512CryptoServiceProvider(), signatureBytes));
+            using SHA512CryptoServiceProvider sha512 = new SHA512CryptoServiceProvider();
+            return (rsaCsp.VerifyData(contentBytes, sha512, signatureBytes));
         }
 
         /// <summary>
@@ -94,7 +95,8 @@ namespace IXVEVO.Notifications
             rsaCsp.ExportParameters(false);
             byte[] signatureBytes = Convert.FromBase64String(signature);
             byte[] contentBytes = Encoding.Unicode.GetBytes(content);
-            return (rsaCsp.VerifyData(contentBytes, new SHA512CryptoServiceProvider(), signatureBytes));
+            using SHA512CryptoServiceProvider sha512 = new SHA512CryptoServiceProvider();
+            return (rsaCsp.VerifyData(contentBytes, sha512, signatureBytes));
         }
     }
 }

@@ -78,14 +78,17 @@ namespace IXVEVO.Notifications.Library
         {
             try
             {
-                // Keys are removed before the app runs with "-u".
-                RemoveAumidKeys("IXVEVO.Notifications");
                 return ToastNotification.Run("-u");
             }
             catch (Exception e)
             {
                 LOG.Error("Error while running Notification uninstaller: " + e.Message);
                 throw;
+            }
+            finally
+            {
+                // Keys are removed after the app has run with "-u", as Run sets them again.
+                RemoveAumidKeys("IXVEVO.Notifications");
             }
         }
 
@@ -233,7 +236,8 @@ namespace IXVEVO.Notifications.Library
                 {
                     hkey2.Close(); // Attempt to close the key just in case it is being used.
                 }
-                Registry.LocalMachine.DeleteSubKey(@"Software\Classes\AppUserModelId\" + aumid);
+                // Deleting through the merged HKCR view may already have removed the HKLM key.
+                Registry.LocalMachine.DeleteSubKey(@"Software\Classes\AppUserModelId\" + aumid, false);
                 return true;
             }
             catch
