@@ -18,8 +18,8 @@ namespace IXVEVO.SmartHealth.Helpers
 
         public static readonly AssemblySignatureAuthentication Instance = new AssemblySignatureAuthentication();
 
-        const int WTD_UI_NONE = 2, WTD_CHOICE_FILE = 1, WTD_REVOKE_NONE = 0, WTD_STATEACTION_IGNORE = 0x00000000, WTD_STATEACTION_VERIFY = 0x00000001, WTD_STATEACTION_CLOSE = 0x00000002;
-        const int WTD_REVOCATION_CHECK_NONE = 0x00000010, WTD_UICONTEXT_EXECUTE = 0x00000000;
+        const int WTD_UI_NONE = 2, WTD_CHOICE_FILE = 1, WTD_REVOKE_NONE = 0, WTD_REVOKE_WHOLECHAIN = 0x00000001, WTD_STATEACTION_IGNORE = 0x00000000, WTD_STATEACTION_VERIFY = 0x00000001, WTD_STATEACTION_CLOSE = 0x00000002;
+        const int WTD_REVOCATION_CHECK_NONE = 0x00000010, WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT = 0x00000080, WTD_UICONTEXT_EXECUTE = 0x00000000;
         const int WSS_VERIFY_SPECIFIC = 0x00000001, WSS_GET_SECONDARY_SIG_COUNT = 0x00000002, WTD_CHOICE_CATALOG = 2;
         readonly IntPtr hWind = new IntPtr(-1);
         readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 = new Guid("{00AAC56B-CD44-11d0-8CC2-00C04FC295EE}");
@@ -48,8 +48,8 @@ namespace IXVEVO.SmartHealth.Helpers
         }
 
         /// <summary>
-        /// Revocation checking is turned off both by fdwRevocationChecks and by dwProvFlags, and no
-        /// UI is shown.
+        /// Revocation is checked for the whole chain but its root, so a revoked signer fails, and
+        /// no UI is shown.
         /// </summary>
         private NativeMethods.WINTRUST_DATA WinTrustData(IntPtr ptrFile)
         {
@@ -59,13 +59,13 @@ namespace IXVEVO.SmartHealth.Helpers
                 pPolicyCallbackData = IntPtr.Zero,
                 pSIPClientData = IntPtr.Zero,
                 dwUIChoice = WTD_UI_NONE,
-                fdwRevocationChecks = WTD_REVOKE_NONE,
+                fdwRevocationChecks = WTD_REVOKE_WHOLECHAIN,
                 dwUnionChoice = WTD_CHOICE_FILE,
                 pFile = ptrFile,     // pointer to WinTrustFileInfo
                 dwStateAction = WTD_STATEACTION_IGNORE,
                 hWVTStateData = IntPtr.Zero,
                 pwszURLReference = IntPtr.Zero,
-                dwProvFlags = WTD_REVOCATION_CHECK_NONE,
+                dwProvFlags = WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT,
                 dwUIContext = WTD_UICONTEXT_EXECUTE,
                 pSignatureSettings = IntPtr.Zero
             };

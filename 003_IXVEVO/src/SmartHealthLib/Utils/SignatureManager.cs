@@ -148,8 +148,9 @@ namespace IXVEVO.SmartHealthLib.Utils
                         return false;
                     }
 
-                    // Passing null skips revocation checking entirely.
-                    return SignatureManager.VerifyCertificate(certificate, null);
+                    // The certificate says nothing of the content: the file's own signature must
+                    // verify too. Passing null skips revocation checking entirely.
+                    return NativeMethods.ValidateSignedFile(file.FullName, out _) && SignatureManager.VerifyCertificate(certificate, null);
                 }
                 else
                 {
@@ -241,8 +242,8 @@ namespace IXVEVO.SmartHealthLib.Utils
             }
 
             {
-                // do the second off line variant only
-                if (online != null && online.Value)
+                // an online pass must hold offline too; an online failure stands
+                if (isTrusted && online != null && online.Value)
                 {
                     isTrusted = VerifyCertificate(certificate, false);
                 }
