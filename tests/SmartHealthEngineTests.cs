@@ -288,6 +288,20 @@ namespace IXVEVO.Tests
             Assert.Equal(-1, app.Installer.LastRunExitCode);
         }
 
+        [Fact]
+        public void AServiceWithNoInstallerAppLeavesTheNextServiceItsInstaller()
+        {
+            LoadConfiguration();
+            cloud.Respond = ctx => Loopback.Send(ctx, "MZ unsigned installer");
+            // "Smart Support" has no app in the manifest; "Techpulse" has the one tminstaller installs.
+            var two = DeviceULRResponsePayload.Deserialize(JsonConvert.SerializeObject(new { service_map_data = new[] { new { service_name = "Smart Support", service_jwt_token = Token("Smart Support") }, new { service_name = "Techpulse", service_jwt_token = Token("Techpulse") } } }));
+
+            SmartHealthEngine.SendNewEntitlements(two);
+
+            // The missing installer is fetched for Techpulse (and refused, unsigned).
+            Assert.Single(cloud.Requests, r => r.Item1 == "/tminstaller.exe");
+        }
+
         [Theory]
         [InlineData(null, true)]
         [InlineData("DisabledByPolicy", false)]

@@ -1090,9 +1090,12 @@ namespace IXVEVO.SmartHealth
 
             
 
+            // The loop keeps the token it started with: a restart replaces the field while a
+            // query of this loop may still be pending.
+            CancellationToken loopToken = cancellationToken;
             while (true)
             {
-                if (cancellationToken.IsCancellationRequested)
+                if (loopToken.IsCancellationRequested)
                 {
                     LOG.Debug("Cancellation was requested. Stopping discovery service query task.");
                     return;
@@ -1504,9 +1507,12 @@ namespace IXVEVO.SmartHealth
 
                             LoadedApp.Installer = updatedTAInstaller;
                         }
-                        // LoadedApp is dereferenced even when no app with the tminstaller
-                        // installer was found. The NullReferenceException then ends all processing
-                        // in the outer catch, which only logs.
+                        // With no app installed by tminstaller there is no installer to send this
+                        // service's token to; the next service is still processed.
+                        if (LoadedApp == null)
+                        {
+                            continue;
+                        }
                         bool updated = LoadedApp.Installer.InstallerIsValidAndPresent();
                         SetTelemetryStatus("ValidTAIPresent", updated);
 
@@ -1548,7 +1554,7 @@ namespace IXVEVO.SmartHealth
                                 AllowedDomainList = string.Join(", ", jwt.Config.AllowedDomains);
                                 TenantId = jwt.TenantId;
                                 ServicePlans = jwt.ServiceName?.ToList();
-                                ServicePlans.ForEach(lst =>
+                                ServicePlans?.ForEach(lst =>
                                 {
                                     LOG.Info($"[Notifs] {lst}");
                                 });
