@@ -169,6 +169,7 @@ namespace IXVEVO.SmartHealthLib.Http
 
                                     LOG.Info($"Download HTTP response : {httpResponse.StatusCode}");
                                     httpResponse.Dispose();
+                                    httpResponse = null;
                                 }
 
                                 // Throwing here moves a non-200 answer into the catch, so every
@@ -298,6 +299,7 @@ namespace IXVEVO.SmartHealthLib.Http
 
                                                     LOG.Info($"Download HTTP response : {httpResponse.StatusCode}");
                                                     httpResponse.Dispose();
+                                                    httpResponse = null;
                                                 }
 
                                                 // The WebException thrown here is swallowed by the
@@ -358,6 +360,7 @@ namespace IXVEVO.SmartHealthLib.Http
 
                                             LOG.Info($"Download HTTP response : {httpResponse.StatusCode}");
                                             httpResponse.Dispose();
+                                            httpResponse = null;
                                         }
 
                                         if (httpResponseStream == null)
@@ -388,8 +391,8 @@ namespace IXVEVO.SmartHealthLib.Http
 
                 }
 
-                // Only reached after every proxy entry failed; a 200 left in httpResponse is still
-                // used, and anything else is disposed before going direct.
+                // Reached after the proxy entries are tried; a 200 left in httpResponse is used.
+                // Other answers were disposed and cleared, so the request then goes direct.
                 if (httpResponse != null)
                 {
                     if (httpResponse.StatusCode == HttpStatusCode.OK)
@@ -531,6 +534,7 @@ namespace IXVEVO.SmartHealthLib.Http
                                             retryUserApprovedProxyAuth = Proxy.CheckValidNTLMAuthProxyProtocol(httpResponse);
                                             LogWrapper.WriteLog(string.Format("HttpWebResponse =  {0}", httpResponse.StatusCode));
                                             httpResponse.Dispose();
+                                            response = null;
                                         }
                                     }
                                     catch (WebException wex)
@@ -639,6 +643,7 @@ namespace IXVEVO.SmartHealthLib.Http
                                                             }
                                                             LogWrapper.WriteLog(string.Format("HttpWebResponse =  {0}", httpResponse.StatusCode));
                                                             httpResponse.Dispose();
+                                                            response = null;
                                                         }
                                                     }
                                                 }
@@ -674,6 +679,7 @@ namespace IXVEVO.SmartHealthLib.Http
                                                     }
                                                     LogWrapper.WriteLog(string.Format("HttpWebResponse =  {0}", httpResponse.StatusCode));
                                                     httpResponse.Dispose();
+                                                    response = null;
                                                 }
                                             }
                                             catch (WebException wex)
@@ -703,8 +709,8 @@ namespace IXVEVO.SmartHealthLib.Http
 
                     }
 
-                    // After a non-200 the stored response has already been disposed once; this
-                    // second Dispose is harmless.
+                    // A non-200 was disposed and cleared where it was received, so a response left
+                    // here is a 200; without one the request goes direct.
                     if (response != null)
                     {
                         if (((HttpWebResponse)response).StatusCode == HttpStatusCode.OK)
