@@ -33,6 +33,7 @@ namespace IXVEVO.Tests
         [Theory]
         [InlineData("https://usdevms.fleetportal.example", "dev")]
         [InlineData("https://eustagingms.fleetportal.example", "staging")]
+        [InlineData("https://eustaging.fleetportal.example", "staging")]
         [InlineData("https://eu.fleetportal.example", "production")]
         [InlineData("https://elsewhere.example", "")]
         public void DiscoveryBaseComesFromTheServerUrl(string server, string environment)

@@ -230,7 +230,7 @@ namespace IXVEVO.SmartHealth.Enrollment
                     return DeviceULRCheck.DEV_BASE_SERVER;
                 }
                 else if (strUrl.Contains("usstagingms") || strUrl.Contains("eustagingms") ||
-                         strUrl.Contains("usstaging") || strUrl.Contains("usstaging"))
+                         strUrl.Contains("usstaging") || strUrl.Contains("eustaging"))
                 {
                     return DeviceULRCheck.STAGING_BASE_SERVER;
                 }
