@@ -83,6 +83,19 @@ namespace IXVEVO.Tests
         }
 
         [Fact]
+        public void ConsentMissingAChoiceDoesNotAcceptIt()
+        {
+            var consent = IXVEVO.Analytics.Consent.ConsentObject.FromJson("{\"processing_permissions\":{\"support\":\"Rejected\"}}");
+            Assert.False(consent.ProcessingPermissions.ProcessData());
+        }
+
+        [Fact]
+        public void FileTransportIsRefused()
+        {
+            Assert.Throws<ArgumentException>(() => new AnalyticsSession("FileApp", "1.0", DataEmitterType.File).GetConsent(out _));
+        }
+
+        [Fact]
         public void NamedPipeTransportWithNoAdapterIsNotRunning()
         {
             var session = new AnalyticsSession("PipeApp", "1.0", DataEmitterType.NamedPipe);
@@ -117,6 +130,18 @@ namespace IXVEVO.Tests
             Assert.Equal(AnalyticsResult.DataUploadError, session.SendEvents());
             Assert.EndsWith("_3.json", Assert.Single(Directory.GetFiles(failed)));
             WebServer.Start();
+            // Offline (the Windows-API stand-in's "work offline" state), the events are kept too.
+            Environment.SetEnvironmentVariable("WININET_OFFLINE", "1");
+            try
+            {
+                session.CollectEvent(new TestEventDataClass { Text = "no net" });
+                Assert.Equal(AnalyticsResult.DataUploadError, session.SendEvents());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("WININET_OFFLINE", null);
+            }
+            Assert.EndsWith("_4.json", Assert.Single(Directory.GetFiles(failed)));
 
             WebServer.Status = 200;
             session.CollectEvent(new TestEventDataClass { Text = "next" });
@@ -125,7 +150,40 @@ namespace IXVEVO.Tests
             var texts = SentTexts(WebServer.Bodies.Last());
             Assert.Contains("lost one", texts);
             Assert.Contains("offline", texts);
+            Assert.Contains("no net", texts);
             Assert.Contains("next", texts);
+        }
+
+        [Fact]
+        public void WebConsentRecordIsUtcAndAnUnwritableOneIsAnError()
+        {
+            var session = WebSession(DataEmitterType.Web);
+            var record = ConsentRecordHelper.GetPath(WebApp);
+            File.Delete(record);
+            // A folder where the record goes: it cannot be written.
+            Directory.CreateDirectory(record);
+            try
+            {
+                Assert.Equal(AnalyticsResult.GenericError, session.GetConsent(out _));
+            }
+            finally
+            {
+                Directory.Delete(record);
+            }
+
+            // Written on a machine east of UTC, the record still holds the UTC time its "Z" says.
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                Assert.Equal(AnalyticsResult.Success, session.GetConsent(out var consent));
+                Assert.InRange(consent.Timestamp, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", null);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]
@@ -155,7 +213,7 @@ namespace IXVEVO.Tests
                 if (Directory.Exists(folder)) Directory.Delete(folder, true);
                 var config = new JObject
                 {
-                    ["transfer"] = new JObject { ["kinesisOpenURL"] = WebServer.Url, ["maxFailedFileRetry"] = 4 },
+                    ["transfer"] = new JObject { ["kinesisOpenURL"] = WebServer.Url, ["maxFailedFileRetry"] = 5 },
                     ["providers"] = new JObject { ["HPApps"] = new JObject { ["configs"] = new JArray(WebApp + ",9.1,0") } }
                 };
                 new EncodedFileSystem(Path.Combine(folder, "telemetry", "config.json")).CreateOrUpdate(config.ToString());

@@ -47,6 +47,16 @@ namespace IXVEVO.Analytics.Consent
 
     public ProcessingPermissionValue ProductEnhancement = ProcessingPermissionValue.Unknown;
 
+    /// <summary>
+    /// Deserializing runs no constructor or initializer, so a choice missing from the JSON would
+    /// stay 0 (Accepted); it starts as Unknown here instead.
+    /// </summary>
+    [OnDeserializing]
+    private void OnDeserializing(StreamingContext context)
+    {
+      Marketing = Support = ProductEnhancement = ProcessingPermissionValue.Unknown;
+    }
+
     public string ToJson()
     {
       var stream = new MemoryStream();

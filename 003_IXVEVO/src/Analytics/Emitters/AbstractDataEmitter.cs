@@ -10,7 +10,7 @@ namespace IXVEVO.Analytics.Emitters
     /// <summary>
     /// Base for emitters that talk to the telemetry service through Open, Send and Close. Every
     /// public operation runs inside a Channel, so the connect handshake always comes before the
-    /// payload and Close runs only if that handshake succeeded.
+    /// payload and Close runs whenever the open succeeded.
     /// </summary>
     internal abstract class AbstractDataEmitter : IEmitter, IEmitterAnalytics, IXVEVO.Analytics.Consent.IEmitterConsent
     {
@@ -306,6 +306,11 @@ namespace IXVEVO.Analytics.Emitters
             if (result.Success())
             {
                 result = SendConnect(appName);
+                // The channel closes only a connected emitter, so a refused connect closes here.
+                if (!result.Success())
+                {
+                    Close();
+                }
             }
             return result;
         }

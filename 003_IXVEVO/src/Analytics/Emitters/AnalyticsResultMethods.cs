@@ -68,8 +68,8 @@ namespace IXVEVO.Analytics.Emitters
 
         /// <summary>
         /// Returns the text between "ErrorCode :" and the next double quote, with leading spaces
-        /// trimmed; for example "ErrorCode : FOO_ERR\"" gives "FOO_ERR". Substring throws if no
-        /// quote follows the marker.
+        /// trimmed; for example "ErrorCode : FOO_ERR\"" gives "FOO_ERR". With no quote after the
+        /// marker it is empty.
         /// </summary>
         private static string ParseErrorCode(string pMessage)
         {
@@ -78,7 +78,7 @@ namespace IXVEVO.Analytics.Emitters
             if (pMessage.Contains("ErrorCode :"))
             {
                 string[] messages = pMessage.Split(new[] { "ErrorCode :" }, StringSplitOptions.None);
-                if (messages != null && messages.Length > 1)
+                if (messages != null && messages.Length > 1 && messages[1].Contains("\""))
                 {
                     statusCode = messages[1].Substring(0, messages[1].IndexOf("\"")).TrimStart();
                 }

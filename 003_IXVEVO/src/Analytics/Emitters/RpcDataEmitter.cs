@@ -25,7 +25,7 @@ namespace IXVEVO.Analytics.Emitters
         public string RpcEndpointName
         {
             get { return _rpcEndpointName; }
-            set { _rpcEndpointName = value; }
+            set { _rpcEndpointName = value; _rpcClient = RpcClient.GetClientForEndpoint(value); }
         }
 
         #region IEmitter

@@ -98,7 +98,19 @@ namespace IXVEVO.Analytics.Emitters
 
             FileSystemHelper file = null;
             AnalyticsResult result;
-            KinesisPutRecordResponse response = PutRecord(CreateKinesisPutRecordRequest(payloads));
+            KinesisPutRecordResponse response;
+            try
+            {
+                response = PutRecord(CreateKinesisPutRecordRequest(payloads));
+            }
+            catch (Exception ex)
+            {
+                // The failed files read into the payload are deleted already, so a request that
+                // cannot be made or sent (offline, no consent record) is a failed upload that
+                // keeps them.
+                LOG.Error(string.Format("Error in WebDataEmitter::SendEvents()'.Exception :: '{0}'", ex));
+                response = new KinesisPutRecordResponse();
+            }
             // A 200 alone is not taken as success; the response must also carry a sequence number
             // and shard id.
             if (response.HttpStatusCode == HttpStatusCode.OK &&
@@ -149,7 +161,7 @@ namespace IXVEVO.Analytics.Emitters
         #region Consent handling
         /// <summary>
         /// Creates a default consent file on first use and then reads it back through a recursive
-        /// call. The recursion ends only if the write makes the file exist.
+        /// call. A consent file that cannot be written gives GenericError.
         /// </summary>
         public AnalyticsResult GetConsent(out string ConsentObjectString)
         {
@@ -163,6 +175,11 @@ namespace IXVEVO.Analytics.Emitters
             else //generate the consent file
             {
                 WriteConsentObject(appName, new ProcessingPermissions());
+                if (!file.Exists())
+                {
+                    ConsentObjectString = string.Empty;
+                    return AnalyticsResult.GenericError;
+                }
                 return GetConsent(out ConsentObjectString);
             }
         }
@@ -216,8 +233,8 @@ namespace IXVEVO.Analytics.Emitters
         {
             JObject consentObject = new JObject();
             consentObject["device_serial_number"] = UnitHeader.GetSerialNumber(appName);
-            // The local time is written even though the format ends in a literal Z.
-            consentObject["timestamp"] = DateTime.Now.ToString(ConsentObject.DateTimeFormatString);
+            // The format ends in a literal Z, so the time written is UTC.
+            consentObject["timestamp"] = DateTime.UtcNow.ToString(ConsentObject.DateTimeFormatString);
             consentObject["country_code"] = UnitHeader.GetCountryCode();
             consentObject["process_data"] = permissions.ProcessData();
             consentObject["managed"] = false;
@@ -251,8 +268,8 @@ namespace IXVEVO.Analytics.Emitters
 
         #region web functions
         /// <summary>
-        /// Every payload is tied to the current consent record; without one, sending aborts with
-        /// ConsentLinkException.
+        /// Every payload is tied to the current consent record; without one, this throws
+        /// ConsentLinkException and the send counts as failed.
         /// </summary>
         private KinesisPutRecordRequest CreateKinesisPutRecordRequest(string pMessage)
         {

@@ -83,11 +83,10 @@ namespace IXVEVO.Analytics.Session
                 case DataEmitterType.Auto:
                     this.dataEmitter = new AutoDataEmitter(appSession);
                     break;
-                // No emitter is created here, so dataEmitter stays null and any later send,
-                // registration or consent call fails inside its try blocks or throws from the
-                // consent methods.
+                // There is no emitter for this type, so it is refused here rather than leaving
+                // dataEmitter null for every later send, registration or consent call.
                 case DataEmitterType.File:
-                    break;
+                    throw new ArgumentException("No emitter for the File type");
                 default:
                     this.dataEmitter = new ConsoleDataEmitter(appSession);
                     break;
@@ -187,18 +186,17 @@ namespace IXVEVO.Analytics.Session
                     DataClassValidators.ValidateMetaData(dataClass);
                     try
                     {
-                         // A type without a usable parameterless constructor is silently left out,
-                         // and the rest of the list is still registered.
+                         // A type without a usable parameterless constructor rejects the whole
+                         // list, as an invalid type does, rather than being left out silently.
                          dataClassObjectList.Add((BaseDataClass)Activator.CreateInstance(dataClass));
                     }
                     catch
                     {
-                        // ignore.  
+                        return AnalyticsResult.ArgumentError;
                     }
                 }
 
-                // An empty list, for example from an empty input or from all types failing
-                // construction, is still passed to the emitter.
+                // An empty list, for example from an empty input, is still passed to the emitter.
                 result = dataEmitter.SendRegistration(dataClassObjectList);
                 LOG.Info($"Register Dataclass result: {result}");
             }
