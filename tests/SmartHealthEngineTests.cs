@@ -152,7 +152,8 @@ namespace IXVEVO.Tests
                         Apps = new[] { new { Name = "TechPulseClient", AppInstaller = "tminstaller", FileList = new[] { File("client.exe", "client") } } },
                         AppInstallers = new[] { new { Name = "tminstaller", DownloadURL = cloud.Url + "tminstaller.exe", FileInfo = File("tminstaller.exe", "installer"), CommandParams = "--silent" } },
                         OneShotEntitlements = new[] { new { EntitlementName = "OneShotX", IncludedOneShotApps = new[] { new { Name = "OneShotTool", AddToken = true } } } },
-                        OneShotApps = new[] { new { Name = "OneShotTool", DownloadURL = cloud.Url + "oneshot.exe", FileInfo = File("oneshot.exe", "oneshot"), CommandParams = "" } }
+                        OneShotApps = new[] { new { Name = "OneShotTool", DownloadURL = cloud.Url + "oneshot.exe", FileInfo = File("oneshot.exe", "oneshot"), CommandParams = "",
+                            AdditionalDownloadsV2 = new[] { new { Name = "OneShotLanguage", DownloadURL = cloud.Url + "files/en", FileInfo = File("oneshot-en.dll", "oneshot") } } } }
                     }
                 }
             };
@@ -255,17 +256,12 @@ namespace IXVEVO.Tests
             Assert.True(File.Exists(staged));
             Assert.False(File.Exists(installed));
 
-            // A watched file that is deleted breaks the app: the installer is asked again. (No file
-            // is signed on this host, so the watch is started as StartMonitoring does for a
-            // compliant file.)
+            // The file that was missing at the start is watched too: once it is created (unsigned
+            // here) and deleted again, the app is broken and the installer is asked again.
             string client = Path.Combine(work, "client", "client.exe");
             File.WriteAllText(client, "client");
-            var wrapper = new FileSystemWatcherWrapper(new FileSystemWatcher(Path.GetDirectoryName(client), "client.exe"));
-            var item = new FileItem(wrapper, "IXVEVO Inc.") { ClientApp = apps[0] };
-            wrapper.StartWatching();
             File.Delete(client);
             Assert.True(cloud.WaitFor("/tminstaller.exe", 2));
-            wrapper.StopWatching();
         }
 
         [Fact]
@@ -284,8 +280,26 @@ namespace IXVEVO.Tests
             Assert.True(app.Installer.AddToken);
             Assert.Single(cloud.Requests, r => r.Item1 == "/oneshot.exe");
             Assert.True(File.Exists(staged));
-            Assert.False(File.Exists(Path.Combine(work, "oneshot", "oneshot.exe")));
+            // Neither the installer nor its extra download (named otherwise than its URL) is put in place.
+            Assert.Single(cloud.Requests, r => r.Item1 == "/files/en");
+            Assert.Empty(Directory.GetFiles(Path.Combine(work, "oneshot")));
             Assert.Equal(-1, app.Installer.LastRunExitCode);
+        }
+
+        [Fact]
+        public void AnInstalledMsiIsCheckedForANewerVersionThenDownloaded()
+        {
+            cloud.Respond = ctx => Loopback.Send(ctx, "unsigned msi", "2.0.0.0");
+            string folder = Path.Combine(work, "msi");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "tool.msi"), "msi");
+            var installer = new Installer { Name = "MsiTool", DownloadURL = cloud.Url + "tool.msi", FileName = "tool.msi", Folder = folder, Publisher = "IXVEVO Inc." };
+
+            // An MSI has no file version: the check and the download both ask the server (the
+            // unsigned download is then refused).
+            Assert.False(installer.InstallApp());
+            Assert.Equal(2, cloud.Requests.Count(r => r.Item1 == "/tool.msi"));
+            File.Delete(Path.Combine(DataDir, "FileDownload", "tool.msi"));
         }
 
         [Theory]

@@ -178,9 +178,11 @@ namespace IXVEVO.Tests
         {
             WriteDevice(manufacturer: "Other Computers Inc.");
 
-            var (exit, _) = Exe("-a install -c AllowSupport");
+            var (exit, output) = Exe("-a install -c AllowSupport");
 
             Assert.Equal(InstallFailure, exit);
+            Assert.Contains("only compatible with HP devices", output);
+            Assert.DoesNotContain("Attempting to start", output);
             Assert.Null(RegValue(@"SYSTEM\CurrentControlSet\Services\daltador", "ImagePath"));
             Assert.False(File.Exists(Path.Combine(InstallDir, "hptpsmarthealth.exe")));
         }

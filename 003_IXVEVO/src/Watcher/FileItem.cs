@@ -129,6 +129,8 @@ namespace IXVEVO.Watcher
             else
             {
                 this.ComplianceStatus = MonitoredItemStatus.NonCompliant;
+                // The file is watched as well, so its later creation or repair is reported.
+                Watcher.StartWatching();
                 // ClientApp must already be set, since an initial failure is reported here rather
                 // than by watcher events.
                 ClientApp.ItemIsNonCompliant(new Incident(INCIDENT_TYPE.UNKNOWN_INCIDENT, FileName));

@@ -47,9 +47,8 @@ namespace IXVEVO.Watcher
                 watcher.Deleted += Deleted;
                 watcher.Changed += Changed;
                 watcher.Created += Created;
+                watcher.Renamed += Renamed;
 
-                // Renamed is never forwarded to the watcher, so subscribers to the Renamed event
-                // receive no notifications.
                 watcher.NotifyFilter = (NotifyFilters.FileName | NotifyFilters.Attributes | NotifyFilters.LastWrite | NotifyFilters.CreationTime | NotifyFilters.Security);
 
                 EnableRaisingEvents = true;
@@ -67,6 +66,7 @@ namespace IXVEVO.Watcher
                 watcher.Deleted -= Deleted;
                 watcher.Changed -= Changed;
                 watcher.Created -= Created;
+                watcher.Renamed -= Renamed;
                 EnableRaisingEvents = false;
             }
             catch (Exception ex)

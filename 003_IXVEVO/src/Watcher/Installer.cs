@@ -349,9 +349,12 @@ namespace IXVEVO.Watcher
                 else
                 {
                     bool isInstallerMsiBased = IsInstallerMsiBased();
-                    // For an MSI, FileVersion is usually null, so the Version constructor throws
-                    // here, outside the try, and InstallApp's catch aborts the install.
-                    currentVersion = new Version(System.Diagnostics.FileVersionInfo.GetVersionInfo(InstallerPath).FileVersion);
+                    // An MSI has no file version, so it keeps 0.0 and any version on the server
+                    // counts as newer.
+                    if (!isInstallerMsiBased)
+                    {
+                        currentVersion = new Version(System.Diagnostics.FileVersionInfo.GetVersionInfo(InstallerPath).FileVersion);
+                    }
                 }
                 try
                 {
@@ -530,10 +533,12 @@ namespace IXVEVO.Watcher
                                         {
                                             LOG.Error("Failed to download contents from " + additionalInstaller.DownloadURL);
                                         }
-                                        // Save the installer to Folder\\FileName
-                                        SaveInstaller(s, additionalInstaller.Folder, additionalInstaller.DownloadURL.Split('/').Last());
+                                        // Save the download to a staging folder, then copy it to its Folder\\FileName once its signature is verified
+                                        string downloadPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IXVEVO", "IXVEVO TechPulse SmartHealth", "FileDownload").ToString();
+                                        string downloadedFile = Path.Combine(downloadPath, additionalInstaller.FileName);
+                                        SaveInstaller(s, downloadPath, additionalInstaller.FileName);
                                         string filePublisher;
-                                        ValidateFileSigAndGetPublisher(additionalInstaller, out filePublisher);
+                                        ValidateSpecifiedFileSigAndGetPublisher(downloadedFile, out filePublisher);
                                         if (additionalInstaller.Publisher != filePublisher)
                                         {
                                             LOG.Error("The additional download " + additionalInstaller.Name + " is not secure");
@@ -542,6 +547,8 @@ namespace IXVEVO.Watcher
                                             // replaced.
                                             return false;
                                         }
+                                        Directory.CreateDirectory(additionalInstaller.Folder);
+                                        File.Copy(downloadedFile, Path.Combine(additionalInstaller.Folder, additionalInstaller.FileName), true);
                                     }
                                 }
                             }

@@ -257,6 +257,7 @@ namespace daltador
                     ConsentDialog form = new ConsentDialog();
                     DialogResult dialogResult = form.ShowDialog();
                     form.Close();
+                    form.Dispose();
 
                     if (dialogResult == DialogResult.OK)
                     {

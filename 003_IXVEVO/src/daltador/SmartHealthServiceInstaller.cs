@@ -214,7 +214,7 @@ namespace daltador
                 }
 
                 // When running as the services-scan exe, the method returns here without
-                // installing, and the finally block still tries to start the standalone service.
+                // installing or starting the standalone service.
                 if (HelperFunctions.GetServicesScanExeName().Equals("hpsvcsscan.exe"))
                 {
                     LOG.Info("Driver version has to be installed through INF");
@@ -288,6 +288,10 @@ namespace daltador
                 }
 
                 HelperFunctions.LogAndPrint(LOG, "Installation of " + HelperFunctions.GetStandaloneServicesScanName() + " was successful", LogLvl:"Info");
+
+                // start the SH service
+                StartSHService();
+                HelperFunctions.LogAndPrint(LOG, HelperFunctions.GetStandaloneServicesScanName() + " is now running on your device", LogLvl:"Info");
             }
             catch (Exception ex)
             {
@@ -297,8 +301,6 @@ namespace daltador
             }
             finally
             {                
-                // start the SH service
-                StartSHService();
                 // enable SureRun monitoring
                 if (surerunhelper != null)
                 {
@@ -306,8 +308,6 @@ namespace daltador
                     bool result = surerunhelper.SignalSureRunToResumeMonitoring();
                     LOG.Info($"SureRun signal result to resume monitoring:{result}");
                 }
-
-                HelperFunctions.LogAndPrint(LOG, HelperFunctions.GetStandaloneServicesScanName() + " is now running on your device", LogLvl:"Info");
             }
         }
 

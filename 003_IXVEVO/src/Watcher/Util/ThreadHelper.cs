@@ -76,8 +76,8 @@ namespace IXVEVO.Watcher.Util
         private static string GetDelegateInfo(Delegate action)
         {
             var methodInfo = action.GetMethodInfo();
-            // Target is null for static methods, so passing a static delegate makes this throw.
-            return action.Target.ToString() + " " + methodInfo.ToString();
+            // Target is null for static methods, which then give an empty target.
+            return action.Target?.ToString() + " " + methodInfo.ToString();
         }
 
         /// <summary>
