@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
 using IXVEVO.NetworkProxy;
+using IXVEVO.NetworkProxy.Collection.Utils;
 using IXVEVO.NetworkProxy.Helper;
 using IXVEVO.NetworkProxy.Http;
+using IXVEVO.NetworkProxy.Http.Headers;
 using Microsoft.Win32;
 using Xunit;
 
@@ -31,6 +34,8 @@ namespace IXVEVO.Tests
                     Assert.Equal(new[] { "GET", "PUT" }, proxy.Methods);
                     Assert.Equal(new[] { "ixvevo-target.invalid", "ixvevo-target.invalid" }, proxy.Hosts);
                     Assert.Equal("hello", proxy.Bodies.Last());
+                    // With no header list the client adds Content-Type, a header of the body.
+                    Assert.Equal(200, (int)new HttpProxyClient((IEnumerable<RequestHeaderType>)null).Get(Target).StatusCode);
                 }
                 finally
                 {
@@ -53,6 +58,12 @@ namespace IXVEVO.Tests
             {
                 SetStaticProxies(null, null);
             }
+        }
+
+        [Fact]
+        public void EnumerableValueDefaultsPastTheEnd()
+        {
+            Assert.Equal(7, new object[] { 1 }.GetEnumerableValue(3, 7));
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using IXVEVO.NetworkProxy.Helper;
 using IXVEVO.NetworkProxy.Http;
@@ -146,7 +147,7 @@ namespace IXVEVO.NetworkProxy
                     foreach (var proxyType in sortedProxyOnPriority)
                     {
                         Log.Info($"Attempt '{failedAttempts + 1}'");
-                        Task.Delay(GetExponentialDuration(failedAttempts)).Wait();
+                        await Task.Delay(GetExponentialDuration(failedAttempts));
                         response = await ExecuteHttpRequestAsync(proxyType, endpointUrl, requestType, requestContent);
                         if (response?.StatusCode == HttpStatusCode.OK) return response;
                     }
@@ -350,6 +351,9 @@ namespace IXVEVO.NetworkProxy
                     // is not kept.
                     proxyOnPriority[i] = proxyOnPriority[proxyOnPriority.Count - 1];
                     proxyOnPriority[proxyOnPriority.Count - 1] = ProxiesType.DirectNoProxy;
+                    // The displaced entry has not been looked at yet, so this slot is looked at
+                    // again.
+                    if (i < proxyOnPriority.Count - 1) i--;
                 }
             }
             // Guarantees a direct attempt even when the caller's order left it out.
@@ -380,7 +384,8 @@ namespace IXVEVO.NetworkProxy
                 switch (requestType.Name)
                 {
                     // These two enum members get their wire names spelled out, because ToString()
-                    // would give the enum identifier instead.
+                    // would give the enum identifier instead; the others get a hyphen before each
+                    // inner capital (AcceptEncoding: Accept-Encoding).
                     case HttpRequestHeader.ContentType:
                         headers.Add("Content-Type", requestType.Values);
                         break;
@@ -388,7 +393,7 @@ namespace IXVEVO.NetworkProxy
                         headers.Add("User-Agent", requestType.Values);
                         break;
                     default:
-                        headers.Add(requestType.Name.ToString(), requestType.Values);
+                        headers.Add(Regex.Replace(requestType.Name.ToString(), "(?<=[a-z])(?=[A-Z])", "-"), requestType.Values);
                         break;
                 }
             }
@@ -414,12 +419,20 @@ namespace IXVEVO.NetworkProxy
             return headers;
         }
 
-        private void UpdateHeaderToClientRequest(HttpClient httpClient)
+        private void UpdateHeaderToClientRequest(HttpClient httpClient, HttpContent content)
         {
             // A null map is treated as no headers.
             foreach (var header in _headerKeyValue ?? Enumerable.Empty<KeyValuePair<string, IEnumerable<string>>>())
             {
-                httpClient.DefaultRequestHeaders.Add(header.Key, header.Value);
+                // Content headers (Content-Type) are refused on the request's headers: they go on
+                // the body unless it has its own, and are left out of a send without a body.
+                if (header.Key.StartsWith("Content-", StringComparison.OrdinalIgnoreCase))
+                {
+                    if (content != null && !content.Headers.Contains(header.Key))
+                        content.Headers.Add(header.Key, header.Value);
+                }
+                else
+                    httpClient.DefaultRequestHeaders.Add(header.Key, header.Value);
             }
         }
 
@@ -748,9 +761,10 @@ namespace IXVEVO.NetworkProxy
                         // direct path. new Uri throws for a value that is not absolute.
                         httpClient.BaseAddress = new Uri(endpoint);
                         httpClient.Timeout = Timeout;
-                        // Configured headers go on DefaultRequestHeaders of the per-send client,
-                        // so they never carry over between sends.
-                        UpdateHeaderToClientRequest(httpClient);
+                        // Configured headers go on DefaultRequestHeaders of the per-send client
+                        // (content headers on this send's body copy), so they never carry over
+                        // between sends.
+                        UpdateHeaderToClientRequest(httpClient, requestMessage.Content);
                         Log.Info(string.Format("BaseAddress :: '{0}' url.", httpClient.BaseAddress));
                         Log.Info(string.Format("Timeout :: '{0}'.", httpClient.Timeout));
                         proxyResponse = httpClient.SendAsync(CloneHttpRequestMessage(requestMessage)).Result;
@@ -762,7 +776,7 @@ namespace IXVEVO.NetworkProxy
                     {
                         httpClient.BaseAddress = new Uri(endpoint);
                         httpClient.Timeout = Timeout;
-                        UpdateHeaderToClientRequest(httpClient);
+                        UpdateHeaderToClientRequest(httpClient, requestMessage.Content);
                         Log.Info(string.Format("BaseAddress :: '{0}' url.", httpClient.BaseAddress));
                         Log.Info(string.Format("Timeout :: '{0}'.", httpClient.Timeout));
                         proxyResponse = httpClient.SendAsync(CloneHttpRequestMessage(requestMessage)).Result;
@@ -795,7 +809,7 @@ namespace IXVEVO.NetworkProxy
                     {
                         httpClient.BaseAddress = new Uri(endpoint);
                         httpClient.Timeout = Timeout;
-                        UpdateHeaderToClientRequest(httpClient);
+                        UpdateHeaderToClientRequest(httpClient, requestMessage.Content);
                         Log.Info(string.Format("BaseAddress :: '{0}' url.", httpClient.BaseAddress));
                         Log.Info(string.Format("Timeout :: '{0}'.", httpClient.Timeout));
                         proxyResponse = await httpClient.SendAsync(CloneHttpRequestMessage(requestMessage));
@@ -807,7 +821,7 @@ namespace IXVEVO.NetworkProxy
                     {
                         httpClient.BaseAddress = new Uri(endpoint);
                         httpClient.Timeout = Timeout;
-                        UpdateHeaderToClientRequest(httpClient);
+                        UpdateHeaderToClientRequest(httpClient, requestMessage.Content);
                         Log.Info(string.Format("BaseAddress :: '{0}' url.", httpClient.BaseAddress));
                         Log.Info(string.Format("Timeout :: '{0}'.", httpClient.Timeout));
                         proxyResponse = await httpClient.SendAsync(CloneHttpRequestMessage(requestMessage));

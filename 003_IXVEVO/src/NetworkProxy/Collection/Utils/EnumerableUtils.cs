@@ -16,8 +16,8 @@ namespace IXVEVO.NetworkProxy.Collection.Utils
             {
                 // The cast throws InvalidCastException when the item is of another type; it is not
                 // caught here.
-                T value = (T)data?.ElementAtOrDefault(index);
-                if (value != null) { return value; }
+                object value = data?.ElementAtOrDefault(index);
+                if (value != null) { return (T)value; }
             }
 
             return defaultValue;
