@@ -14,9 +14,8 @@ using Ixvevo.Bridge.Client.Error;
 namespace Ixvevo.Bridge.Client
 {
     /// <summary>
-    /// One client per endpoint name, shared through GetClientForEndpoint. Open, close and the
-    /// connection check are serialized on lockObj, but the native command call itself runs outside
-    /// the lock.
+    /// One client per endpoint name, shared through GetClientForEndpoint. Open, close and each
+    /// command, its native call included, are serialized on lockObj.
     /// </summary>
     internal class RpcClient
     {
@@ -235,8 +234,9 @@ namespace Ixvevo.Bridge.Client
                 return ClientErrors.NullParameter;
             }
 
-            // Only the open check is locked. A concurrent CloseConnection can free ppContextHandle
-            // after this point and before it is read below.
+            // The open check, the read of the context handle and the native call share the
+            // lock, so a concurrent CloseConnection cannot free ppContextHandle or close the
+            // connection while a command uses them.
             lock (lockObj)
             {
                 if (connectionOpen == false)
@@ -244,70 +244,70 @@ namespace Ixvevo.Bridge.Client
                     Logger.Error(ClientErrors.Errors[ClientErrors.ConnectionNotOpen]);
                     return ClientErrors.ConnectionNotOpen;
                 }
-            }
 
-            try
-            {
-                // Pointer-sized slot that the native call fills with the address of the response
-                // string.
-                resultHandle = Marshal.AllocHGlobal(Marshal.SizeOf<IntPtr>());
-            }
-            catch (OutOfMemoryException)
-            {
-                Logger.Error(ClientErrors.Errors[ClientErrors.OutOfMemory]);
-                return ClientErrors.OutOfMemory;
-            }
-
-            try
-            {
-                // Reads the context handle the native open wrote into the slot.
-                IntPtr handle = Marshal.PtrToStructure<IntPtr>(ppContextHandle);
-                CommandCallback cbt = null;
-                if (cb != null)
+                try
                 {
-                    // Wraps the caller's callback so that its exceptions are logged rather than
-                    // escaping into native code.
-                    cbt = (string data) =>
+                    // Pointer-sized slot that the native call fills with the address of the response
+                    // string.
+                    resultHandle = Marshal.AllocHGlobal(Marshal.SizeOf<IntPtr>());
+                }
+                catch (OutOfMemoryException)
+                {
+                    Logger.Error(ClientErrors.Errors[ClientErrors.OutOfMemory]);
+                    return ClientErrors.OutOfMemory;
+                }
+
+                try
+                {
+                    // Reads the context handle the native open wrote into the slot.
+                    IntPtr handle = Marshal.PtrToStructure<IntPtr>(ppContextHandle);
+                    CommandCallback cbt = null;
+                    if (cb != null)
                     {
-                        try
+                        // Wraps the caller's callback so that its exceptions are logged rather than
+                        // escaping into native code.
+                        cbt = (string data) =>
                         {
-                            cb(data);
-                        }
-                        catch (Exception e)
-                        {
-                            Logger.Error("Supplied callback threw exception: " + e.Message);
-                        }
-                    };
+                            try
+                            {
+                                cb(data);
+                            }
+                            catch (Exception e)
+                            {
+                                Logger.Error("Supplied callback threw exception: " + e.Message);
+                            }
+                        };
+                    }
+                    Logger.Info("Calling NativeMethods.RpcExecuteCommand");
+
+                    status = NativeMethods.RpcExecuteCommand(handle, serviceProvider, command, message, cbt, resultHandle);
+
+                    Logger.Info("NativeMethods.RpcExecuteCommand returned");
+
+                    if (status == ClientErrors.HpHsaSuccess)
+                    {
+                        IntPtr resultAddress = Marshal.PtrToStructure<IntPtr>(resultHandle);
+                        // Copies the UTF-16 string into managed memory before the native buffer is
+                        // freed on the next line.
+                        response = Marshal.PtrToStringUni(resultAddress);
+                        NativeMethods.RpcUserFreeMem(resultAddress);
+                    }
+                    else
+                    {
+                        Logger.Error("NativeMethods.RpcExecuteCommand returned with status " + status);
+                    }
                 }
-                Logger.Info("Calling NativeMethods.RpcExecuteCommand");
-
-                status = NativeMethods.RpcExecuteCommand(handle, serviceProvider, command, message, cbt, resultHandle);
-
-                Logger.Info("NativeMethods.RpcExecuteCommand returned");
-
-                if (status == ClientErrors.HpHsaSuccess)
+                catch (Exception e)
                 {
-                    IntPtr resultAddress = Marshal.PtrToStructure<IntPtr>(resultHandle);
-                    // Copies the UTF-16 string into managed memory before the native buffer is
-                    // freed on the next line.
-                    response = Marshal.PtrToStringUni(resultAddress);
-                    NativeMethods.RpcUserFreeMem(resultAddress);
-                }
-                else
-                {
-                    Logger.Error("NativeMethods.RpcExecuteCommand returned with status " + status);
-                }
-            }
-            catch (Exception e)
-            {
-                status = ClientErrors.ExceptionMakingNativeCall;
-                Logger.Error(ClientErrors.Errors[ClientErrors.ExceptionMakingNativeCall] + " - " + e.Message);
+                    status = ClientErrors.ExceptionMakingNativeCall;
+                    Logger.Error(ClientErrors.Errors[ClientErrors.ExceptionMakingNativeCall] + " - " + e.Message);
 
-            }
-            finally
-            {
-                // Frees only the slot; the string it pointed to was released with RpcUserFreeMem.
-                Marshal.FreeHGlobal(resultHandle);
+                }
+                finally
+                {
+                    // Frees only the slot; the string it pointed to was released with RpcUserFreeMem.
+                    Marshal.FreeHGlobal(resultHandle);
+                }
             }
 
             return status;

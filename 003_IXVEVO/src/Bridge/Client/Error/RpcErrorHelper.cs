@@ -4,7 +4,8 @@ namespace Ixvevo.Bridge.Client.Error
 {
     /// <summary>
     /// Maps a status code to display text by its origin. Service codes are looked up in the
-    /// dictionary passed in, and service host codes in ServiceHostErrors.
+    /// dictionary passed in, service host codes in ServiceHostErrors and client codes in
+    /// ClientErrors.
     /// </summary>
     internal class RpcErrorHelper
     {
@@ -32,9 +33,10 @@ namespace Ixvevo.Bridge.Client.Error
             switch (errorOrigin)
             {
                 case ErrorOrigin.Client:
-                    // The client dictionary is never consulted, so client codes always read as
-                    // unknown here.
-                    errorMessage = RpcErrorHelper.UnknownApplicationError;
+                    if (!Error.ClientErrors.Errors.TryGetValue(status, out errorMessage))
+                    {
+                        errorMessage = RpcErrorHelper.UnknownApplicationError;
+                    }
                     break;
                 case ErrorOrigin.Service:
                     if (this.serviceErrors == null || !this.serviceErrors.TryGetValue(status, out errorMessage))
@@ -43,8 +45,6 @@ namespace Ixvevo.Bridge.Client.Error
                     }
                     break;
                 case ErrorOrigin.ServiceHost:
-                    // HPServiceHostNotReady is mapped to null, so this returns null for that code
-                    // instead of the unknown error text.
                     if (!Error.ServiceHostErrors.Errors.TryGetValue(status, out errorMessage))
                     {
                         errorMessage = RpcErrorHelper.UnknownApplicationError;

@@ -22,7 +22,7 @@ namespace Ixvevo.Bridge.Client.Error
         public static readonly Dictionary<int, string> Errors = new Dictionary<int, string>()
         {
             { HpServiceHostNullParam, "Service host received invalid null parameter" },
-            { HPServiceHostNotReady, null },
+            { HPServiceHostNotReady, "The service host is not ready" },
             { HpServiceHostErrorStartingSession, "An error occured when trying to start the client session" },
             { HpServiceHostModuleIsNull, "The specified service module has been destroyed" },
             { HpServiceHostInvalidModuleName, "The specified service module name is invalid" },
