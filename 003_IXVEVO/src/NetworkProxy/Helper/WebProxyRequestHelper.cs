@@ -24,6 +24,7 @@ namespace IXVEVO.NetworkProxy.Helper
         private readonly IWebAuthProxy _authProxy;
         private readonly bool _byPassAuth;
         private readonly string _endpoint = string.Empty;
+        private System.Security.Principal.WindowsImpersonationContext _impersonation;
 
         /// <summary>
         /// When byPassAuth is true, the new proxy is given the current thread's default
@@ -38,8 +39,8 @@ namespace IXVEVO.NetworkProxy.Helper
 
         /// <summary>
         /// Builds the proxy under the signed-in user's identity. When running as SYSTEM it
-        /// impersonates the active session's token, so default credentials resolve to that user.
-        /// Throws if the token cannot be obtained.
+        /// impersonates the active session's token until Dispose, so default credentials resolve
+        /// to that user when the request is sent. Throws if the token cannot be obtained.
         /// </summary>
         internal void WithUserImpersonation()
         {
@@ -70,13 +71,11 @@ namespace IXVEVO.NetworkProxy.Helper
                 // Use the token handle returned by WtsQueryUserToken to create a new identity.
                 using (System.Security.Principal.WindowsIdentity tempWindowsIdentity = new System.Security.Principal.WindowsIdentity(wtsUserToken.DangerousGetHandle()))
                 {
-                    // Impersonation is reverted when this block exits, so only the proxy
-                    // construction runs as the user.
-                    using (tempWindowsIdentity.Impersonate())
-                    {
-                        // User Impersonation in effect
-                        CreateWebProxyInstance(_byPassAuth);
-                    }
+                    // Impersonation is reverted by Dispose, not when this block exits: default
+                    // credentials are resolved when the request is sent, which must run as the user.
+                    _impersonation = tempWindowsIdentity.Impersonate();
+                    // User Impersonation in effect
+                    CreateWebProxyInstance(_byPassAuth);
                     Log.Info("After User-Impersonation: " + currentUser);
                 }
             }
@@ -107,11 +106,13 @@ namespace IXVEVO.NetworkProxy.Helper
         }
 
         /// <summary>
-        /// Restores whatever proxy was global before the last CreateWebProxyInstance call. If no
-        /// proxy was created, PrevProxy is null and the global proxy is set to null.
+        /// Ends any user impersonation and restores whatever proxy was global before the last
+        /// CreateWebProxyInstance call. If no proxy was created, PrevProxy is null and the global
+        /// proxy is set to null.
         /// </summary>
         public void Dispose()
         {
+            _impersonation?.Undo();
             WebRequest.DefaultWebProxy = PrevProxy;
         }
 
@@ -130,7 +131,7 @@ namespace IXVEVO.NetworkProxy.Helper
             PrevProxy = WebRequest.DefaultWebProxy;
 
             // The return value is discarded; the call has no effect on the configured proxy.
-            webProxyRequest.IsBypassed(new Uri(_endpoint));
+            webProxyRequest.IsBypassed(((WebProxy)webProxyRequest).Address);
             Log.Info($"BypassAuth status :: {bypassAuth}");
             if (bypassAuth)
             {

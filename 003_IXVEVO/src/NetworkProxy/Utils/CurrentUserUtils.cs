@@ -15,6 +15,10 @@ namespace IXVEVO.NetworkProxy.Utils
         internal static extern IntPtr LocalFree(IntPtr hMem);
 
         [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+        [DllImport("kernel32.dll", SetLastError = true)]
+        internal static extern bool CloseHandle(IntPtr hObject);
+
+        [DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
         [DllImport("advapi32", CharSet = CharSet.Ansi, SetLastError = true)]
         internal static extern bool ConvertSidToStringSid(IntPtr pSID, out IntPtr ptrSid);
 
@@ -192,6 +196,7 @@ namespace IXVEVO.NetworkProxy.Utils
                                 InformationPtr = IntPtr.Zero;
                             }
 
+                            CurrentUserUtils.CloseHandle(pUserToken);
                             return readUserSid;
                         }
                     }
@@ -207,6 +212,7 @@ namespace IXVEVO.NetworkProxy.Utils
             }
 
             // Also reached when the size query gave 0 or allocation failed.
+            if (ResultToken) CurrentUserUtils.CloseHandle(pUserToken);
             return string.Empty;
 
         }

@@ -68,7 +68,8 @@ namespace IXVEVO.NetworkProxy.Utils
 
             if (regPath != null)
             {
-                return (T)regPath.GetValue(key, defaultValue);
+                using (regPath)
+                    return (T)regPath.GetValue(key, defaultValue);
             }
 
             return defaultValue;

@@ -64,9 +64,9 @@ namespace IXVEVO.NetworkProxy.Http.Net
         /// <returns>True if host should be bypassed otherwise false</returns>
         public bool IsBypassed(Uri host)
         {
-            // The same answer is given for every host: true bypasses the proxy for all requests,
-            // not only local ones.
-            return _bypassProxyOnLocal;
+            // Local hosts are loopback ones and intranet names without a period, as for
+            // WebProxy.BypassProxyOnLocal.
+            return _bypassProxyOnLocal && (host.IsLoopback || (host.HostNameType == UriHostNameType.Dns && host.Host.IndexOf('.') < 0));
         }
     }
 }
