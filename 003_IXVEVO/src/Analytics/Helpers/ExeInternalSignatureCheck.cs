@@ -32,8 +32,8 @@ namespace IXVEVO.Analytics.Helpers
                 // Reads the Authenticode signer certificate from the file.
                 cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
                 // Verify checks the certificate chain using the default policy. It does not hash
-                // the file itself.
-                valid = cert.Verify();
+                // the file itself, so the file's Authenticode signature is verified as well.
+                valid = cert.Verify() && DigitalSignatureVerification.Verify(path);
 
             }
             catch (CryptographicException)
