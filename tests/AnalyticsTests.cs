@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.IO.Pipes;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using IXVEVO.Analytics.DataClass;
@@ -29,6 +31,15 @@ namespace IXVEVO.Tests
     {
         [DataClassFieldInfo("1", Name = "Text")]
         public string Text { get; set; } = "";
+    }
+
+    [DataClassInfo(Name = "Reading", Id = "9.3", Version = "1.0")]
+    internal class ReadingDataClass : BaseDataClass
+    {
+        [DataClassFieldInfo("1")]
+        public double Value { get; set; }
+
+        public string Unit => "mm";
     }
 
     public class AnalyticsTests
@@ -62,6 +73,31 @@ namespace IXVEVO.Tests
             var collect = lines.Single(l => l.StartsWith("ConsoleApp::COLLECT_DATACLASS::"));
             var data = (JArray)JObject.Parse(collect.Substring("ConsoleApp::COLLECT_DATACLASS::".Length))["events"][0]["data"];
             Assert.Equal(new[] { "first", "a b" }, data.Select(d => (string)d["9.1"]["1"]));
+        }
+
+        [Fact]
+        public void ConsoleTransportWritesOnlyMarkedFieldsAndNumbersAsJsonInAnyCulture()
+        {
+            var output = new StringWriter();
+            var previous = Console.Out;
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Console.SetOut(output);
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var session = new AnalyticsSession("ConsoleApp", "1.0", DataEmitterType.Console);
+                Assert.Equal(AnalyticsResult.Success, session.CollectEvent(new ReadingDataClass { Value = 1.5 }));
+                Assert.Equal(AnalyticsResult.NoError, session.SendEvents());
+            }
+            finally
+            {
+                Console.SetOut(previous);
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            var collect = output.ToString().Split('\n').Single(l => l.StartsWith("ConsoleApp::COLLECT_DATACLASS::"));
+            var data = JObject.Parse(collect.Substring("ConsoleApp::COLLECT_DATACLASS::".Length))["events"][0]["data"][0]["9.3"];
+            Assert.Equal(1.5, (double)data["1"]);
         }
 
         [Theory]
@@ -136,6 +172,23 @@ namespace IXVEVO.Tests
             session.CollectEvent(new TestEventDataClass { Text = "auto" });
             Assert.Equal(AnalyticsResult.Success, session.SendEvents());
             Assert.Contains("auto", SentTexts(WebServer.Bodies.Last()));
+        }
+
+        [Fact]
+        public void CloudConfigWithATruncatedCacheStillLoads()
+        {
+            SynchronizationContext.SetSynchronizationContext(null);
+            var folder = ApplicationHelper.ApplicationDataFolder("IXVEVO Cut Test");
+            new EncodedFileSystem(Path.Combine(folder, "telemetry", "config.json")).CreateOrUpdate("{\"transfer\":{\"kinesisOpenURL\":");
+            try
+            {
+                // The constructor GetInstance(appName) runs once per process.
+                Assert.NotNull(Activator.CreateInstance(typeof(CloudConfigHelper), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { "IXVEVO Cut Test" }, null));
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         // CloudConfigHelper is one per process and keeps the configuration it first read, so the

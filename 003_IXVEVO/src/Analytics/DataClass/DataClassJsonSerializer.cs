@@ -21,11 +21,11 @@ namespace IXVEVO.Analytics.DataClass
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("{");
-            // This filter tests the PropertyInfo's own type, not the property, so it keeps every
-            // property. Unmarked properties are dropped by the null check inside the loop.
+            // Only properties marked with DataClassFieldInfo are kept, so the sort always finds
+            // the attribute.
             var properties = dataClass.GetType()
                 .GetProperties()
-                .Where(prop => prop.GetType().GetTypeInfo().GetCustomAttributes<DataClassFieldInfo>() != null)
+                .Where(prop => prop.GetCustomAttribute<DataClassFieldInfo>() != null)
                 .OrderBy(prop => ((DataClassFieldInfo)prop.GetCustomAttribute(typeof(DataClassFieldInfo))).Order);
 
             foreach (var property in properties)
@@ -103,13 +103,13 @@ namespace IXVEVO.Analytics.DataClass
             }
             else if (value is bool)
             {
-                // Lowercasing yields JSON true or false. Other non-string values use ToString, so
-                // the current culture applies to numbers.
+                // Lowercasing yields JSON true or false. Other non-string values are written in
+                // the invariant culture, so numbers keep a dot as decimal separator.
                 fieldString += value.ToString().ToLower();
             }
             else
             {
-                fieldString += value.ToString();
+                fieldString += Convert.ToString(value, CultureInfo.InvariantCulture);
             }
 
             return fieldString;

@@ -39,8 +39,8 @@ namespace IXVEVO.Analytics.Helpers
         }
 
         /// <summary>
-        /// An empty appName throws just as null does. Exceptions from parsing propagate, and
-        /// GetInstance(appName) then leaves _instance null.
+        /// An empty appName throws just as null does. Exceptions from parsing the embedded config
+        /// propagate, and GetInstance(appName) then leaves _instance null.
         /// </summary>
         private CloudConfigHelper(string appName)
         {
@@ -58,9 +58,16 @@ namespace IXVEVO.Analytics.Helpers
                         string content = _fileSystem.ReadAllText();
                         if (!string.IsNullOrEmpty(content))
                         {
-                            // Malformed cached text makes Parse throw, and construction fails
-                            // instead of falling back to the embedded config.
-                            _configJToken = JToken.Parse(content);
+                            // Malformed cached text leaves _configJToken null, so the embedded
+                            // config below is used instead.
+                            try
+                            {
+                                _configJToken = JToken.Parse(content);
+                            }
+                            catch (Newtonsoft.Json.JsonReaderException)
+                            {
+
+                            }
                         }
                     }
                     // This part is to synchronous read config json data into memory from embedded file.

@@ -96,9 +96,10 @@ namespace IXVEVO.Analytics.Helpers
             {
                 var cloudData = this._cloudConfig?.ReadData<List<string>>(_token) ?? new List<string>();
 
-                // The list is replaced, not cleared, so a ReadOnlyCollection handed out earlier
-                // keeps the old snapshot.
-                this._hpApps = new List<HPAppInfo>();
+                // The list is filled first and then replaced, not cleared, so a reader sees the
+                // old list or the full new one, and a ReadOnlyCollection handed out earlier keeps
+                // the old snapshot.
+                var hpApps = new List<HPAppInfo>();
 
                 foreach (var item in cloudData ?? Enumerable.Empty<string>())
                 {
@@ -112,10 +113,12 @@ namespace IXVEVO.Analytics.Helpers
                         {
                             // A missing or non-numeric third field leaves globalSeNum as 0.
                             _ = int.TryParse(param.ElementAtOrDefault(2), out int globalSeNum);
-                            this._hpApps.Add(new HPAppInfo(param.ElementAtOrDefault(0), param.ElementAtOrDefault(1), globalSeNum));
+                            hpApps.Add(new HPAppInfo(param.ElementAtOrDefault(0), param.ElementAtOrDefault(1), globalSeNum));
                         }
                     }
                 }
+
+                this._hpApps = hpApps;
             }
         }
     }
