@@ -38,9 +38,7 @@ namespace IXVEVO.Analytics.Helpers
                 fileExtension = fileExtension.Replace(".", string.Empty);
             }
 
-            // The joined name is used as a format string, so a brace in any parameter throws
-            // FormatException.
-            return string.Format(string.Join("_", fileNameParams) + "." + fileExtension);
+            return string.Join("_", fileNameParams) + "." + fileExtension;
         }
 
         /// <summary>
@@ -54,8 +52,8 @@ namespace IXVEVO.Analytics.Helpers
             var epochStart = new DateTime(1970, 1, 1);
             var timeSpan = DateTime.UtcNow - epochStart;
 
-            // Convert.ToInt64 rounds to the nearest second (half to even) rather than truncating.
-            return Convert.ToInt64(timeSpan.TotalSeconds);
+            // Whole seconds elapsed: the cast truncates.
+            return (long)timeSpan.TotalSeconds;
         }
     }
 }

@@ -173,31 +173,33 @@ namespace IXVEVO.Analytics.Helpers
             // "empty" from "absent".
             var data = string.Empty;
 
-            // This read takes no lock. FileShare.ReadWrite lets it run during a write, so it may
-            // see a truncated or partial file.
-            try
+            // The read takes the file's lock, so it never runs during a write in this process.
+            lock (this._fileLock)
             {
-                this._fileInfo.Refresh();
-
-                if (this._fileInfo.Exists)
+                try
                 {
-                    // Windows File Sample Codes: File I/O 
-                    // https://docs.microsoft.com/en-us/windows/win32/fileio/file-input-output
-                    // https://msdn.microsoft.com/en-us/library/windows/desktop/bb776839(v=vs.85).aspx
-                    using (var stream = this._fileInfo.Open(
-                        FileMode.Open,
-                        FileAccess.Read,
-                        FileShare.ReadWrite))
+                    this._fileInfo.Refresh();
+
+                    if (this._fileInfo.Exists)
                     {
-                        using (var reader = new StreamReader(stream))
+                        // Windows File Sample Codes: File I/O 
+                        // https://docs.microsoft.com/en-us/windows/win32/fileio/file-input-output
+                        // https://msdn.microsoft.com/en-us/library/windows/desktop/bb776839(v=vs.85).aspx
+                        using (var stream = this._fileInfo.Open(
+                            FileMode.Open,
+                            FileAccess.Read,
+                            FileShare.ReadWrite))
                         {
-                            data = reader.ReadToEnd();
+                            using (var reader = new StreamReader(stream))
+                            {
+                                data = reader.ReadToEnd();
+                            }
                         }
                     }
                 }
-            }
-            catch (Exception)
-            {
+                catch (Exception)
+                {
+                }
             }
 
             return data;
@@ -247,9 +249,7 @@ namespace IXVEVO.Analytics.Helpers
         {
             this._fileInfo.Refresh();
 
-            // Replace removes every occurrence of the extension text, not only the suffix. For
-            // "a.log.log" both ".log" parts are removed.
-            return this._fileInfo.Name.Replace(this._fileInfo.Extension, string.Empty);
+            return Path.GetFileNameWithoutExtension(this._fileInfo.Name);
         }
 
         public string GetFileNameWithExtension()

@@ -17,8 +17,10 @@ namespace IXVEVO.Analytics.Helpers
             string path = null;
             try
             {
-                Process proc = Process.GetProcessById(processId);
-                path = proc.MainModule.FileName;
+                using (Process proc = Process.GetProcessById(processId))
+                {
+                    path = proc.MainModule.FileName;
+                }
             }
             catch
             {
@@ -86,8 +88,12 @@ namespace IXVEVO.Analytics.Helpers
                     path = (string)mo["PathName"];
                 }
             }
-            // A service PathName can carry arguments after the quoted path. Only end characters
-            // are trimmed, so "\"C:\\s.exe\" -k x" becomes C:\s.exe" -k x.
+            // A service PathName can carry arguments after the quoted path, so a quoted path ends
+            // at its closing quote: "\"C:\\s.exe\" -k x" becomes C:\s.exe.
+            if (path != null && path.StartsWith("\"") && path.IndexOf('\"', 1) > 0)
+            {
+                path = path.Substring(1, path.IndexOf('\"', 1) - 1);
+            }
             return path == null ? "" : path.Trim('\"', ' ', '\'', '\\');
         }
     }
