@@ -117,6 +117,7 @@ namespace IXVEVO.Tests
             var engine = new ConsentRuleEngine(localDataOnly: true);
 
             Assert.Equal(model, engine.DetermineConsentModelForDevice());
+            Assert.Equal(model, engine.LastDeterminedConsentMode);
             Assert.Equal(rule, engine.LastDeterminedRuleName);
             Assert.Equal(model.ToString(), Policy("ConsentRule"));
         }

@@ -137,6 +137,7 @@ namespace IXVEVO.SmartHealth.Consent
                 if (rule.IsEnabled && rule.DoesConsentRuleApply())
                 {
                     this.lastDeterminedRule = rule.Name;
+                    this.consentModel = rule.ConsentModelForRule;
                     LOG.Info(rule.ConsentModelForRule.ToString() + " Consent Model is being used");
                     if (consoleOutput)
                     {
@@ -162,6 +163,8 @@ namespace IXVEVO.SmartHealth.Consent
 
             // No rule applied, so the default set in LoadRules or UpdateDefaultConsentModel is
             // used.
+            this.lastDeterminedRule = string.Empty;
+            this.consentModel = this.DefaultConsentModel;
             LOG.Info("No applicable rules for this device.");
             LOG.Info("Device will apply default behavior: " + this.DefaultConsentModel.ToString());
             if (consoleOutput)
