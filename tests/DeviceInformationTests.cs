@@ -107,6 +107,7 @@ namespace IXVEVO.Tests
         [Theory]
         [InlineData("21WWSTANDIN#SABD#DAB2", true)]
         [InlineData("21WWSTANDIN#SABD#DABD", false)]
+        [InlineData("21WWSTANDIN#SABD#AB", false)]
         [InlineData("", false)]
         public void RegionIsDisallowedByTheBuildIdSuffix(string buildId, bool disallowed)
         {

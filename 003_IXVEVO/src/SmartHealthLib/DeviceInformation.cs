@@ -149,7 +149,8 @@ namespace IXVEVO.SmartHealthLib
 
             if (!string.IsNullOrEmpty(BuildID))
             {
-                TargetRegion = BuildID.ToUpper().Substring(BuildID.LastIndexOf('#') + 1, 4);
+                int regionStart = BuildID.LastIndexOf('#') + 1;
+                TargetRegion = BuildID.ToUpper().Substring(regionStart, Math.Min(4, BuildID.Length - regionStart));
             }
             return TargetRegion;
         }
@@ -403,7 +404,7 @@ namespace IXVEVO.SmartHealthLib
                 try
                 {
                     SMBios.SMBios smbios = new SMBios.SMBios();
-                    BuildId = smbios.OEMStrings.BuildId;
+                    BuildId = smbios.OEMStrings.BuildId ?? string.Empty;
                 }
                 catch
                 {

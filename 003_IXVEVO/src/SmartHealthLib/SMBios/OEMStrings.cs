@@ -22,9 +22,9 @@ namespace IXVEVO.SmartHealthLib.SMBios
             // Byte 4 of the structure holds the string count and the strings start at byte 5.
             Count = GetByte(tableData, tableIndex, OEMStringsCount);
             strings = GetUnformattedStrings(tableData, tableIndex, OEMStringsFinalindex, Count);
-            // Throws if no string contains "BUILDID" or if no strings were read. For example,
+            // Stays null if no string contains "BUILDID" or if no strings were read. For example,
             // "X#BUILDID#1234;" gives "1234".
-            BuildId = strings.Where(s => s.Contains("BUILDID")).First().Split(new[] { '#' }, StringSplitOptions.RemoveEmptyEntries).Last().Replace(";", "");
+            BuildId = strings?.Where(s => s.Contains("BUILDID")).FirstOrDefault()?.Split(new[] { '#' }, StringSplitOptions.RemoveEmptyEntries).Last().Replace(";", "");
         }
     }
 }
