@@ -22,7 +22,7 @@ namespace IXVEVO.Tests
         public ServicesScanDataClassTests()
         {
             Directory.CreateDirectory(ServicesScanDataClass.dataClassFolder);
-            // The device agent's enrollments (the collection stops at them when the agent is absent).
+            // The device agent's enrollments.
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Agent))
             {
                 key.SetValue("DeviceEntitlement", "Techpulse");
@@ -55,6 +55,11 @@ namespace IXVEVO.Tests
             Assert.Equal("undefined", necessary.DeviceID);
             Assert.Null(necessary.SnoozeCounter);
             Assert.Equal(data.SystemID, necessary.SystemID);
+            // Without the device agent its enrollments are "N/A" and the rest is still collected.
+            Registry.LocalMachine.DeleteSubKeyTree(Agent);
+            var noAgent = (ServicesScanDataClass)Call("GetCurrentData", false);
+            Assert.Equal("N/A", noAgent.ClientEnrollments);
+            Assert.Equal(data.DeviceID, noAgent.DeviceID);
 
             // The analytics client's pipe, listening: the client connects, but Mono cannot put it
             // in message mode (PlatformNotSupportedException), which the transport reports as a

@@ -169,9 +169,10 @@ namespace IXVEVO.SmartHealth
             }
             catch (Exception exc)
             {
-                // On failure the partly filled object is still returned; it then differs from the
-                // saved snapshot and is sent as it stands.
+                // On failure no object is returned, so a partly filled one is neither sent nor
+                // saved.
                 LOG.Error("Exception while attempting to collect latest data class: " + exc.Message);                
+                dataClass = null;
             }
             return dataClass;
         }
@@ -243,8 +244,15 @@ namespace IXVEVO.SmartHealth
                 // Blanking the file on a failed save makes the next read fail to decrypt, so the
                 // next comparison sees a change and the event is sent again instead of being
                 // suppressed by a stale snapshot.
-                File.WriteAllText(Path.Combine(dataClassFolder, dataClassFileName), string.Empty);
-                LOG.Info("Resetting cached data class file");
+                try
+                {
+                    File.WriteAllText(Path.Combine(dataClassFolder, dataClassFileName), string.Empty);
+                    LOG.Info("Resetting cached data class file");
+                }
+                catch (Exception resetExc)
+                {
+                    LOG.Error("Exception while attempting to reset data class file: " + resetExc.Message);
+                }
             }
             return success;
         }

@@ -789,13 +789,15 @@ namespace IXVEVO.SmartHealthLib
         }
 
         /// <summary>
-        /// A missing Agent key makes OpenSubKey return null, so the GetValue call throws to the
-        /// caller.
+        /// A missing Agent key makes OpenSubKey return null, and the result is null like a missing
+        /// value.
         /// </summary>
         public static string GetClientEnrollments()
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Velvito-Calmelix\IXVEVO Touchpoint Manager\Agent");
-            return (String)key.GetValue("DeviceEntitlement");
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Velvito-Calmelix\IXVEVO Touchpoint Manager\Agent"))
+            {
+                return (String)key?.GetValue("DeviceEntitlement");
+            }
         }
 
         public static string ClientConsents
