@@ -92,7 +92,7 @@ namespace IXVEVO.SmartHealth.Consent
                 bool sourceWasIncluded = false;
                 foreach (var consent in consentTypes)
                 {
-                    if (!IsConsentFlagSet(consent))
+                    if (consent == ConsentFlagEnum.AllowTPEntitlements ? !IsTPEntitlementsAllowed() : !IsConsentFlagSet(consent))
                     {
                         if (consent == ConsentFlagEnum.AllowTPEntitlements)
                         {

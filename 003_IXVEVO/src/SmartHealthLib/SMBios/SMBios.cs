@@ -167,9 +167,9 @@ namespace IXVEVO.SmartHealthLib.SMBios
 
             IntPtr pFirmwareTableBuffer = Marshal.AllocHGlobal(bufferSize);
             GetSystemFirmwareTable(RsmbSignature, 0x0, pFirmwareTableBuffer, bufferSize);
-            // An early return here skips FreeHGlobal.
             if (Marshal.GetLastWin32Error() != 0)
             {
+                Marshal.FreeHGlobal(pFirmwareTableBuffer);
                 return;
             }
 

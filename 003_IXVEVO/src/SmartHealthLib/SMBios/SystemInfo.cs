@@ -18,7 +18,8 @@ namespace IXVEVO.SmartHealthLib.SMBios
         const byte SystemInfoUuidIndex = 0x8;
         /// <summary>
         /// SKU and Family sit at offsets 0x19 and 0x1A, past the older short structure. A table
-        /// shorter than that would read into its string area.
+        /// shorter than that has neither, and they stay null like the UUID of a table that ends
+        /// before it.
         /// </summary>
         const byte SystemInfoSkuNumberIndex = 0x19;
         const byte SystemInfoFamilyIndex = 0x1A;
@@ -37,9 +38,9 @@ namespace IXVEVO.SmartHealthLib.SMBios
             ProductName = GetString(tableData, tableIndex, SystemInfoProductNameIndex);
             Version = GetString(tableData, tableIndex, SystemInfoVersionIndex);
             SerialNumber = GetString(tableData, tableIndex, SystemInfoSerialNumberIndex);
-            Uuid = GetUuid(tableData, tableIndex, SystemInfoUuidIndex);
-            SkuNumber = GetString(tableData, tableIndex, SystemInfoSkuNumberIndex);
-            Family = GetString(tableData, tableIndex, SystemInfoFamilyIndex);
+            Uuid = tableIndex?.Length >= SystemInfoUuidIndex + 16 ? GetUuid(tableData, tableIndex, SystemInfoUuidIndex) : null;
+            SkuNumber = tableIndex?.Length > SystemInfoSkuNumberIndex ? GetString(tableData, tableIndex, SystemInfoSkuNumberIndex) : null;
+            Family = tableIndex?.Length > SystemInfoFamilyIndex ? GetString(tableData, tableIndex, SystemInfoFamilyIndex) : null;
         }
     }
 }

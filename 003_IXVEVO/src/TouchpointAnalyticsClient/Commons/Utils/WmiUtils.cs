@@ -17,9 +17,9 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
         /// </summary>
         public static T GetSingleWmiValue<T>(string managementClassPath, string property)
         {
-            // Every failure inside this try is swallowed by the empty catch, including the
-            // ArgumentException thrown for a missing property. The caller then gets the
-            // "Management path not found" exception thrown at the end.
+            // Every other failure inside this try is swallowed by the empty catch, and the caller
+            // gets the "Management path not found" exception thrown at the end; the
+            // ArgumentException thrown for a missing property reaches the caller as it is.
             try
             {
                 using (ManagementClass managementClass = new ManagementClass(managementClassPath))
@@ -57,6 +57,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     }
                 }
             }
+            catch (ArgumentException) { throw; }
             catch { }
             throw new ArgumentException(string.Format("Management path '{0}' not found!", managementClassPath));
         }
@@ -81,7 +82,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                                 try
                                 {
                                     // The property must hold a uint16 array. Any other type or a
-                                    // null value throws and ends in the path-not-found exception.
+                                    // null value throws and ends in the property-not-found exception.
                                     foreach (var item in (UInt16[])managementObject[property])
                                     {
                                         result.Add(item);
@@ -101,6 +102,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     }
                 }
             }
+            catch (ArgumentException) { throw; }
             catch { }
             throw new ArgumentException(string.Format("Management path '{0}' not found!", managementClassPath));
         }
@@ -147,6 +149,7 @@ namespace IXVEVO.TouchpointAnalyticsClient.Commons.Utils
                     }
                 }
             }
+            catch (ArgumentException) { throw; }
             catch { }
             throw new ArgumentException(string.Format("Management path '{0}' not found!", managementClassPath));
         }
