@@ -70,8 +70,8 @@ namespace IXVEVO.SmartHealth.Consent
         public event EventHandler<ConsentChangeEventArgs> ConsentChanged;
 
         /// <summary>
-        /// Writes each flag that is not already "Accepted"; flags already accepted are skipped, so
-        /// their ConsentSource is left alone.
+        /// Writes each flag that is not already "Accepted" ("True" for the entitlement checks);
+        /// flags already accepted are skipped, so their ConsentSource is left alone.
         /// </summary>
         public static void SetConsent(List<ConsentFlagEnum> consentTypes, bool isManaged = true)
         {
