@@ -149,7 +149,8 @@ namespace IXVEVO.SmartHealthLib
 
             if (!string.IsNullOrEmpty(BuildID))
             {
-                TargetRegion = BuildID.ToUpper().Substring(BuildID.LastIndexOf('#') + 1, 4);
+                int regionStart = BuildID.LastIndexOf('#') + 1;
+                TargetRegion = BuildID.ToUpper().Substring(regionStart, Math.Min(4, BuildID.Length - regionStart));
             }
             return TargetRegion;
         }
@@ -403,7 +404,7 @@ namespace IXVEVO.SmartHealthLib
                 try
                 {
                     SMBios.SMBios smbios = new SMBios.SMBios();
-                    BuildId = smbios.OEMStrings.BuildId;
+                    BuildId = smbios.OEMStrings.BuildId ?? string.Empty;
                 }
                 catch
                 {
@@ -788,13 +789,15 @@ namespace IXVEVO.SmartHealthLib
         }
 
         /// <summary>
-        /// A missing Agent key makes OpenSubKey return null, so the GetValue call throws to the
-        /// caller.
+        /// A missing Agent key makes OpenSubKey return null, and the result is null like a missing
+        /// value.
         /// </summary>
         public static string GetClientEnrollments()
         {
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Velvito-Calmelix\IXVEVO Touchpoint Manager\Agent");
-            return (String)key.GetValue("DeviceEntitlement");
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Velvito-Calmelix\IXVEVO Touchpoint Manager\Agent"))
+            {
+                return (String)key?.GetValue("DeviceEntitlement");
+            }
         }
 
         public static string ClientConsents
