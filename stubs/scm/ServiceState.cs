@@ -31,8 +31,11 @@ namespace System.ServiceProcess
         {
             var file = Path.Combine(Folder(name), "status");
             File.WriteAllText(file + ".new", $"{status} {(pid != 0 ? pid : Process.GetCurrentProcess().Id)} {(canStop ? 1 : 0)}");
-            File.Copy(file + ".new", file, true);
-            File.Delete(file + ".new");
+            // A rename, so that a reader in another process never sees the file half written.
+            if (File.Exists(file))
+                File.Replace(file + ".new", file, null);
+            else
+                File.Move(file + ".new", file);
         }
 
         internal static ServiceControllerStatus Get(string name, out bool canStop)
