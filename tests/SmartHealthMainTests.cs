@@ -181,7 +181,7 @@ namespace IXVEVO.Tests
             var (exit, output) = Exe("-a install -c AllowSupport");
 
             Assert.Equal(InstallFailure, exit);
-            Assert.Contains("only compatible with HP devices", output);
+            Assert.Contains("got manufacturer = Other Computers Inc.", output);
             Assert.DoesNotContain("Attempting to start", output);
             Assert.Null(RegValue(@"SYSTEM\CurrentControlSet\Services\daltador", "ImagePath"));
             Assert.False(File.Exists(Path.Combine(InstallDir, "hptpsmarthealth.exe")));
