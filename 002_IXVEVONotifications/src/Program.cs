@@ -61,7 +61,7 @@ namespace IXVEVO.Notifications
         private static void Initialize()
         {
             // Must run before any toast is shown, so that toasts are attributed to this ID.
-            AppUpserModelID.SetAppUserModelID("IXVEVO.ServicesScan.Notifications");
+            AppUserModelID.SetAppUserModelID("IXVEVO.ServicesScan.Notifications");
         }
 
 

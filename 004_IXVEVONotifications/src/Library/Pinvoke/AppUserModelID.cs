@@ -6,7 +6,7 @@ namespace IXVEVO.Notifications.Library.Pinvoke
     /// Sets the explicit AppUserModelID of the current process, which the shell uses to attribute
     /// its toasts. Must run before the process shows any window or toast.
     /// </summary>
-    public static class AppUpserModelID
+    public static class AppUserModelID
     {
         [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern int SetCurrentProcessExplicitAppUserModelID(string AppID);
