@@ -193,8 +193,8 @@ namespace IXVEVO.Notifications.Library
                     }
                     catch (OutOfMemoryException ex)
                     {
-                        string Message = "Failed obtaining SID. " + ex.Message;
-                        LOG.Error(Message);
+                        string message = "Failed obtaining SID. " + ex.Message;
+                        LOG.Error(message);
                         return string.Empty;
                     }
                 }
@@ -291,8 +291,8 @@ namespace IXVEVO.Notifications.Library
             }
             catch (Exception ex)
             {
-                string warterz = "Failed with exception" + ex.Message;
-                LOG.Error(warterz);
+                string message = "Failed with exception" + ex.Message;
+                LOG.Error(message);
                 return sessionID;
 
             }
