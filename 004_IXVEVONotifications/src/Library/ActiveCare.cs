@@ -123,7 +123,7 @@ namespace IXVEVO.Notifications.Library
             try
             {
                 using Impersonator.Registry.ImpersonatedRegistryKey impersonatedHKCU = Impersonator.Registry.OpenCurrentUser(true);
-                using RegistryKey hkeyUser = impersonatedHKCU.RegistryKey.OpenSubKey(@"Software\IXVEVO\Notifications\ServicesScan", true)!;
+                using RegistryKey hkeyUser = impersonatedHKCU.RegistryKey.OpenSubKey(Library.Constants.HK_NOTIF, true)!;
                 object? snoozeCounterStringMaybe = hkeyUser.GetValue(valueName);
                 // Guard against uninitialized keys
                 if (snoozeCounterStringMaybe == null || !int.TryParse(snoozeCounterStringMaybe.ToString(), out int snoozeCount))
@@ -327,7 +327,7 @@ namespace IXVEVO.Notifications.Library
             try
             {
                 {
-                    using RegistryKey hkeyMachine = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Policies\IXVEVO\Notifications\ServicesScan\Consent", true)!;
+                    using RegistryKey hkeyMachine = Registry.LocalMachine.CreateSubKey(Library.Constants.HK_NOTIF_CONSENT, true)!;
 
                     // Create value if not there
                     object? value = hkeyMachine.GetValue(Constants.R_CONSENT_STATE);
@@ -358,7 +358,7 @@ namespace IXVEVO.Notifications.Library
             try
             {
                 using Impersonator.Registry.ImpersonatedRegistryKey impersonatedHKCU = Impersonator.Registry.OpenCurrentUser(false);
-                using RegistryKey hkeyUser = impersonatedHKCU.RegistryKey.OpenSubKey(@"Software\IXVEVO\Notifications\ServicesScan", false)!;
+                using RegistryKey hkeyUser = impersonatedHKCU.RegistryKey.OpenSubKey(Library.Constants.HK_NOTIF, false)!;
                 // Any missing or unparsable value gives Unknown with a zero snooze.
                 Constants.ConsentState state = (Constants.ConsentState)Enum.Parse(typeof(Constants.ConsentState), (string)hkeyUser.GetValue(Constants.R_CONSENT_STATE)!, true);
                 TimeSpan snoozeDuration = TimeSpan.Parse((string)hkeyUser.GetValue(Constants.R_SNOOZE_DURATION)!);
@@ -431,11 +431,11 @@ namespace IXVEVO.Notifications.Library
 
             // Settle User Consent State
             UserConsent userConsent = GetUserConsentState();
-            var userState = userConsent.consenState;
+            var userState = userConsent.consentState;
             if (userState == Constants.ConsentState.Rejected || userState == Constants.ConsentState.Accepted)
             {
                 // Propagate device consent for ACM
-                using RegistryKey activeCareRegistry = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\IXVEVO\Notifications\ServicesScan\Consent", true)!;
+                using RegistryKey activeCareRegistry = Registry.LocalMachine.OpenSubKey(Library.Constants.HK_NOTIF_CONSENT, true)!;
                 // Written as the enum name string, so GetDeviceConsentState can parse it back.
                 activeCareRegistry.SetValue(Constants.R_CONSENT_STATE, userState);
 
@@ -457,7 +457,7 @@ namespace IXVEVO.Notifications.Library
                 try
                 {
                     using Impersonator.Registry.ImpersonatedRegistryKey impersonatedHKCU = Impersonator.Registry.OpenCurrentUser(true);
-                    using RegistryKey hkeyUser = impersonatedHKCU.RegistryKey.OpenSubKey(@"Software\IXVEVO\Notifications\ServicesScan", true)!;
+                    using RegistryKey hkeyUser = impersonatedHKCU.RegistryKey.OpenSubKey(Library.Constants.HK_NOTIF, true)!;
                     // An expired snooze resets the user state to New and lets the notification
                     // show. The snooze time and duration values are left as they are.
                     hkeyUser.SetValue(Constants.R_CONSENT_STATE, Constants.ConsentState.New);
@@ -475,7 +475,7 @@ namespace IXVEVO.Notifications.Library
             }
             else if (userState == Constants.ConsentState.New)
             {
-                using RegistryKey activeCareRegistry = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Policies\IXVEVO\Notifications\ServicesScan\Consent", true)!;
+                using RegistryKey activeCareRegistry = Registry.LocalMachine.OpenSubKey(Library.Constants.HK_NOTIF_CONSENT, true)!;
                 activeCareRegistry.SetValue(Constants.R_CONSENT_STATE, userState);
             }
             else
@@ -515,7 +515,7 @@ namespace IXVEVO.Notifications.Library
         /// </summary>
         public static void CreateCurrentUserKeys()
         {
-            using RegistryKey activeCareRegistry = Registry.CurrentUser.CreateSubKey(@"Software\IXVEVO\Notifications\ServicesScan", true)!;
+            using RegistryKey activeCareRegistry = Registry.CurrentUser.CreateSubKey(Library.Constants.HK_NOTIF, true)!;
             if (activeCareRegistry.GetValue(Constants.R_CONSENT_STATE) == null)
             {
                 activeCareRegistry.SetValue(Constants.R_CONSENT_STATE, Constants.ConsentState.New);
@@ -550,21 +550,21 @@ namespace IXVEVO.Notifications.Library
 
         private class UserConsent
         {
-            public ActiveCare.Constants.ConsentState consenState { get; private set; }
+            public ActiveCare.Constants.ConsentState consentState { get; private set; }
 
             public readonly bool isSnoozed;
 
             private readonly TimeSpan snoozeDuration;
             private readonly DateTime snoozeTime;
 
-            public UserConsent(ActiveCare.Constants.ConsentState consenState, TimeSpan snoozeDuration, DateTime snoozeTime)
+            public UserConsent(ActiveCare.Constants.ConsentState consentState, TimeSpan snoozeDuration, DateTime snoozeTime)
             {
-                this.consenState = consenState;
+                this.consentState = consentState;
                 this.snoozeDuration = snoozeDuration;
                 this.snoozeTime = snoozeTime;
                 // Example: snoozed at 10:00 with a 2-hour duration, isSnoozed stays true through
                 // 12:00.
-                this.isSnoozed = (DateTime.Now > snoozeTime.Add(snoozeDuration)) ? false : true;
+                this.isSnoozed = DateTime.Now <= snoozeTime.Add(snoozeDuration);
             }
         }
     }
