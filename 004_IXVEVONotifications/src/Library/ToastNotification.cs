@@ -60,7 +60,7 @@ namespace IXVEVO.Notifications.Library
 
             // The AUMID is registered before launch so the toast is attributed to it. The return
             // value is ignored.
-            SetAumidKeys("IXVEVO.Notifications", ApplicationPath, iconFilePath, "FFFFFFFF");
+            SetAumidKeys(Constants.AUMID, ApplicationPath, iconFilePath, "FFFFFFFF");
 
             using Impersonator imp = new();
 
@@ -88,7 +88,7 @@ namespace IXVEVO.Notifications.Library
             finally
             {
                 // Keys are removed after the app has run with "-u", as Run sets them again.
-                RemoveAumidKeys("IXVEVO.Notifications");
+                RemoveAumidKeys(Constants.AUMID);
             }
         }
 
@@ -116,7 +116,7 @@ namespace IXVEVO.Notifications.Library
                     if (!string.IsNullOrWhiteSpace(iconUri))
                     {
                         object? value = hkey.GetValue("IconUri");
-                        if (value == null || (value != null && !ignoreIfValueExists))
+                        if (value == null || !ignoreIfValueExists)
                         {
                             hkey.SetValue("IconUri", iconUri);
                         }
@@ -124,7 +124,7 @@ namespace IXVEVO.Notifications.Library
                     if (!string.IsNullOrWhiteSpace(iconBackgroundColor))
                     {
                         object? value = hkey.GetValue("IconBackgroundColor");
-                        if (value == null || (value != null && !ignoreIfValueExists))
+                        if (value == null || !ignoreIfValueExists)
                         {
                             hkey.SetValue("IconBackgroundColor", iconBackgroundColor);
                         }
@@ -186,7 +186,7 @@ namespace IXVEVO.Notifications.Library
                     {
                         string currentActivatorPath = (string)hkeyUser.GetValue(string.Empty)!;
                         string newActivatorPath = "\"" + appPath + "\" -ToastActivated";
-                        if (!(currentActivatorPath == newActivatorPath))
+                        if (currentActivatorPath != newActivatorPath)
                         {
                             hkeyUser.SetValue(string.Empty, newActivatorPath);
                             return;
@@ -205,7 +205,7 @@ namespace IXVEVO.Notifications.Library
                 {
                     string currentActivatorPath = (string)hkey.GetValue(string.Empty)!;
                     string newActivatorPath = "\"" + appPath + "\" -ToastActivated";
-                    if (!(currentActivatorPath == newActivatorPath))
+                    if (currentActivatorPath != newActivatorPath)
                     {
                         hkey.SetValue(string.Empty, newActivatorPath);
                     }
