@@ -66,8 +66,8 @@ namespace IXVEVO.Notifications
         /// </summary>
         public static void OnActivated(Toolkit.ToastNotificationActivatedEventArgsCompat toastArgs)
         {
-            var ToastArgs = Toolkit.ToastArguments.Parse(toastArgs.Argument);
-            foreach (var arg in ToastArgs)
+            var arguments = Toolkit.ToastArguments.Parse(toastArgs.Argument);
+            foreach (var arg in arguments)
             {
                 // Fetch the action from the toast argument
                 if (arg.Key.ToLower() == "action")
@@ -291,9 +291,9 @@ namespace IXVEVO.Notifications
         /// </summary>
         private static void Accept(Toolkit.ToastNotificationActivatedEventArgsCompat args)
         {
-            using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+            using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey(HK_NOTIF, true))
             {
-                regkey.SetValue("ActiveCareConsentState", ActiveCare.Constants.ConsentState.Accepted);
+                regkey.SetValue(ActiveCare.Constants.R_CONSENT_STATE, ActiveCare.Constants.ConsentState.Accepted);
                 EventLog.WriteEntry("Application", "Wrote user accepted response successfuly.", EventLogEntryType.Information);
             }
             // The confirmation toast is shown under the same tag, so it replaces the consent
@@ -309,13 +309,13 @@ namespace IXVEVO.Notifications
         {
             try
             {
-                using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+                using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey(HK_NOTIF, true))
                 {
-                    var snoozeCounter = regkey.GetValue("SnoozeCounter");
+                    var snoozeCounter = regkey.GetValue(ActiveCare.Constants.R_SNOOZE_COUNTER);
                     if (snoozeCounter == null)
                     {
                         EventLog.WriteEntry("Application", "Snooze Counter initialized to 1", EventLogEntryType.Information);
-                        regkey.SetValue("SnoozeCounter", 1, RegistryValueKind.DWord);
+                        regkey.SetValue(ActiveCare.Constants.R_SNOOZE_COUNTER, 1, RegistryValueKind.DWord);
                     }
                     else
                     {
@@ -325,12 +325,12 @@ namespace IXVEVO.Notifications
                         if (int.TryParse(snoozeCounter.ToString(), out parsedSnoozeCounter))
                         {
                             EventLog.WriteEntry("Application", "Snooze Counter incremented by 1", EventLogEntryType.Information);
-                            regkey.SetValue("SnoozeCounter", parsedSnoozeCounter + 1, RegistryValueKind.DWord);
+                            regkey.SetValue(ActiveCare.Constants.R_SNOOZE_COUNTER, parsedSnoozeCounter + 1, RegistryValueKind.DWord);
                         }
                         else
                         {
                             EventLog.WriteEntry("Application", "Snooze Counter value is not a valid integer, resetting it to 1", EventLogEntryType.Error);
-                            regkey.SetValue("SnoozeCounter", 1, RegistryValueKind.DWord);
+                            regkey.SetValue(ActiveCare.Constants.R_SNOOZE_COUNTER, 1, RegistryValueKind.DWord);
                         }
                     }
                 }
@@ -354,25 +354,25 @@ namespace IXVEVO.Notifications
                 TimeSpan? t = GetTimeSpan(args.UserInput["time"].ToString());
                 if (t == null)
                 {
-                    using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+                    using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey(HK_NOTIF, true))
                     {
-                        regkey.SetValue("ActiveCareConsentState", ActiveCare.Constants.ConsentState.Rejected);
+                        regkey.SetValue(ActiveCare.Constants.R_CONSENT_STATE, ActiveCare.Constants.ConsentState.Rejected);
                         EventLog.WriteEntry("Application", "Wrote user rejected response successfuly.", EventLogEntryType.Information);
                     }
                 }
                 else
                 {
 
-                    using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+                    using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey(HK_NOTIF, true))
                     {
-                        regkey.SetValue("ActiveCareConsentState", ActiveCare.Constants.ConsentState.Snoozed);
+                        regkey.SetValue(ActiveCare.Constants.R_CONSENT_STATE, ActiveCare.Constants.ConsentState.Snoozed);
                     }
-                    using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+                    using (RegistryKey regkey = Registry.CurrentUser.OpenSubKey(HK_NOTIF, true))
                     {
                         // DateTime and the nullable TimeSpan are not native registry types, so
                         // SetValue stores them as their string forms.
-                        regkey.SetValue("ActiveCareTimeSnoozed", DateTime.Now);
-                        regkey.SetValue("ActiveCareSnoozeDuration", t);
+                        regkey.SetValue(ActiveCare.Constants.R_SNOOZE_TIME, DateTime.Now);
+                        regkey.SetValue(ActiveCare.Constants.R_SNOOZE_DURATION, t);
                         EventLog.WriteEntry("Application", "Wrote user snooze response successfuly.", EventLogEntryType.Information);
                     }
                 } 

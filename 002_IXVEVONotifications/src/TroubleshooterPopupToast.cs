@@ -249,9 +249,9 @@ public static class TroubleshooterPopupToast
 	private static void Accept(ToastNotificationActivatedEventArgsCompat args)
 	{
 		// Write consent state
-		using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+		using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey(Library.Constants.HK_NOTIF, true))
 		{
-			userKey.SetValue("TroubleshooterPopupConsentState", Library.TroubleshooterPopup.Constants.ConsentState.Accepted);
+			userKey.SetValue(Library.TroubleshooterPopup.Constants.R_CONSENT_STATE, Library.TroubleshooterPopup.Constants.ConsentState.Accepted);
 			EventLog.WriteEntry("Application", "Wrote user accepted response successfuly.", EventLogEntryType.Information);
 		}
 		ShowConfirmationNotif();
@@ -264,26 +264,26 @@ public static class TroubleshooterPopupToast
 	{
 		// Write consent state
 		SetConsentState(Library.TroubleshooterPopup.Constants.ConsentState.Downloaded);
-		using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+		using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey(Library.Constants.HK_NOTIF, true))
 		{
 			// Stored as a UTC text timestamp in day-month-year order, not as a day count, whatever
 			// the value name suggests.
-			userKey.SetValue("TroubleshooterPopupReappearAfterDays", DateTime.UtcNow.ToString("dd-MM-yyyy HH:mm:ss"));
+			userKey.SetValue(Library.TroubleshooterPopup.Constants.R_REAPPEAR_AFTER, DateTime.UtcNow.ToString("dd-MM-yyyy HH:mm:ss"));
 		}
 		try
 		{
 			// A false result, from either a failed HTTP request or an exception, falls back to
 			// opening the download page in the default browser.
-			if (DownloadHCApp().Equals(false))
+			if (!DownloadHCApp())
 			{
-				string url = $"https://www.vendor-service.example/software";
+				string url = "https://www.vendor-service.example/software";
 				var proc = new Process { StartInfo = { FileName = url, UseShellExecute = true } };
 				proc.Start();
-				using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+				using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey(Library.Constants.HK_NOTIF, true))
 				{
 					// The reappear timestamp is removed again when falling back to the browser, so
 					// only a completed download keeps it.
-					userKey.DeleteValue("TroubleshooterPopupReappearAfterDays");
+					userKey.DeleteValue(Library.TroubleshooterPopup.Constants.R_REAPPEAR_AFTER);
 				}
 			}
 		}
@@ -434,7 +434,7 @@ public static class TroubleshooterPopupToast
 	{
 		// Write consent state
 		SetConsentState(Library.TroubleshooterPopup.Constants.ConsentState.Downloaded);
-		string url = $"https://www.vendor-service.example/software";
+		string url = "https://www.vendor-service.example/software";
 		try
 		{
 			// Shell execution lets the URL open in the default browser.
@@ -453,16 +453,16 @@ public static class TroubleshooterPopupToast
 		// Write consent state
 		try
 		{
-			using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+			using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey(Library.Constants.HK_NOTIF, true))
 			{
 				// Retrieve the value of TroubleshooterPopupSnoozeCounter
-				object counterValue = userKey.GetValue("TroubleshooterPopupSnoozeCounter");
+				object counterValue = userKey.GetValue(Library.TroubleshooterPopup.Constants.R_SNOOZE_COUNTER);
 
 				// If the counter value is null, initialize it to 1
 				if (counterValue == null)
 				{
 					EventLog.WriteEntry("Application", "Snooze Counter initialized to 1", EventLogEntryType.Information);
-					userKey.SetValue("TroubleshooterPopupSnoozeCounter", 1, RegistryValueKind.DWord);
+					userKey.SetValue(Library.TroubleshooterPopup.Constants.R_SNOOZE_COUNTER, 1, RegistryValueKind.DWord);
 				}
 				else
 				{
@@ -473,13 +473,13 @@ public static class TroubleshooterPopupToast
 						EventLog.WriteEntry("Application", "Snooze Counter incremented by 1", EventLogEntryType.Information);
 						// The stored value is parsed from its text form, so both DWORD and string
 						// values are accepted; unparsable text resets the counter to 1.
-						userKey.SetValue("TroubleshooterPopupSnoozeCounter", count + 1, RegistryValueKind.DWord);
+						userKey.SetValue(Library.TroubleshooterPopup.Constants.R_SNOOZE_COUNTER, count + 1, RegistryValueKind.DWord);
 					}
 					else
 					{
 						// Handle the case where the value is not a valid integer
 						EventLog.WriteEntry("Application", "Snooze Counter value is not a valid integer, resetting it to 1", EventLogEntryType.Error);
-						userKey.SetValue("TroubleshooterPopupSnoozeCounter", 1, RegistryValueKind.DWord);
+						userKey.SetValue(Library.TroubleshooterPopup.Constants.R_SNOOZE_COUNTER, 1, RegistryValueKind.DWord);
 					}
 				}
 			}
@@ -506,32 +506,32 @@ public static class TroubleshooterPopupToast
 			if (duration == null)
 			{
 				// Write user denial to registry
-				using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+				using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey(Library.Constants.HK_NOTIF, true))
 				{
-					userKey.SetValue("TroubleshooterPopupConsentState", Library.TroubleshooterPopup.Constants.ConsentState.Rejected);
+					userKey.SetValue(Library.TroubleshooterPopup.Constants.R_CONSENT_STATE, Library.TroubleshooterPopup.Constants.ConsentState.Rejected);
 					EventLog.WriteEntry("Application", "Wrote user rejected response successfuly.", EventLogEntryType.Information);
 				}
 
 				// Write user denial to policy registry
-				using (RegistryKey policyKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Policies\\IXVEVO\\Notifications\\ServicesScan\\Consent", true))
+				using (RegistryKey policyKey = Registry.LocalMachine.OpenSubKey(Library.Constants.HK_NOTIF_CONSENT, true))
 				{
-					policyKey.SetValue("TroubleshooterPopupConsentState", Library.TroubleshooterPopup.Constants.ConsentState.Rejected);
+					policyKey.SetValue(Library.TroubleshooterPopup.Constants.R_CONSENT_STATE, Library.TroubleshooterPopup.Constants.ConsentState.Rejected);
 					EventLog.WriteEntry("Application", "Wrote user rejected response successfuly.", EventLogEntryType.Information);
 				}
 			}
 			else
 			{
 				// Write snoozed state 
-				using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+				using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey(Library.Constants.HK_NOTIF, true))
 				{
-					userKey.SetValue("TroubleshooterPopupConsentState", Library.TroubleshooterPopup.Constants.ConsentState.Snoozed);
+					userKey.SetValue(Library.TroubleshooterPopup.Constants.R_CONSENT_STATE, Library.TroubleshooterPopup.Constants.ConsentState.Snoozed);
 				}
 				// Write snooze time
-				using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey("Software\\IXVEVO\\Notifications\\ServicesScan", true))
+				using (RegistryKey userKey = Registry.CurrentUser.OpenSubKey(Library.Constants.HK_NOTIF, true))
 				{
 					// Example: snoozing for a day at 14:30:00 UTC on 3 May stores "04-05-YYYY
 					// 14:30:00" (day first, 24-hour clock, UTC), where YYYY is the current year.
-					userKey.SetValue("TroubleshooterPopupTimeSnoozedUntil", (DateTime.UtcNow + duration)?.ToString("dd-MM-yyyy HH:mm:ss"));
+					userKey.SetValue(Library.TroubleshooterPopup.Constants.R_SNOOZED_UNTIL, (DateTime.UtcNow + duration)?.ToString("dd-MM-yyyy HH:mm:ss"));
 					// The boxed TimeSpan is not a string or int, so it is written as its text
 					// form, e.g. "01:00:00" for an hour, "1.00:00:00" for a day or "7.00:00:00"
 					// for a week.
