@@ -67,9 +67,9 @@ namespace IXVEVO.SmartHealthLib
 
             try
             {
-                string strSNRIDs = string.Empty;
-                string serialNum = string.Empty;
-                DeviceInformation.GetSNRId(ref serialNum, ref strSNRIDs);
+                string snrIdWithoutLocalization = string.Empty;
+                string snrId = string.Empty;
+                DeviceInformation.GetSNRId(ref snrId, ref snrIdWithoutLocalization);
 
                 dynamic response = null;
 
@@ -120,16 +120,16 @@ namespace IXVEVO.SmartHealthLib
                     responseResult.RequestAuthority = IXVEVO.SmartHealth.DeviceULR.ULRRequestType.CPIN;
                     HelperFunctionsLib.SetTelemetryStatus("DSWithCPIN", true);
                     response = await HttpProxy.PostRequest(
-                        discoveryPath, DeviceULRRequest.CreateCPINRequest(strCpin, serialNum, strSNRIDs).ToJson());
+                        discoveryPath, DeviceULRRequest.CreateCPINRequest(strCpin, snrId, snrIdWithoutLocalization).ToJson());
                 }
                 else
                 {
                     LOG.Info("Enroll Config does not Exist or cpin is empty so discovery going with dpin");
                     responseResult.RequestAuthority = IXVEVO.SmartHealth.DeviceULR.ULRRequestType.DPIN;
                     HelperFunctionsLib.SetTelemetryStatus("DSWithDPIN", true);
-                    // The serial number is passed for both of the first two arguments.
+                    // The SNR ID is passed for both of the first two arguments.
                     response = await HttpProxy.PostRequest(
-                        this.requestPath, DeviceULRRequest.CreateDPINRequest(serialNum, serialNum, strSNRIDs).ToJson());
+                        this.requestPath, DeviceULRRequest.CreateDPINRequest(snrId, snrId, snrIdWithoutLocalization).ToJson());
                 }
 
                 // Only a 200 status counts as success; any other code is still recorded in
