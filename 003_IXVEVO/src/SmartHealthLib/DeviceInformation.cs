@@ -1042,11 +1042,11 @@ namespace IXVEVO.SmartHealthLib
 
         public static bool CheckIfDNCHIsEnabled()
         {
-            String appcatag;
+            String featureByte;
             try
             {
-                appcatag = GetFeatureByte;
-                string bytes = appcatag.Split('.')[0];
+                featureByte = GetFeatureByte;
+                string bytes = featureByte.Split('.')[0];
                 // Only the part before the first '.' is used, read as two-character pairs from the
                 // start. An odd trailing character is dropped. Example: "abry.cd" gives "ab" and
                 // "ry". "aryb" gives "ar" and "yb", so the alignment matters.
@@ -1066,11 +1066,11 @@ namespace IXVEVO.SmartHealthLib
 
         public static bool CheckIfHPOneDevice()
         {
-            String appcatag;
+            String featureByte;
             try
             {
-                appcatag = GetFeatureByte;
-                string bytes = appcatag.Split('.')[0];
+                featureByte = GetFeatureByte;
+                string bytes = featureByte.Split('.')[0];
                 if (Enumerable.Range(0, bytes.Length / 2)
                                         .Select(i => bytes.Substring(i * 2, 2))
                                         .Contains("r6"))
