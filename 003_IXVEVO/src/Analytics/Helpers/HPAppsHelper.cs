@@ -111,9 +111,9 @@ namespace IXVEVO.Analytics.Helpers
 
                         if (param != null && param.Length > 0)
                         {
-                            // A missing or non-numeric third field leaves globalSeNum as 0.
-                            _ = int.TryParse(param.ElementAtOrDefault(2), out int globalSeNum);
-                            hpApps.Add(new HPAppInfo(param.ElementAtOrDefault(0), param.ElementAtOrDefault(1), globalSeNum));
+                            // A missing or non-numeric third field leaves dataSizeMax as 0.
+                            _ = int.TryParse(param.ElementAtOrDefault(2), out int dataSizeMax);
+                            hpApps.Add(new HPAppInfo(param.ElementAtOrDefault(0), param.ElementAtOrDefault(1), dataSizeMax));
                         }
                     }
                 }
