@@ -90,9 +90,9 @@ namespace IXVEVO.Analytics.Helpers
             return payload.ToString();
         }
 
-        internal (string DataTypeJson, DataClassInfo dataClassInfo) ConvertMetaDataToJson(Type datClassType)
+        internal (string DataTypeJson, DataClassInfo dataClassInfo) ConvertMetaDataToJson(Type dataClassType)
         {
-            return (DataClassTypeJsonSerializer.ToJson(datClassType), DataClassTypeJsonSerializer.DataClassInfo);
+            return (DataClassTypeJsonSerializer.ToJson(dataClassType), DataClassTypeJsonSerializer.DataClassInfo);
         }
 
         internal DataClassInfo GetClassInfo(Type dataClassType)
