@@ -32,12 +32,12 @@ namespace IXVEVO.Analytics.Helpers
                 {
                     // Hashes the indented ToString() text, so the result depends on property order
                     // and formatting as well as values.
-                    var compilerHashByte = Encoding.UTF8.GetBytes(jObj.ToString());
+                    var contentBytes = Encoding.UTF8.GetBytes(jObj.ToString());
 
-                    var compilerHashValue = sha.ComputeHash(compilerHashByte);
+                    var hashBytes = sha.ComputeHash(contentBytes);
 
                     // Output is 64 uppercase hex characters with no dashes.
-                    var hashValue = BitConverter.ToString(compilerHashValue).Replace("-", string.Empty);
+                    var hashValue = BitConverter.ToString(hashBytes).Replace("-", string.Empty);
 
                     return hashValue;
                 }
