@@ -358,7 +358,7 @@ namespace IXVEVO.Analytics.Emitters
                                     continue;
                                 }
                                 string failEventContent = failedFileSys.ReadAllText();
-                                if (!string.IsNullOrEmpty(Convert.ToString(failEventContent)))
+                                if (!string.IsNullOrEmpty(failEventContent))
                                 {
                                     IEnumerable<string> failedEvents = JObjectHelper.GetStringsFromToken(JToken.Parse(failEventContent), "events.data");
                                     if (failedEvents != null && failedEvents.Count() > 0)
