@@ -170,16 +170,15 @@ namespace IXVEVO.Analytics.Session
                     return AnalyticsResult.ArgumentError;
                 }
 
-                var dataClassTypesList = dataClassTypes;
                 // One type that does not derive from BaseDataClass rejects the whole list, so
                 // nothing is sent.
-                if (!AreTypesValid(dataClassTypesList))
+                if (!AreTypesValid(dataClassTypes))
                 {
                     return AnalyticsResult.ArgumentError;
                 }
 
                 var dataClassObjectList = new List<BaseDataClass>();
-                foreach (var dataClass in dataClassTypesList)
+                foreach (var dataClass in dataClassTypes)
                 {
                     // Metadata validation sits outside the inner try, so a bad attribute aborts
                     // the whole registration and is mapped to an error code.
