@@ -124,12 +124,12 @@ namespace IXVEVO.Analytics.Emitters
             // Consent starts empty and is written to the out parameter only after the channel work
             // ends. If open or connect fails, the caller gets an empty string along with the
             // failure code.
-            string Consent;
+            string consent;
             string appName = _appSession.AppName;
-            using (Channel _connect = new Channel(this, appName))
+            using (Channel channel = new Channel(this, appName))
             {
-                Consent = string.Empty;
-                AnalyticsResult result = _connect.Do(() =>
+                consent = string.Empty;
+                AnalyticsResult result = channel.Do(() =>
                 {
                     string message = MessageFormatHelper.FormatGetConsentMessage(appName);
                     LOG.Info(message);
@@ -141,7 +141,7 @@ namespace IXVEVO.Analytics.Emitters
                         // Only the exact "{appName}::CONSENT_RECORD::" prefix is removed. A marker
                         // with another app name stays in the returned string, which is why callers
                         // must still check its format.
-                        Consent = returnMessage.Replace($"{appName}::CONSENT_RECORD::", "");
+                        consent = returnMessage.Replace($"{appName}::CONSENT_RECORD::", "");
                         return sendResult;
                     }
                     else if (sendResult != AnalyticsResult.GenericError)
@@ -153,7 +153,7 @@ namespace IXVEVO.Analytics.Emitters
                         return AnalyticsResultMethods.MessageToStatusCode(returnMessage);
                     }
                 });
-                ConsentObjectString = Consent;
+                ConsentObjectString = consent;
                 return result;
             }
         }
@@ -201,12 +201,12 @@ namespace IXVEVO.Analytics.Emitters
         {
             string documents;
             string appName = _appSession.AppName;
-            using (Channel _connect = new Channel(this, appName))
+            using (Channel channel = new Channel(this, appName))
             {
                 // As with consent, the documents stay empty unless the "::PRIVACY_DOCUMENTS::"
                 // marker is found and the send succeeded.
                 documents = string.Empty;
-                AnalyticsResult result = _connect.Do(() =>
+                AnalyticsResult result = channel.Do(() =>
                 {
                     string message = MessageFormatHelper.FormatGetPrivacyDocumentsMessage(appName);
                     LOG.Info(message);
@@ -247,9 +247,9 @@ namespace IXVEVO.Analytics.Emitters
         /// </summary>
         private AnalyticsResult Connect(Func<AnalyticsResult> func)
         {
-            using (Channel _connect = new Channel(this, _appSession.AppName))
+            using (Channel channel = new Channel(this, _appSession.AppName))
             {
-                return _connect.Do(func);
+                return channel.Do(func);
             }
 
         }
