@@ -256,12 +256,12 @@ namespace IXVEVO.Analytics.Emitters
 
         private AnalyticsResult SendRegistrationClass(BaseDataClass registrationClass)
         {
-            (string registrationJson, Analytics.DataClass.DataClassInfo dataClass) = _payLoadConversion.ConvertMetaDataToJson(registrationClass.GetType());
+            (string registrationJson, Analytics.DataClass.DataClassInfo dataClassInfo) = _payLoadConversion.ConvertMetaDataToJson(registrationClass.GetType());
             var message = MessageFormatHelper.FormatRegisterDataclassMessage(_appSession.AppName, registrationJson);
 
             LOG.Info(message);
             string result = Send(message, out AnalyticsResult sendErrorCode);
-            LOG.Info(string.Format("AppName : {0}, DataClass : {1}, Id : {2}, Result: '{3}'", _appSession.AppName, dataClass.Name, dataClass.Id, sendErrorCode));
+            LOG.Info(string.Format("AppName : {0}, DataClass : {1}, Id : {2}, Result: '{3}'", _appSession.AppName, dataClassInfo.Name, dataClassInfo.Id, sendErrorCode));
             // Both checks are needed. The reply text must map to success and the send code must be
             // Success; otherwise the code parsed from the reply text is returned.
             if (AnalyticsResultMethods.Success(AnalyticsResultMethods.MessageToStatusCode(result))
@@ -357,8 +357,7 @@ namespace IXVEVO.Analytics.Emitters
 
             public AnalyticsResult Do(Func<AnalyticsResult> func)
             {
-                var resultCode = AnalyticsResult.Success;
-                resultCode = Emitter.OpenAndConnect(AppName);
+                var resultCode = Emitter.OpenAndConnect(AppName);
 
                 if (AnalyticsResultMethods.Success(resultCode))
                 {
