@@ -47,7 +47,7 @@ namespace IXVEVO.Analytics.Helpers.WebEmitter
             unitHeader.PrivacyUsage = consentRecord.ProcessingPermissions.GetBits();
             unitHeader.ProductIDSuffix = GetProductIDSuffix();
             // An empty string rather than null, so the key is still written.
-            unitHeader.unitchannel = "";
+            unitHeader.UnitChannel = "";
             unitHeader.AppID = AppInstallationUuidHelper.LoadViaAppName(consentRecord.ConsentSource).InstallationUuid.ToString();
             return unitHeader;
         }
@@ -257,7 +257,7 @@ namespace IXVEVO.Analytics.Helpers.WebEmitter
         }
 
         [JsonProperty("20")]
-        public string unitchannel 
+        public string UnitChannel
         {
             get;
             set;
