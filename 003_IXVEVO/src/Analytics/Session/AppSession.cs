@@ -1,6 +1,5 @@
 using System;
 using IXVEVO.Analytics.DataClass;
-using IXVEVO.Analytics.Properties;
 
 namespace IXVEVO.Analytics.Session
 {
