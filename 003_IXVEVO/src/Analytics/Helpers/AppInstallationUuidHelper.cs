@@ -121,7 +121,7 @@ namespace IXVEVO.Analytics.Helpers
 
             // The save result is ignored, so an unwritable location still yields a usable
             // in-memory id, which is regenerated each run.
-            var isSaved = Save();
+            Save();
         }
         
         private static string GetAppDataPath(string appName)
