@@ -15,7 +15,6 @@ using IXVEVO.Analytics.DataClass;
 using IXVEVO.Analytics.Exceptions;
 using IXVEVO.Analytics.Helpers;
 using IXVEVO.Analytics.Helpers.WebEmitter;
-using IXVEVO.Analytics.Helpers.WebEmitter.Request;
 using IXVEVO.Analytics.Model;
 using IXVEVO.Analytics.Security.Cryptography;
 using IXVEVO.Analytics.Session;
@@ -358,7 +357,7 @@ namespace IXVEVO.Analytics.Emitters
                                     continue;
                                 }
                                 string failEventContent = failedFileSys.ReadAllText();
-                                if (!string.IsNullOrEmpty(Convert.ToString(failEventContent)))
+                                if (!string.IsNullOrEmpty(failEventContent))
                                 {
                                     IEnumerable<string> failedEvents = JObjectHelper.GetStringsFromToken(JToken.Parse(failEventContent), "events.data");
                                     if (failedEvents != null && failedEvents.Count() > 0)
