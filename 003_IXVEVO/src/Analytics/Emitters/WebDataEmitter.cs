@@ -15,6 +15,7 @@ using IXVEVO.Analytics.DataClass;
 using IXVEVO.Analytics.Exceptions;
 using IXVEVO.Analytics.Helpers;
 using IXVEVO.Analytics.Helpers.WebEmitter;
+using IXVEVO.Analytics.Helpers.WebEmitter.Request;
 using IXVEVO.Analytics.Model;
 using IXVEVO.Analytics.Security.Cryptography;
 using IXVEVO.Analytics.Session;

@@ -1,5 +1,6 @@
 using System;
 using IXVEVO.Analytics.DataClass;
+using IXVEVO.Analytics.Properties;
 
 namespace IXVEVO.Analytics.Session
 {
