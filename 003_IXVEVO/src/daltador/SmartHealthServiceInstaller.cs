@@ -99,11 +99,11 @@ namespace daltador
         /// </summary>
         static void CopyToInstallLocation(string installPath)
         {
-            bool copyAmendment = false;
+            bool copySucceeded = false;
             int copyAttempts = 3;
 
             // retry file copy in loop incase any antivirus is still having lock on exe from previous version of service
-            while (copyAmendment == false)
+            while (copySucceeded == false)
             {
                 LOG.Info("Copying binary with copyAttempts :" + copyAttempts.ToString());
                 try
@@ -140,12 +140,12 @@ namespace daltador
                         LOG.Error(ex);
                     }
 
-                    copyAmendment = true;
+                    copySucceeded = true;
                 }
                 // retry catches
                 catch (Exception copyex)
                 {
-                    copyAmendment = false;
+                    copySucceeded = false;
                     // The counter goes 3 -> 2 -> 1 -> 0, so the third failure throws, carrying
                     // only the last exception's message.
                     copyAttempts--;
