@@ -42,8 +42,7 @@ namespace daltador
         {
             var os = Environment.OSVersion;
             var manufacturer = DeviceInformation.GetManufacturer();
-            var IsHPDevice = DeviceInformation.IsHPDevice();
-            if (!IsHPDevice)
+            if (!DeviceInformation.IsHPDevice())
                 throw new RequirementsNotMetException($"HP Services Scan app is only compatible with HP devices, got manufacturer = {manufacturer}");
             var windowsVersion = os.Version.Major;
             if (os.Version.Major < 10)
@@ -109,17 +108,16 @@ namespace daltador
                 try
                 {
                     Thread.Sleep(2000);
-                    var sourceDir = Assembly.GetExecutingAssembly().Location;
+                    var sourceExePath = Assembly.GetExecutingAssembly().Location;
                     if (!Directory.Exists(installPath))
                     {
                         Directory.CreateDirectory(installPath);
                     }
-                    var targetDir = installPath;
 
                     // new exe will always be named smarthealth
                     var serviceExePath = Path.Combine(installPath, HelperFunctions.GetStandaloneServicesScanExeName());
-                    LOG.Debug($"Copying {sourceDir} to {serviceExePath}");                    
-                    File.Copy(sourceDir, serviceExePath, overwrite: true);
+                    LOG.Debug($"Copying {sourceExePath} to {serviceExePath}");                    
+                    File.Copy(sourceExePath, serviceExePath, overwrite: true);
                     // Failing to write the notice file is only logged and does not count as a
                     // failed copy attempt; only exceptions from the directory or exe copy lead to
                     // a retry.
@@ -129,7 +127,7 @@ namespace daltador
                         {
                             using (StreamReader reader = new StreamReader(stream))
                             {
-                                File.WriteAllText(Path.Combine(targetDir, NOTICE_NAME), reader.ReadToEnd());
+                                File.WriteAllText(Path.Combine(installPath, NOTICE_NAME), reader.ReadToEnd());
                                 LOG.Info("Notice file created");
                             }
                         }
