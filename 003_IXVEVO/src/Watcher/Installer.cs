@@ -220,7 +220,7 @@ namespace IXVEVO.Watcher
                         // The exit code is recorded whether the run succeeded or failed. Only code
                         // 0 counts as success.
                         LastRunExitCode = exeProcess.ExitCode;
-                        if (exeProcess.ExitCode == (int)0)
+                        if (exeProcess.ExitCode == 0)
                         {
                             LOG.Info(String.Format("The installer has finished executing. Exit Code: {0}", exeProcess.ExitCode));
                             return true;
