@@ -408,7 +408,7 @@ namespace IXVEVO.SmartHealth.Consent
                         // handled by the second rule pass below.
                         cc.LoadDataWithUpdateIfAvailable();
 
-                        this.IsTelemetrySupportEnabled();
+                        this.LoadTelemetrySupportConfig();
 
                         // With no rule controls, the model comes straight from
                         // DefaultConsentBehavior and the rule result is overwritten.
@@ -562,7 +562,7 @@ namespace IXVEVO.SmartHealth.Consent
         /// Copies telemetry settings from the manifest; any failure leaves the earlier values in
         /// place and is only logged.
         /// </summary>
-        private void IsTelemetrySupportEnabled()
+        private void LoadTelemetrySupportConfig()
         {
             try
             {
