@@ -699,8 +699,7 @@ namespace IXVEVO.SmartHealth.Consent
             try
             {
                 // A missing value makes ToString throw, so null is returned.
-                string flag = Registry.GetValue(keyName, consentSource, null).ToString();
-                return flag;
+                return Registry.GetValue(keyName, consentSource, null).ToString();
             }
             catch (Exception)
             {

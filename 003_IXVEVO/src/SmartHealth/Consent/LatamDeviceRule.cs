@@ -143,13 +143,11 @@ namespace IXVEVO.SmartHealth.Consent
                 if (bod == default(DateTime))
                     return false;
 
-                DateTime bodDateTime = bod;
-
                 DateTime cutoffDateTime;
                 DateTime.TryParseExact(CutOffDate, DATETIME_FORMAT, null, DateTimeStyles.None, out cutoffDateTime);
 
                 // The cutoff is inclusive: a born-on date exactly at the cutoff passes.
-                if (bodDateTime < cutoffDateTime)
+                if (bod < cutoffDateTime)
                 {
                     return false;
                 }
