@@ -46,7 +46,7 @@ namespace daltador
                 throw new RequirementsNotMetException($"HP Services Scan app is only compatible with HP devices, got manufacturer = {manufacturer}");
             var windowsVersion = os.Version.Major;
             if (os.Version.Major < 10)
-                throw new RequirementsNotMetException($"HP Services Scan app needs windows version {10} and above, got version = {windowsVersion}");
+                throw new RequirementsNotMetException($"HP Services Scan app needs windows version 10 and above, got version = {windowsVersion}");
 
             LOG.Debug("Device is valid for HP Services Scan installation.");
             return true;
