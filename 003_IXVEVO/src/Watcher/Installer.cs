@@ -297,8 +297,7 @@ namespace IXVEVO.Watcher
                 var webResponse = cloudHeadRequest(address, updateProxyInfo);
                 // If the request failed, webResponse is null, and the exception thrown here leads
                 // to a null return.
-                Stream s = webResponse.Content.ReadAsStreamAsync().Result;
-                return s;
+                return webResponse.Content.ReadAsStreamAsync().Result;
             }
             catch (Exception e)
             {
