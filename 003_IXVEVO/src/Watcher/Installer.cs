@@ -220,7 +220,7 @@ namespace IXVEVO.Watcher
                         // The exit code is recorded whether the run succeeded or failed. Only code
                         // 0 counts as success.
                         LastRunExitCode = exeProcess.ExitCode;
-                        if (exeProcess.ExitCode == (int)0)
+                        if (exeProcess.ExitCode == 0)
                         {
                             LOG.Info(String.Format("The installer has finished executing. Exit Code: {0}", exeProcess.ExitCode));
                             return true;
@@ -297,8 +297,7 @@ namespace IXVEVO.Watcher
                 var webResponse = cloudHeadRequest(address, updateProxyInfo);
                 // If the request failed, webResponse is null, and the exception thrown here leads
                 // to a null return.
-                Stream s = webResponse.Content.ReadAsStreamAsync().Result;
-                return s;
+                return webResponse.Content.ReadAsStreamAsync().Result;
             }
             catch (Exception e)
             {

@@ -42,12 +42,11 @@ namespace daltador
         {
             var os = Environment.OSVersion;
             var manufacturer = DeviceInformation.GetManufacturer();
-            var IsHPDevice = DeviceInformation.IsHPDevice();
-            if (!IsHPDevice)
+            if (!DeviceInformation.IsHPDevice())
                 throw new RequirementsNotMetException($"HP Services Scan app is only compatible with HP devices, got manufacturer = {manufacturer}");
             var windowsVersion = os.Version.Major;
             if (os.Version.Major < 10)
-                throw new RequirementsNotMetException($"HP Services Scan app needs windows version {10} and above, got version = {windowsVersion}");
+                throw new RequirementsNotMetException($"HP Services Scan app needs windows version 10 and above, got version = {windowsVersion}");
 
             LOG.Debug("Device is valid for HP Services Scan installation.");
             return true;
@@ -99,27 +98,26 @@ namespace daltador
         /// </summary>
         static void CopyToInstallLocation(string installPath)
         {
-            bool copyAmendment = false;
+            bool copySucceeded = false;
             int copyAttempts = 3;
 
             // retry file copy in loop incase any antivirus is still having lock on exe from previous version of service
-            while (copyAmendment == false)
+            while (copySucceeded == false)
             {
                 LOG.Info("Copying binary with copyAttempts :" + copyAttempts.ToString());
                 try
                 {
                     Thread.Sleep(2000);
-                    var sourceDir = Assembly.GetExecutingAssembly().Location;
+                    var sourceExePath = Assembly.GetExecutingAssembly().Location;
                     if (!Directory.Exists(installPath))
                     {
                         Directory.CreateDirectory(installPath);
                     }
-                    var targetDir = installPath;
 
                     // new exe will always be named smarthealth
                     var serviceExePath = Path.Combine(installPath, HelperFunctions.GetStandaloneServicesScanExeName());
-                    LOG.Debug($"Copying {sourceDir} to {serviceExePath}");                    
-                    File.Copy(sourceDir, serviceExePath, overwrite: true);
+                    LOG.Debug($"Copying {sourceExePath} to {serviceExePath}");                    
+                    File.Copy(sourceExePath, serviceExePath, overwrite: true);
                     // Failing to write the notice file is only logged and does not count as a
                     // failed copy attempt; only exceptions from the directory or exe copy lead to
                     // a retry.
@@ -129,7 +127,7 @@ namespace daltador
                         {
                             using (StreamReader reader = new StreamReader(stream))
                             {
-                                File.WriteAllText(Path.Combine(targetDir, NOTICE_NAME), reader.ReadToEnd());
+                                File.WriteAllText(Path.Combine(installPath, NOTICE_NAME), reader.ReadToEnd());
                                 LOG.Info("Notice file created");
                             }
                         }
@@ -140,12 +138,12 @@ namespace daltador
                         LOG.Error(ex);
                     }
 
-                    copyAmendment = true;
+                    copySucceeded = true;
                 }
                 // retry catches
                 catch (Exception copyex)
                 {
-                    copyAmendment = false;
+                    copySucceeded = false;
                     // The counter goes 3 -> 2 -> 1 -> 0, so the third failure throws, carrying
                     // only the last exception's message.
                     copyAttempts--;
