@@ -82,15 +82,15 @@ namespace Ixvevo.Bridge.Client.Error
             //
             // Check the error type
             //
-            if (maskedStatus == (long)(1 << 29))
+            if (maskedStatus == HpServiceErrorCodeBitMask)
             {
                 errorOrigin = ErrorOrigin.Service;
             }
-            else if (maskedStatus == (long)((1 << 29) + (1 << 30)))
+            else if (maskedStatus == HpServiceHostErrorCodeBitMask)
             {
                 errorOrigin = ErrorOrigin.ServiceHost;
             }
-            else if (maskedStatus == (long)((1L << 29) + (1L << 31)))
+            else if (maskedStatus == HpClientErrorCodeBitMask)
             {
                 // Client codes set bit 31, so they are negative as int. Comparing against a long
                 // of 0xA0000000 still matches, because the AND with the positive long mask drops
