@@ -35,7 +35,7 @@ namespace Ixvevo.Bridge.Client.Utils
                     // A non-success status from the open path becomes an exception with message
                     // null. GenerateExceptionStatic then uses "Unable to connect to Server" as its
                     // text.
-                    if (clientStatus == (int)ClientErrors.HpHsaSuccess)
+                    if (clientStatus == ClientErrors.HpHsaSuccess)
                     {
                         RpcClientResult clientResult = await client.ExecuteCommandAsync(serviceName, command, message);
 
@@ -80,7 +80,7 @@ namespace Ixvevo.Bridge.Client.Utils
 
         public static async Task<T> RunCustomCapabilityCommandAsync<T>(RpcClient client, UtilHelper utilHelper, IHsaEventSource logger, string serviceName, string message, uint command)
         {
-            return await RpcClientUtil.RunCustomCapabilityCommandAsync<T>(client, utilHelper, logger, serviceName, message, command, "result");
+            return await RpcClientUtil.RunCustomCapabilityCommandAsync<T>(client, utilHelper, logger, serviceName, message, command, RpcClientConstants.ResultJsonName);
         }
     }
 }
