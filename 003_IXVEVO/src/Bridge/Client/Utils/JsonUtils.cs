@@ -49,12 +49,12 @@ namespace Ixvevo.Bridge.Client.Utils
                     {
                         // Passing 0 as the hResult means the thrown HsaClientException carries the
                         // message text rather than a status code.
-                        exception = utilHelper.GenerateException(methodName, "unable to deserialize result object", e, 0, System.Diagnostics.Tracing.EventLevel.Warning);
+                        exception = utilHelper.GenerateException(methodName, ClientErrors.ResultDeserializeErrorMessage, e, 0, System.Diagnostics.Tracing.EventLevel.Warning);
                     }
                 }
                 else
                 {
-                    exception = utilHelper.GenerateException(methodName, "result message is empty", null, 0, System.Diagnostics.Tracing.EventLevel.Warning);
+                    exception = utilHelper.GenerateException(methodName, ClientErrors.ResultEmptyErrorMessage, null, 0, System.Diagnostics.Tracing.EventLevel.Warning);
                 }
             }
             catch (Exception e)

@@ -73,7 +73,7 @@ namespace Ixvevo.Bridge.Client.Utils
 
             if (hResult != ClientErrors.HpHsaSuccess && string.IsNullOrEmpty(message))
             {
-                hsaException = new HsaClientException(hResult, "Unable to connect to Server");
+                hsaException = new HsaClientException(hResult, HsaClientException.ClientConnectionErrorMessage);
             }
             else if (hResult != ClientErrors.HpHsaSuccess)
             {
