@@ -307,8 +307,7 @@ namespace IXVEVO.NetworkProxy
                     proxiesEnabler = new DefaultWebClientHelper(endpointUrl);
                     break;
             }
-            List<string> proxiesList = proxiesEnabler?.GetProxies() ?? new List<string>();
-            var proxies = proxiesList;
+            List<string> proxies = proxiesEnabler?.GetProxies() ?? new List<string>();
             if (proxyType == ProxiesType.DirectNoProxy)
             {
                 Log.Info($"{proxiesEnabler.ProxiesType}, direct endpoint {string.Join(",", proxies)}");
@@ -558,7 +557,7 @@ namespace IXVEVO.NetworkProxy
                     // The helper is disposed right after the send, so any impersonation it applies
                     // only wraps this single request.
                     using (var sendWebProxyRequestHelper
-                                    = new WebProxyRequestHelper((IWebAuthProxy)this, proxyEndpointUrl, true))
+                                    = new WebProxyRequestHelper(this, proxyEndpointUrl, true))
                     {
                         sendWebProxyRequestHelper.WithUserImpersonation();
                         proxyResponse = ProcessHttpRequest(requestMessage, requestContent, proxyEndpointUrl, true);
@@ -585,7 +584,7 @@ namespace IXVEVO.NetworkProxy
                 if (UserAuthProxiesEnabled)
                 {
                     using (var sendWebProxyRequestHelper
-                                    = new WebProxyRequestHelper((IWebAuthProxy)this, endpointUrl, true))
+                                    = new WebProxyRequestHelper(this, endpointUrl, true))
                     {
                         sendWebProxyRequestHelper.WithUserImpersonation();
                         proxyResponse = await ProcessHttpRequestAsync(requestMessage, requestContent, endpointUrl, true);
@@ -611,7 +610,7 @@ namespace IXVEVO.NetworkProxy
                 if (ComputerAuthProxiesEnabled)
                 {
                     using (var sendWebProxyRequestHelper
-                                    = new WebProxyRequestHelper((IWebAuthProxy)this, proxyEndpointUrl, true))
+                                    = new WebProxyRequestHelper(this, proxyEndpointUrl, true))
                     {
                         sendWebProxyRequestHelper.WithComputerImpersonation();
                         proxyResponse = ProcessHttpRequest(requestMessage, requestContent, proxyEndpointUrl, true);
@@ -636,7 +635,7 @@ namespace IXVEVO.NetworkProxy
                 if (ComputerAuthProxiesEnabled)
                 {
                     using (var sendWebProxyRequestHelper
-                                    = new WebProxyRequestHelper((IWebAuthProxy)this, proxyEndpointUrl, true))
+                                    = new WebProxyRequestHelper(this, proxyEndpointUrl, true))
                     {
                         sendWebProxyRequestHelper.WithComputerImpersonation();
                         proxyResponse = await ProcessHttpRequestAsync(requestMessage, requestContent, proxyEndpointUrl, true);
@@ -663,7 +662,7 @@ namespace IXVEVO.NetworkProxy
                 requestMessage.Content = CloneHttpContent(requestContent);
 
                 using (var sendWebProxyRequestHelper
-                    = new WebProxyRequestHelper((IWebAuthProxy)this, proxyEndpointUrl))
+                    = new WebProxyRequestHelper(this, proxyEndpointUrl))
                 {
                     sendWebProxyRequestHelper.WithoutComputerImpersonation();
                     proxyResponse = ProcessHttpRequest(requestMessage, requestContent, proxyEndpointUrl, true);
@@ -687,7 +686,7 @@ namespace IXVEVO.NetworkProxy
                 requestMessage.Content = CloneHttpContent(requestContent);
 
                 using (var sendWebProxyRequestHelper
-                    = new WebProxyRequestHelper((IWebAuthProxy)this, proxyEndpointUrl))
+                    = new WebProxyRequestHelper(this, proxyEndpointUrl))
                 {
                     sendWebProxyRequestHelper.WithoutComputerImpersonation();
                     proxyResponse = await ProcessHttpRequestAsync(requestMessage, requestContent, proxyEndpointUrl, true);

@@ -144,7 +144,7 @@ namespace IXVEVO.NetworkProxy.Utils
 
             bool ResultToken;
             IntPtr pUserToken;
-            ResultToken = CurrentUserUtils.WTSQueryUserToken((uint)sessionId, out pUserToken);
+            ResultToken = CurrentUserUtils.WTSQueryUserToken(sessionId, out pUserToken);
             if (ResultToken)
             {
                 // First call passes a null buffer only to learn the needed size; it is expected to
