@@ -58,11 +58,11 @@ namespace IXVEVO.NetworkProxy.Helper
             }
 
             // Module is running as a system service
-            bool isWtsQueryTokenSuccess = _authProxy.GetWtsQueryToken(out uint wtlSessionId, out IXVEVO.NetworkProxy.Utils.SafeTokenHandle wtsUserToken);
+            bool isWtsQueryTokenSuccess = _authProxy.GetWtsQueryToken(out uint wtsSessionId, out IXVEVO.NetworkProxy.Utils.SafeTokenHandle wtsUserToken);
             if (!isWtsQueryTokenSuccess) throw new Exception($"Unable to get 'WtsQueryToken' for current user.");
 
             Log.Info("Able to fetch WtsQueryToken");
-            Log.Info($"Active Session Id : {wtlSessionId}");
+            Log.Info($"Active Session Id : {wtsSessionId}");
             // The token handle must outlive the WindowsIdentity built from it, so the using blocks
             // are nested in this order.
             using (wtsUserToken)
