@@ -43,7 +43,7 @@ namespace IXVEVO.NetworkProxy
         /// <summary>
         /// Number of retry rounds, and also the length of the delay table.
         /// </summary>
-        public uint RequestRetires { get; set; } = 1;
+        public uint RequestRetries { get; set; } = 1;
 
 
         uint IWebAuthProxy.ActiveSessionId => Utils.CurrentUserUtils.GetActiveSessionId();
@@ -83,7 +83,7 @@ namespace IXVEVO.NetworkProxy
 
         protected internal virtual int GetExponentialDuration(int failedAttempts)
         {
-            // The delay table is built once, on first use. Later changes to RequestRetires or to
+            // The delay table is built once, on first use. Later changes to RequestRetries or to
             // the delay bounds do not reach it.
             _exponentialDelayDataSet = _exponentialDelayDataSet ?? ExponentialDelayDataSet();
             // An index past the table yields 0 ms. Convert.ToInt32 rounds any fractional
@@ -108,10 +108,10 @@ namespace IXVEVO.NetworkProxy
             if (NetWorkIdentifierUtils.Connected)
             {
                 // failedAttempts starts at -1 and is pre-incremented, so the loop runs
-                // RequestRetires times. With RequestRetires = 0 nothing is sent and null is
+                // RequestRetries times. With RequestRetries = 0 nothing is sent and null is
                 // returned. Any non-null response that is not OK also stops the loop, because
                 // another round only starts while response is null.
-                for (int failedAttempts = -1; response == null && ++failedAttempts < RequestRetires;)
+                for (int failedAttempts = -1; response == null && ++failedAttempts < RequestRetries;)
                 {
                     foreach (var proxyType in sortedProxyOnPriority)
                     {
@@ -140,9 +140,9 @@ namespace IXVEVO.NetworkProxy
             var sortedProxyOnPriority = SortProxiesOnPriority();
             if (NetWorkIdentifierUtils.Connected)
             {
-                // Same loop shape as the synchronous overload: RequestRetires rounds, and it stops
+                // Same loop shape as the synchronous overload: RequestRetries rounds, and it stops
                 // early on OK or on any non-null response.
-                for (int failedAttempts = -1; response == null && ++failedAttempts < RequestRetires;)
+                for (int failedAttempts = -1; response == null && ++failedAttempts < RequestRetries;)
                 {
                     foreach (var proxyType in sortedProxyOnPriority)
                     {
@@ -260,14 +260,14 @@ namespace IXVEVO.NetworkProxy
 
         /// <summary>
         /// Builds the wait before each attempt, one slot per retry. Slot 0 stays 0, so the first
-        /// attempt never waits. With RequestRetires = 4, a 1 minute minimum and a 3 minute maximum,
+        /// attempt never waits. With RequestRetries = 4, a 1 minute minimum and a 3 minute maximum,
         /// the slots are [0, 60000, 120000, 180000] ms, where 120000 = (60000 + 180000) / 2.
         /// </summary>
         private IEnumerable<double> ExponentialDelayDataSet()
         {
-            var result = new double[RequestRetires];
-            // Slot 1 takes the minimum even when it is also the last slot. RequestRetires = 2
-            // gives [0, 60000], and RequestRetires = 1 gives [0].
+            var result = new double[RequestRetries];
+            // Slot 1 takes the minimum even when it is also the last slot. RequestRetries = 2
+            // gives [0, 60000], and RequestRetries = 1 gives [0].
             for (var i = 1; i < result.Length; i++)
             {
                 double currentExDelay;
