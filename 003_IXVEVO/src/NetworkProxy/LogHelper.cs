@@ -12,7 +12,7 @@ namespace IXVEVO.NetworkProxy
     {
         internal const string LogRepositoryName = "IXVEVO.NetworkProxy.Repository";
 
-        private static readonly object _loggerInstanceMutext = new object();
+        private static readonly object _loggerInstanceMutex = new object();
         private static log4net.Repository.ILoggerRepository _logRepo = null;
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace IXVEVO.NetworkProxy
         /// </summary>
         public static void EnableLog(DirectoryInfo logDirectory)
         {
-            lock (_loggerInstanceMutext)
+            lock (_loggerInstanceMutex)
             {
                 try
                 {
@@ -55,7 +55,7 @@ namespace IXVEVO.NetworkProxy
         /// </summary>
         internal static log4net.ILog GetLogger(Type type)
         {
-            lock (_loggerInstanceMutext)
+            lock (_loggerInstanceMutex)
             {
                 // Loggers made before EnableLog stay bound to the default repository.
                 log4net.ILog log = null;
