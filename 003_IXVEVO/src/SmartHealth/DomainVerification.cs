@@ -19,12 +19,12 @@ namespace IXVEVO.SmartHealth
             /// the offsets copied from native memory. Native fields after these are not copied.
             /// </summary>
             public int joinType;
-            public IntPtr JoinType;
+            public IntPtr JoinCertificate;
             public IntPtr DeviceId;
             public IntPtr IdpDomain;
             public IntPtr TenantId;
+            public IntPtr JoinUserEmail;
             public IntPtr TenantDisplayName;
-            public IntPtr AzureAdJoined;
             // Ignore fields not used
         }
 
@@ -46,7 +46,7 @@ namespace IXVEVO.SmartHealth
             IntPtr pJoinInfo);
 
         /// <summary>
-        /// The cloud tenant display name comes first, then the on-premises domain from WMI. The
+        /// The cloud join user's email comes first, then the on-premises domain from WMI. The
         /// list can be empty and may hold a null entry.
         /// </summary>
         internal List<string> GetDomainList()
@@ -67,7 +67,7 @@ namespace IXVEVO.SmartHealth
 
                         // The string is copied to managed memory before the finally frees the
                         // native buffer. A zero pointer gives a null entry.
-                        list.Add(System.Runtime.InteropServices.Marshal.PtrToStringUni(pJoin.TenantDisplayName));
+                        list.Add(System.Runtime.InteropServices.Marshal.PtrToStringUni(pJoin.JoinUserEmail));
                     }
                     finally
                     {
