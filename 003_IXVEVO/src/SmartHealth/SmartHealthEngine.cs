@@ -1565,7 +1565,7 @@ namespace IXVEVO.SmartHealth
 
                                 ShowTrayServiceNames = scanConfig.ShowTrayIconEntitlements;
 
-                                var GetSSWECstatus = scanConfig.SmartSupportTrayVisibleOnInstall;
+                                var smartSupportTrayVisibleOnInstall = scanConfig.SmartSupportTrayVisibleOnInstall;
 
                                 bool hasWildcard = ShowTrayServiceNames.Contains("*");
 
@@ -1595,7 +1595,7 @@ namespace IXVEVO.SmartHealth
                                 // "*" in ShowTrayIconEntitlements shows it always, and without "*"
                                 // it shows only if some entitlement is in the list
                                 // (case-sensitive).
-                                if (isSmartSupportOnlyDevice && serviceList.ElementAtOrDefault(0) == "Smart Support" && !GetSSWECstatus)
+                                if (isSmartSupportOnlyDevice && serviceList.ElementAtOrDefault(0) == "Smart Support" && !smartSupportTrayVisibleOnInstall)
                                 {
                                     MakeTrayIconVisible = false;
                                 }
@@ -1895,13 +1895,13 @@ namespace IXVEVO.SmartHealth
                 LOG.Debug("TraceIn");
                 using (TaskService ts = new TaskService())
                 {
-                    using (var exitingservice = ts.FindTask(TaskSchedulerName, true))
+                    using (var existingTask = ts.FindTask(TaskSchedulerName, true))
                     {
-                        if (exitingservice != null)
+                        if (existingTask != null)
                         {
                             LOG.Info("Updating existing scheduler task.");
-                            TaskDefinition td = exitingservice.Definition;
-                            foreach (Trigger existingtrigger in exitingservice.Definition.Triggers)
+                            TaskDefinition td = existingTask.Definition;
+                            foreach (Trigger existingtrigger in existingTask.Definition.Triggers)
                             {
                                 LOG.Debug("Comparing existing interval : " + existingtrigger.Repetition.Interval.TotalMinutes.ToString() +
                                     " minutes and new Update interval :" + updateInterval.ToString() + " minutes");
@@ -1931,7 +1931,7 @@ namespace IXVEVO.SmartHealth
 
 
 
-                        if (exitingservice == null)
+                        if (existingTask == null)
                         {
                             LOG.Info("RegisterUpdateTask Create new task in scheduler.");
                             TaskDefinition taskdef = ts.NewTask();
