@@ -1908,7 +1908,7 @@ namespace IXVEVO.SmartHealth
                                 // The task is re-registered only when a trigger's repetition
                                 // interval differs from the configured one. Its start is then
                                 // reset to now with seconds precision.
-                                if (existingtrigger.Repetition.Interval.TotalMinutes != (double)updateInterval)
+                                if (existingtrigger.Repetition.Interval.TotalMinutes != updateInterval)
                                 {
                                     LOG.Debug("Update interval has been changed hence updating the existing task.");
                                     DateTime result;
