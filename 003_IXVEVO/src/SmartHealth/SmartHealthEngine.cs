@@ -1377,8 +1377,8 @@ namespace IXVEVO.SmartHealth
             foreach (ServiceMapItem map in newEntitlements.ServiceMapData)
             {
                 // Need to get all the service mad items
-                List<string> serviceName = new List<string>();
-                //First the serviceName based on the token list
+                List<string> serviceNames = new List<string>();
+                //First the serviceNames based on the token list
                 JwtTokenValidator jTokenValidator = new JwtTokenValidator(map.Jwt);
 
 
@@ -1393,18 +1393,18 @@ namespace IXVEVO.SmartHealth
                 {
                     // Entitlement names come from the validated JWT plus the map's own service
                     // name. If the token does not validate, only the map's service name can match.
-                    serviceName.AddRange(jwt.ServiceName ?? new List<string>());
+                    serviceNames.AddRange(jwt.ServiceName ?? new List<string>());
                 }
 
                 // Then the main service name
-                serviceName.Add(map.ServiceName);
+                serviceNames.Add(map.ServiceName);
                 // Now process each ServiceMapItem in the oneShotEntitlements portion of the config manifest
 
                 foreach (OneShotServiceMapItem item in manifest.Manifest.OneShotEntitlements)
                 {
-                    // If the serviceName list contains the EntitlementName
+                    // If the serviceNames list contains the EntitlementName
 
-                    if (serviceName.Contains(item.EntitlementName, StringComparer.OrdinalIgnoreCase))
+                    if (serviceNames.Contains(item.EntitlementName, StringComparer.OrdinalIgnoreCase))
 
                     {
                         if (DeviceInformation.IsQALoggingToggleON())
