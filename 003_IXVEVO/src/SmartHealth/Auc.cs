@@ -104,12 +104,12 @@ namespace IXVEVO.SmartHealth
                 // A missing stored version reads as an empty string, which the Version constructor
                 // rejects, so the method returns false. A malformed or equal cloud version also
                 // returns false.
-                System.Version updateVersion = new System.Version(
+                System.Version storedClientVersion = new System.Version(
                                                 (string)Registry.GetValue(SERVICES_SCAN_KEYPATH,
                                                 ONESHOT_CLIENT_VERSION_VALUE,
                                                 string.Empty));
 
-                if (new System.Version(versionFromCloud) <= updateVersion)
+                if (new System.Version(versionFromCloud) <= storedClientVersion)
                 {
                     return false;
                 }

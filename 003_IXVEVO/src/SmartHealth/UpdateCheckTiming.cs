@@ -145,11 +145,11 @@ namespace IXVEVO.SmartHealth
 
                 // Both strings must have two to four numeric parts; "1.2" and "1.2.0" compare as
                 // different, with the shorter one lower.
-                Version proposedNewVersion = new Version(clientVersion);
+                Version storedClientVersion = new Version(clientVersion);
 
                 Version cloudVersion = new Version(versionFromCloud);
 
-                if (cloudVersion > proposedNewVersion)
+                if (cloudVersion > storedClientVersion)
                 {
                     LOG.Info("Cloud version newer, allowing client update.");
 
