@@ -73,8 +73,7 @@ namespace IXVEVO.SmartHealth
         {
             try
             {
-                var suffix = ONESHOT_CLIENT_VERSION_VALUE;
-                Registry.SetValue(SERVICES_SCAN_KEYPATH, suffix, currentVersion);
+                Registry.SetValue(SERVICES_SCAN_KEYPATH, ONESHOT_CLIENT_VERSION_VALUE, currentVersion);
                 LOG.Info("Current one shot version written to registry:" + currentVersion);
             }
             catch (Exception e)

@@ -93,8 +93,7 @@ namespace IXVEVO.SmartHealth
         {
             try
             {
-                string appVersionValue = this.OneShotClientVersionValue;
-                Registry.SetValue(SERVICES_SCAN_KEYPATH, appVersionValue, currentVersion);
+                Registry.SetValue(SERVICES_SCAN_KEYPATH, this.OneShotClientVersionValue, currentVersion);
                 LOG.Info("Current one shot version written to registry:" + currentVersion);
             }
             catch (Exception ex)
