@@ -27,7 +27,7 @@ namespace IXVEVO.SmartHealth
         /// folder, so the snapshot is shared by all users of the machine.
         /// </summary>
         public const string dataClassFileName = "ServicesScanDataClass.txt";
-        public static readonly string dataClassFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IXVEVO", "IXVEVO TechPulse SmartHealth").ToString();
+        public static readonly string dataClassFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IXVEVO", "IXVEVO TechPulse SmartHealth");
         private static readonly ILog LOG = LogManager.GetLogger(typeof(ServicesScanDataClass));
         private static CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         private static CancellationToken cancellationToken;
