@@ -1377,8 +1377,8 @@ namespace IXVEVO.SmartHealth
             foreach (ServiceMapItem map in newEntitlements.ServiceMapData)
             {
                 // Need to get all the service mad items
-                List<string> serviceName = new List<string>();
-                //First the serviceName based on the token list
+                List<string> serviceNames = new List<string>();
+                //First the serviceNames based on the token list
                 JwtTokenValidator jTokenValidator = new JwtTokenValidator(map.Jwt);
 
 
@@ -1393,18 +1393,18 @@ namespace IXVEVO.SmartHealth
                 {
                     // Entitlement names come from the validated JWT plus the map's own service
                     // name. If the token does not validate, only the map's service name can match.
-                    serviceName.AddRange(jwt.ServiceName ?? new List<string>());
+                    serviceNames.AddRange(jwt.ServiceName ?? new List<string>());
                 }
 
                 // Then the main service name
-                serviceName.Add(map.ServiceName);
+                serviceNames.Add(map.ServiceName);
                 // Now process each ServiceMapItem in the oneShotEntitlements portion of the config manifest
 
                 foreach (OneShotServiceMapItem item in manifest.Manifest.OneShotEntitlements)
                 {
-                    // If the serviceName list contains the EntitlementName
+                    // If the serviceNames list contains the EntitlementName
 
-                    if (serviceName.Contains(item.EntitlementName, StringComparer.OrdinalIgnoreCase))
+                    if (serviceNames.Contains(item.EntitlementName, StringComparer.OrdinalIgnoreCase))
 
                     {
                         if (DeviceInformation.IsQALoggingToggleON())
@@ -1565,7 +1565,7 @@ namespace IXVEVO.SmartHealth
 
                                 ShowTrayServiceNames = scanConfig.ShowTrayIconEntitlements;
 
-                                var GetSSWECstatus = scanConfig.SmartSupportTrayVisibleOnInstall;
+                                var smartSupportTrayVisibleOnInstall = scanConfig.SmartSupportTrayVisibleOnInstall;
 
                                 bool hasWildcard = ShowTrayServiceNames.Contains("*");
 
@@ -1595,7 +1595,7 @@ namespace IXVEVO.SmartHealth
                                 // "*" in ShowTrayIconEntitlements shows it always, and without "*"
                                 // it shows only if some entitlement is in the list
                                 // (case-sensitive).
-                                if (isSmartSupportOnlyDevice && serviceList.ElementAtOrDefault(0) == "Smart Support" && !GetSSWECstatus)
+                                if (isSmartSupportOnlyDevice && serviceList.ElementAtOrDefault(0) == "Smart Support" && !smartSupportTrayVisibleOnInstall)
                                 {
                                     MakeTrayIconVisible = false;
                                 }
@@ -1895,20 +1895,20 @@ namespace IXVEVO.SmartHealth
                 LOG.Debug("TraceIn");
                 using (TaskService ts = new TaskService())
                 {
-                    using (var exitingservice = ts.FindTask(TaskSchedulerName, true))
+                    using (var existingTask = ts.FindTask(TaskSchedulerName, true))
                     {
-                        if (exitingservice != null)
+                        if (existingTask != null)
                         {
                             LOG.Info("Updating existing scheduler task.");
-                            TaskDefinition td = exitingservice.Definition;
-                            foreach (Trigger existingtrigger in exitingservice.Definition.Triggers)
+                            TaskDefinition td = existingTask.Definition;
+                            foreach (Trigger existingtrigger in existingTask.Definition.Triggers)
                             {
                                 LOG.Debug("Comparing existing interval : " + existingtrigger.Repetition.Interval.TotalMinutes.ToString() +
                                     " minutes and new Update interval :" + updateInterval.ToString() + " minutes");
                                 // The task is re-registered only when a trigger's repetition
                                 // interval differs from the configured one. Its start is then
                                 // reset to now with seconds precision.
-                                if (existingtrigger.Repetition.Interval.TotalMinutes != (double)updateInterval)
+                                if (existingtrigger.Repetition.Interval.TotalMinutes != updateInterval)
                                 {
                                     LOG.Debug("Update interval has been changed hence updating the existing task.");
                                     DateTime result;
@@ -1931,7 +1931,7 @@ namespace IXVEVO.SmartHealth
 
 
 
-                        if (exitingservice == null)
+                        if (existingTask == null)
                         {
                             LOG.Info("RegisterUpdateTask Create new task in scheduler.");
                             TaskDefinition taskdef = ts.NewTask();

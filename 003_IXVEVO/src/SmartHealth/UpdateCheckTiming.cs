@@ -93,8 +93,7 @@ namespace IXVEVO.SmartHealth
         {
             try
             {
-                string appVersionValue = this.OneShotClientVersionValue;
-                Registry.SetValue(SERVICES_SCAN_KEYPATH, appVersionValue, currentVersion);
+                Registry.SetValue(SERVICES_SCAN_KEYPATH, this.OneShotClientVersionValue, currentVersion);
                 LOG.Info("Current one shot version written to registry:" + currentVersion);
             }
             catch (Exception ex)
@@ -145,11 +144,11 @@ namespace IXVEVO.SmartHealth
 
                 // Both strings must have two to four numeric parts; "1.2" and "1.2.0" compare as
                 // different, with the shorter one lower.
-                Version proposedNewVersion = new Version(clientVersion);
+                Version storedClientVersion = new Version(clientVersion);
 
                 Version cloudVersion = new Version(versionFromCloud);
 
-                if (cloudVersion > proposedNewVersion)
+                if (cloudVersion > storedClientVersion)
                 {
                     LOG.Info("Cloud version newer, allowing client update.");
 
