@@ -10,7 +10,7 @@ namespace IXVEVO.SmartHealth.DeviceULR
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(ProcessingPermissions));
 
-        public static string consentPolicyKeyPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\IXVEVO\Consent";
+        public static string allowTechPulseEntitlements = @"HKEY_LOCAL_MACHINE\SOFTWARE\Policies\IXVEVO\Consent";
 
         public static string techPulseKey = "AllowTechpulseEntitlementChecks";
 
@@ -40,7 +40,7 @@ namespace IXVEVO.SmartHealth.DeviceULR
                 {
                     // GetValue returns null when the key is absent, and ToString then throws,
                     // which is caught as false. The match ignores case, so "TRUE" also counts.
-                    string registryValue = Registry.GetValue(consentPolicyKeyPath, techPulseKey, "").ToString().ToLower();
+                    string registryValue = Registry.GetValue(allowTechPulseEntitlements, techPulseKey, "").ToString().ToLower();
                     AllowTechpulseEntitlementChecks = registryValue == "true";
                 }
             }
