@@ -533,7 +533,7 @@ namespace IXVEVO.Watcher
                                             LOG.Error("Failed to download contents from " + additionalInstaller.DownloadURL);
                                         }
                                         // Save the download to a staging folder, then copy it to its Folder\\FileName once its signature is verified
-                                        string downloadPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "IXVEVO", "IXVEVO TechPulse SmartHealth", "FileDownload").ToString();
+                                        string downloadPath = Path.Combine(SmartHealthLib.Constants.SmartHealthTempPath, "FileDownload");
                                         string downloadedFile = Path.Combine(downloadPath, additionalInstaller.FileName);
                                         SaveInstaller(s, downloadPath, additionalInstaller.FileName);
                                         string filePublisher;
